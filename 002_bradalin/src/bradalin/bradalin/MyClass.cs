@@ -1,0 +1,9 @@
+namespace bradalin
+{
+	public class MyClass
+	{
+		public MyClass ()
+		{
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace meldaTo.Helpers
+{
+    public interface IAppSettingsHelper
+    {
+        void OpenAppSettings();
+    }
+}

@@ -1,0 +1,7 @@
+namespace meldaTo
+{
+    public interface IStatusBarPlatformSpecific
+    {
+        void SetStatusBarColor(System.Drawing.Color color);
+    }
+}

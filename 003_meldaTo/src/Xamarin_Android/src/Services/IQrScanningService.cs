@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace meldaTo.Services
+{
+    public interface IQrScanningService
+    {
+        Task<string> ScanAsync(string topText, string bottomText);
+    }
+}

@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace meldaTo.CustomControls
+{
+    public class CustomPasswordEntry : Entry
+    {
+        public CustomPasswordEntry()
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace meldaTo.Views.ChargePurse
+{
+    public enum WebViewMode
+    {
+        CHARGE_PURSE,
+        REGISTER
+    }
+}

@@ -4,7 +4,6 @@ using Plugin.CurrentActivity;
 using Plugin.Fingerprint;
 using Plugin.Fingerprint.Abstractions;
 using meldaTo.Classes;
-using meldaTo.Classes.RestClients;
 using Plugin.Fingerprint.Objects;
 using Xamarin.Essentials;
 using meldaTo.Classes.LocalDatabase;

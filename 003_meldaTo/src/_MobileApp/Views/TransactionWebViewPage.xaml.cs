@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using bradalin.RESX;
 using meldaTo.Classes;
-using meldaTo.Enums;
 using meldaTo.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,5 +1,3 @@
-using Android.Graphics;
-using meldaTo.Interfaces;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;

@@ -825,7 +825,7 @@ namespace meldaTo.Views
         private void BLE_VendingConnectionStateChanged(object sender, VendingConnectionStateEventArgs e)
         {
             var vm = App.MemoryObjects.vendingBaseData.VendingMachines.Where(x => x.MachineNumber == machineNumber).FirstOrDefault();
-            if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECTING && e.VendingConnectionError == VendingConnectionErrorEnum.NONE)
+            if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECTING && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
                 VendingNotConnectedLabel.IsVisible = false;
                 SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTING);
@@ -840,7 +840,7 @@ namespace meldaTo.Views
                 }
             }
 
-            if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECTED && e.VendingConnectionError == VendingConnectionErrorEnum.NONE)
+            if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECTED && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
                 VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECTED);
                 if (useTrainingMode)
@@ -849,7 +849,7 @@ namespace meldaTo.Views
                 }
                 
             }
-            if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECT_FAILED && e.VendingConnectionError == VendingConnectionErrorEnum.NONE)
+            if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECT_FAILED && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {
@@ -858,7 +858,7 @@ namespace meldaTo.Views
                 });
             }
 
-            if (e.VendingConnectionState == VendingConnectionStateEnum.SALDO_SENT && e.VendingConnectionError == VendingConnectionErrorEnum.NONE)
+            if (e.VendingConnectionState == VendingConnectionStateEnum.SALDO_SENT && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
                 SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTED);
                 MainThread.BeginInvokeOnMainThread(() =>
@@ -886,7 +886,7 @@ namespace meldaTo.Views
                 });
            }
 
-            if (e.VendingConnectionState == VendingConnectionStateEnum.NONE && e.VendingConnectionError == VendingConnectionErrorEnum.NONE)
+            if (e.VendingConnectionState == VendingConnectionStateEnum.DISCONNECTED && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {

@@ -182,7 +182,7 @@ namespace meldaTo.Views
                 return;
             }
 
-            await Navigation.PushModalAsync(new RegisterPage());
+            await Navigation.PushModalAsync(new RegisterPage(null, null));
         }
 
         private async void ResetPasswordLink_Tapped(object sender, System.EventArgs e)

@@ -1,7 +1,5 @@
 using meldaTo.Classes;
 using meldaTo.CustomControls;
-using meldaTo.Data;
-using meldaTo.Interfaces;
 using meldaTo.Models.RestModels.UserService;
 using bradalin.RESX;
 using System;

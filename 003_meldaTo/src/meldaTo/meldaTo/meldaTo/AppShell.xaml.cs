@@ -4,11 +4,9 @@ using Xamarin.Forms.Xaml;
 using meldaTo.Models;
 using meldaTo.ViewModels;
 using meldaTo.Views;
-using meldaTo.Views.RestRequests;
 using ZXing.PDF417.Internal;
 using meldaTo.Views.Popups;
 using bradalin.RESX;
-using static meldaTo.Views.Popups.GenericPopup;
 using Xamarin.Essentials;
 
 namespace meldaTo

@@ -23,7 +23,7 @@ public partial class SettingsPage : ContentPage
         return;
     }
 
-    private async void OnCheckBoxCheckedChanged(object sender, App.fireAlertEventArgs e)
+    private async void OnCheckBoxCheckedChanged(object sender, CheckedChangedEventArgs e)
     {
         var settings = App.Database.GetBioItemsAsync().Result;
 

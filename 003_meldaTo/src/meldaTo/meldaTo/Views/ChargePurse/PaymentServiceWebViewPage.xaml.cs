@@ -1,10 +1,6 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using meldaTo.Classes;
 using meldaTo.Models;
-using meldaTo.ORM;
-using meldaTo.ViewModels.ChargePurse;
-using meldaTo.Views.DriverLicence;
-using meldaTo.Views.Menu;
 using Newtonsoft.Json;
 using System;
 using System.Net;
@@ -150,7 +146,7 @@ namespace meldaTo.Views.ChargePurse
                 await DisplayAlert(bradalin.RESX.AppResources.Exception, ex.Message, "Ok");
             }
 
-            if (Mode == WebViewMode.CHARGE)
+            if (Mode == WebViewMode.CHARGE_PURSE)
             {
                 var uri = new Uri("https://gateway.example/payment/chargepurse?purseUUID=" +  PurseUUID.ToString() + "&locale=" + App.GetCurrentDeviceLocale());
 

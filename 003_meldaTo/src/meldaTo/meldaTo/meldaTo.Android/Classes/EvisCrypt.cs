@@ -1,5 +1,3 @@
-using meldaTo.Classes.SerialPortApi;
-using meldaTo.Classes.SomePay;
 using System;
 using System.Linq;
 using System.Security.Cryptography;

@@ -1,7 +1,3 @@
-using Android.OS;
-using Android.Runtime;
-using Java.Util;
-using meldaTo.Classes.SerialPortApi;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.SignalR.Client;
-using garnodex_RestClients.ClientService;
+using myc_RestClients.ClientService;
 using meldaTo.Classes;
 using meldaTo.Models;
 using meldaTo.Views.Popups;

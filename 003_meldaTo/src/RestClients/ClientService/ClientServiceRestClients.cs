@@ -87,7 +87,7 @@ namespace myc_RestClients.ClientService
 
         public Task<VendingSendTransactionResponse> SendVendingTransactionAsync(VendingSendTransactionRequest body) => Send<VendingSendTransactionResponse>(HttpMethod.Post, "MobileApplication/VendingTransactions", body);
 
-        public Task<GetAGBResponse> GetLatestAGBAsync(string userId, string locale) => Send<GetAGBResponse>(HttpMethod.Get, $"MobileApplication/AGB/Latest?userId={Esc(userId)}&locale={Esc(locale)}");
+        public Task<meldaTo.Classes.NotificationServiceClient.GetAGBResponse> GetLatestAGBAsync(string userId, string locale) => Send<meldaTo.Classes.NotificationServiceClient.GetAGBResponse>(HttpMethod.Get, $"MobileApplication/AGB/Latest?userId={Esc(userId)}&locale={Esc(locale)}");
 
         public Task AcceptAGBAsync(int version, string userId, string firstName, string lastName, string locale) => Send<object>(HttpMethod.Post, $"MobileApplication/AGB/{version}/Accept?userId={Esc(userId)}&firstName={Esc(firstName)}&lastName={Esc(lastName)}&locale={Esc(locale)}");
 
@@ -149,7 +149,7 @@ namespace myc_RestClients.ClientService
         {
         }
 
-        public Task<meldaTo.Models.RestModels.ClientService.ServiceInfoModel> GetServiceInfoAsync() => Send<meldaTo.Models.RestModels.ClientService.ServiceInfoModel>(HttpMethod.Get, "ClientService/ServiceInfo");
+        public Task<ServiceInfoModel> GetServiceInfoAsync() => Send<ServiceInfoModel>(HttpMethod.Get, "ClientService/ServiceInfo");
 
         public Task<QrCodeResponseModel> GenerateQrCodeAsync(string value, int width, int height) => Send<QrCodeResponseModel>(HttpMethod.Get, $"ClientService/QrCode?value={Esc(value)}&width={width}&height={height}");
     }

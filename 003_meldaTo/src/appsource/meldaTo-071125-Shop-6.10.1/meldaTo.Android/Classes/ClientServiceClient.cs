@@ -14,7 +14,7 @@ using Location = myc_RestClients.ClientService.Location;
 using PriceList = myc_RestClients.ClientService.PriceList;
 using VendingMachine = myc_RestClients.ClientService.VendingMachine;
 using System.Net.Http;
-using meldaTo.Models.RestModels.ClientService;
+using GetAGBResponse = meldaTo.Classes.NotificationServiceClient.GetAGBResponse;
 using VendingArticle = myc_RestClients.ClientService.VendingArticle;
 using VendingMachineArticleMapping = myc_RestClients.ClientService.VendingMachineArticleMapping;
 using VendingTransaction = myc_RestClients.ClientService.VendingTransaction;

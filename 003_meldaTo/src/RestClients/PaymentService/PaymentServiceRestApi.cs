@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace myc_RestClients.PaymentService
+{
+    // The vendor's payment service client (NSwag style), written plainly. The base URL takes the
+    // MELDATO_SERVER_URL server when that is set.
+    public class PaymentServiceRestApi
+    {
+        private readonly string _baseUrl;
+        private readonly HttpClient _httpClient;
+
+        public PaymentServiceRestApi(string baseUrl, HttpClient httpClient)
+        {
+            _baseUrl = meldaTo.Classes.ServiceAddress.Resolve(baseUrl).TrimEnd('/');
+            _httpClient = httpClient;
+        }
+
+        public Task<PaymentProviderSettings> GetPaymentProviderSettingAsync(long locationId) => Get<PaymentProviderSettings>($"PaymentProviderSettings/ByLocation/{locationId}");
+
+        private async Task<T> Get<T>(string route)
+        {
+            using (var response = await _httpClient.GetAsync(_baseUrl + "/" + route).ConfigureAwait(false))
+            {
+                var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var status = (int)response.StatusCode;
+                if (status < 200 || status > 299)
+                {
+                    var headers = response.Headers.Concat(response.Content.Headers).ToDictionary(h => h.Key, h => h.Value);
+                    throw new ApiException("The HTTP status code of the response was not expected (" + status + ").", status, text, headers, null);
+                }
+                return string.IsNullOrWhiteSpace(text) ? default(T) : JsonConvert.DeserializeObject<T>(text);
+            }
+        }
+    }
+
+    public class PaymentProviderSettings
+    {
+        public long Id { get; set; }
+        public long LocationId { get; set; }
+        public string ProviderName { get; set; }
+    }
+
+    public class ApiException : Exception
+    {
+        public ApiException(string message, int statusCode, string response, IReadOnlyDictionary<string, IEnumerable<string>> headers, Exception innerException)
+            : base(message + "\n\nStatus: " + statusCode + "\nResponse: \n" + (response ?? "(null)"), innerException)
+        {
+            StatusCode = statusCode;
+            Response = response;
+            Headers = headers;
+        }
+
+        public int StatusCode { get; private set; }
+
+        public string Response { get; private set; }
+
+        public IReadOnlyDictionary<string, IEnumerable<string>> Headers { get; private set; }
+    }
+}

@@ -1,0 +1,167 @@
+// Stand-in for Xamarin.Essentials: MainThread, Browser, AppInfo, Platform, FileSystem, ColorExtensions.
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+
+[assembly: InternalsVisibleTo("Plugins")]
+
+namespace Xamarin.Essentials
+{
+    public static class MainThread
+    {
+        public static bool IsMainThread => !Xamarin.Forms.Device.IsInvokeRequired;
+
+        public static void BeginInvokeOnMainThread(Action action)
+        {
+            if (IsMainThread)
+            {
+                action();
+                return;
+            }
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(action);
+        }
+
+        public static Task InvokeOnMainThreadAsync(Action action)
+        {
+            return InvokeOnMainThreadAsync<object>(() =>
+            {
+                action();
+                return null;
+            });
+        }
+
+        public static Task<T> InvokeOnMainThreadAsync<T>(Func<T> func)
+        {
+            var tcs = new TaskCompletionSource<T>();
+            BeginInvokeOnMainThread(() =>
+            {
+                try
+                {
+                    tcs.TrySetResult(func());
+                }
+                catch (Exception ex)
+                {
+                    tcs.TrySetException(ex);
+                }
+            });
+            return tcs.Task;
+        }
+
+        public static Task InvokeOnMainThreadAsync(Func<Task> funcTask)
+        {
+            return InvokeOnMainThreadAsync<object>(async () =>
+            {
+                await funcTask().ConfigureAwait(false);
+                return null;
+            });
+        }
+
+        public static Task<T> InvokeOnMainThreadAsync<T>(Func<Task<T>> funcTask)
+        {
+            var tcs = new TaskCompletionSource<T>();
+            BeginInvokeOnMainThread(async () =>
+            {
+                try
+                {
+                    tcs.TrySetResult(await funcTask());
+                }
+                catch (Exception ex)
+                {
+                    tcs.TrySetException(ex);
+                }
+            });
+            return tcs.Task;
+        }
+    }
+
+    public enum BrowserLaunchMode
+    {
+        SystemPreferred = 0,
+        External = 1
+    }
+
+    public static class Browser
+    {
+        public static Task OpenAsync(string uri)
+        {
+            return OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
+        }
+
+        public static Task OpenAsync(Uri uri)
+        {
+            return OpenAsync(uri.ToString(), BrowserLaunchMode.SystemPreferred);
+        }
+
+        public static Task OpenAsync(Uri uri, BrowserLaunchMode launchMode)
+        {
+            return OpenAsync(uri.ToString(), launchMode);
+        }
+
+        // Prints the address the phone's browser would open.
+        public static Task OpenAsync(string uri, BrowserLaunchMode launchMode)
+        {
+            Xamarin.Forms.ConsoleScreen.Print("Browser opens " + uri);
+            return Task.CompletedTask;
+        }
+    }
+
+    public static class AppInfo
+    {
+        public static string PackageName => Android.App.Application.Context.PackageName;
+
+        public static string Name => "meldaTo";
+
+        public static string VersionString => "1.1.5";
+
+        public static Version Version => new Version(1, 1, 5);
+
+        public static string BuildString => "115";
+    }
+
+    public static class Platform
+    {
+        public static Android.App.Activity CurrentActivity => Android.App.Activity.Current;
+
+        public static Android.Content.Context AppContext => Android.App.Application.Context;
+
+        public static void Init(Android.App.Application application)
+        {
+        }
+
+        public static void Init(Android.App.Activity activity, Android.OS.Bundle bundle)
+        {
+            Android.App.Activity.Current = activity;
+        }
+
+        public static void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults)
+        {
+        }
+    }
+
+    public static class FileSystem
+    {
+        // MELDATO_DATA_DIR, else ~/.meldaTo; created on first use.
+        public static string AppDataDirectory
+        {
+            get
+            {
+                string dir = Environment.GetEnvironmentVariable("MELDATO_DATA_DIR");
+                if (string.IsNullOrEmpty(dir))
+                {
+                    dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".meldaTo");
+                }
+                Directory.CreateDirectory(dir);
+                return dir;
+            }
+        }
+    }
+
+    public static class ColorExtensions
+    {
+        public static Android.Graphics.Color ToPlatformColor(this System.Drawing.Color color)
+        {
+            return new Android.Graphics.Color(color.R, color.G, color.B, color.A);
+        }
+    }
+}

@@ -79,6 +79,10 @@ namespace meldaTo.Server
                     ctx.Items["user"] = user;
                 }
                 await next();
+                if (store.StatePath != null && ctx.Request.Method != "GET")
+                {
+                    store.Save();
+                }
             });
             app.MapHub<PaymentHub>("/ws/notification/paymenthub");
             app.MapHub<PosHub>("/ws/notification/poshub");
@@ -135,7 +139,9 @@ namespace meldaTo.Server
         public static void Main(string[] args)
         {
             var hasUrls = args.Any(a => a.StartsWith("--urls"));
-            var app = ServerHost.Build(hasUrls ? null : "http://127.0.0.1:5080", null, args);
+            var statePath = Environment.GetEnvironmentVariable("MELDATO_SERVER_STATE");
+            var store = statePath == null ? null : Store.Resume(statePath, ServerHost.DefaultSeedPath);
+            var app = ServerHost.Build(hasUrls ? null : "http://127.0.0.1:5080", store, args);
             app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("meldaTo server stand-in listening on " + string.Join(", ", app.Urls)));
             app.Run();
         }

@@ -237,6 +237,40 @@ namespace meldaTo.Server
             return new Store(JsonSerializer.Deserialize<Seed>(File.ReadAllText(path), Json));
         }
 
+        // The state kept between runs of the start command (users, purses, refresh tokens), so that
+        // a phone can unlock again after a restart.
+        public class State
+        {
+            public Seed Data { get; set; }
+            public Dictionary<string, Session> RefreshTokens { get; set; }
+            public long NextId { get; set; }
+        }
+
+        public string StatePath { get; set; }
+
+        public static Store Resume(string statePath, string seedPath)
+        {
+            if (!File.Exists(statePath))
+            {
+                return new Store(Load(seedPath).Data) { StatePath = statePath };
+            }
+            var state = JsonSerializer.Deserialize<State>(File.ReadAllText(statePath), Json);
+            var store = new Store(state.Data) { StatePath = statePath, nextId = state.NextId };
+            foreach (var entry in state.RefreshTokens)
+            {
+                store.RefreshTokens[entry.Key] = entry.Value;
+            }
+            return store;
+        }
+
+        public void Save()
+        {
+            lock (Gate)
+            {
+                File.WriteAllText(StatePath, JsonSerializer.Serialize(new State { Data = Data, RefreshTokens = RefreshTokens, NextId = nextId }, Json));
+            }
+        }
+
         public long NextId()
         {
             return ++nextId;

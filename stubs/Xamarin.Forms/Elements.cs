@@ -378,33 +378,16 @@ namespace Xamarin.Forms
             }
         }
 
-        public event EventHandler<FocusEventArgs> Focused;
-        public event EventHandler<FocusEventArgs> Unfocused;
-
         public bool Focus()
         {
             IsFocused = true;
-            Focused?.Invoke(this, new FocusEventArgs(this, true));
             return true;
         }
 
         public void Unfocus()
         {
             IsFocused = false;
-            Unfocused?.Invoke(this, new FocusEventArgs(this, false));
         }
-    }
-
-    public class FocusEventArgs : EventArgs
-    {
-        public FocusEventArgs(VisualElement element, bool isFocused)
-        {
-            VisualElement = element;
-            IsFocused = isFocused;
-        }
-
-        public VisualElement VisualElement { get; }
-        public bool IsFocused { get; }
     }
 
     public class View : VisualElement
@@ -708,18 +691,6 @@ namespace Xamarin.Forms
         public bool IsOpaque { get; set; }
     }
 
-    public class ImageButton : Image
-    {
-        public ICommand Command { get; set; }
-        public event EventHandler Clicked;
-
-        internal void SendClicked()
-        {
-            Command?.Execute(null);
-            Clicked?.Invoke(this, EventArgs.Empty);
-        }
-    }
-
     public class TextChangedEventArgs : EventArgs
     {
         public TextChangedEventArgs(string oldTextValue, string newTextValue)
@@ -825,46 +796,10 @@ namespace Xamarin.Forms
         public event EventHandler<CheckedChangedEventArgs> CheckedChanged;
     }
 
-    public class Switch : View
-    {
-        bool isToggled;
-
-        public bool IsToggled
-        {
-            get => isToggled;
-            set
-            {
-                if (isToggled != value)
-                {
-                    isToggled = value;
-                    Toggled?.Invoke(this, new ToggledEventArgs(value));
-                }
-            }
-        }
-
-        public event EventHandler<ToggledEventArgs> Toggled;
-    }
-
-    public class ToggledEventArgs : EventArgs
-    {
-        public ToggledEventArgs(bool value)
-        {
-            Value = value;
-        }
-
-        public bool Value { get; }
-    }
-
     public class ActivityIndicator : View
     {
         public bool IsRunning { get; set; }
         public Color Color { get; set; }
-    }
-
-    public class BoxView : View
-    {
-        public Color Color { get; set; }
-        public CornerRadius CornerRadius { get; set; }
     }
 
     public class DataTemplate : ElementTemplate
@@ -921,12 +856,6 @@ namespace Xamarin.Forms
         internal override IEnumerable<BindableObject> ChildElements() => view == null ? new BindableObject[0] : new[] { view };
     }
 
-    public class TextCell : Cell
-    {
-        public string Text { get; set; }
-        public string Detail { get; set; }
-    }
-
     // Base of ListView and CollectionView: items made from ItemTemplate, shown on the console.
     public abstract class ItemsViewBase : View
     {
@@ -968,7 +897,7 @@ namespace Xamarin.Forms
             }
             else
             {
-                v = new Label { Text = (content as TextCell)?.Text ?? item.ToString() };
+                v = new Label { Text = item.ToString() };
             }
             v.Parent = this;
             v.BindingContext = item;
@@ -1285,9 +1214,5 @@ namespace Xamarin.Forms
             Command?.Execute(CommandParameter);
             Clicked?.Invoke(this, EventArgs.Empty);
         }
-    }
-
-    public class ToolbarItem : MenuItem
-    {
     }
 }

@@ -160,7 +160,6 @@ namespace Xamarin.Forms
         public ImageSource IconImageSource { get; set; }
         public bool IsBusy { get; set; }
         public Thickness Padding { get; set; }
-        public IList<ToolbarItem> ToolbarItems { get; } = new List<ToolbarItem>();
         public INavigation Navigation => Application.Nav;
         public event EventHandler Appearing;
         public event EventHandler Disappearing;
@@ -250,24 +249,6 @@ namespace Xamarin.Forms
                 list.Add(tv);
             }
             return list;
-        }
-    }
-
-    public class NavigationPage : Page
-    {
-        public NavigationPage(Page root)
-        {
-            RootPage = root;
-            root.Parent = this;
-        }
-
-        public Page RootPage { get; }
-        public Page CurrentPage => Application.Nav.Pushed.LastOrDefault() ?? RootPage;
-        public Color BarBackgroundColor { get; set; }
-        public Color BarTextColor { get; set; }
-
-        public static void SetHasNavigationBar(BindableObject page, bool value)
-        {
         }
     }
 
@@ -516,8 +497,6 @@ namespace Xamarin.Forms
 
         public ShellNavigationState CurrentState => new ShellNavigationState("//" + (CurrentItem ?? Items.FirstOrDefault())?.Route);
 
-        internal void AddFromXamlPublic(object child) => AddFromXaml(child);
-
         internal void AddFromXaml(object child)
         {
             if (child is MenuItem menu)
@@ -642,8 +621,6 @@ namespace Xamarin.Forms
             FlyoutIsPresented = false;
             Application.Nav.Update();
         }
-
-        static readonly Dictionary<string, object> None = new Dictionary<string, object>();
 
         public static View GetTitleView(BindableObject obj) => obj.Attached.TryGetValue("Shell.TitleView", out var v) ? v as View : null;
 

@@ -18,7 +18,6 @@ namespace Xamarin.Forms
         public const string UWP = "UWP";
 
         public static string RuntimePlatform => Android;
-        public static TargetIdiom Idiom => TargetIdiom.Phone;
         public static IList<string> Flags { get; set; } = new List<string>();
         public static bool IsInvokeRequired => !MainLoop.IsMainThread;
 
@@ -80,16 +79,6 @@ namespace Xamarin.Forms
         public static void OpenUri(Uri uri) => ConsoleScreen.Print("[browser] " + uri);
 
         public static double GetNamedSize(NamedSize size, Type targetElementType) => 14;
-    }
-
-    public enum TargetIdiom
-    {
-        Unsupported,
-        Phone,
-        Tablet,
-        Desktop,
-        TV,
-        Watch
     }
 
     public enum NamedSize
@@ -635,29 +624,6 @@ namespace Xamarin.Forms
         public override string ToString() => Uri?.ToString();
     }
 
-    public class On
-    {
-        public IList<string> Platform { get; set; } = new List<string>();
-        public object Value { get; set; }
-    }
-
-    public class OnPlatform<T>
-    {
-        public IList<On> Platforms { get; } = new List<On>();
-        public T Default { get; set; }
-
-        public static implicit operator T(OnPlatform<T> onPlatform)
-        {
-            foreach (var on in onPlatform.Platforms)
-            {
-                if (on.Platform.Contains(Device.RuntimePlatform))
-                {
-                    return (T)TypeConversion.Convert(on.Value, typeof(T));
-                }
-            }
-            return onPlatform.Default;
-        }
-    }
 }
 
 namespace Xamarin.Forms.Xaml

@@ -14,6 +14,7 @@ internal static class PluginsStartup
     {
         Xamarin.Essentials.Permissions.Reset();
         Plugin.BLE.Radio.RegisterCommands();
+        Plugin.BLE.EvisReader.Init();
         Plugin.Fingerprint.CrossFingerprint.RegisterCommands();
         ZXing.Mobile.QrImage.Install();
     }

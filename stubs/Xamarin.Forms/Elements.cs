@@ -65,11 +65,18 @@ namespace Xamarin.Forms
             get => hasOwnContext ? bindingContext : InheritFrom?.BindingContext;
             set
             {
+                if (!applyingContextBinding)
+                {
+                    // as in Forms, a value set directly replaces a binding of the property
+                    bindings?.RemoveAll(b => b.Key.Name == nameof(BindingContext));
+                }
                 bindingContext = value;
                 hasOwnContext = true;
                 ContextChanged();
             }
         }
+
+        internal bool applyingContextBinding;
 
         internal void ContextChanged()
         {
@@ -200,7 +207,15 @@ namespace Xamarin.Forms
             {
                 return;
             }
-            property.SetValue(target, TypeConversion.Convert(value, property.PropertyType));
+            target.applyingContextBinding = true;
+            try
+            {
+                property.SetValue(target, TypeConversion.Convert(value, property.PropertyType));
+            }
+            finally
+            {
+                target.applyingContextBinding = false;
+            }
         }
     }
 

@@ -95,6 +95,7 @@ namespace Xamarin.Forms
         {
             Dialogs.Reset();
             Application.Nav.Reset();
+            MessagingCenter.Reset();
             loop = new MainLoop(new StringWriter(text), false);
             thread = new Thread(() => loop.Run(launch));
             thread.IsBackground = true;

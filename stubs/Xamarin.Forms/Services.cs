@@ -110,6 +110,15 @@ namespace Xamarin.Forms
 
         static readonly List<Subscription> subscriptions = new List<Subscription>();
 
+        // A new app process starts with no subscribers.
+        internal static void Reset()
+        {
+            lock (subscriptions)
+            {
+                subscriptions.Clear();
+            }
+        }
+
         static void Add(object subscriber, string message, Type sender, Type args, Delegate callback, object source)
         {
             if (subscriber == null)

@@ -17,16 +17,33 @@ namespace meldaTo.Tests
 
         public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "meldaTo-test-" + Guid.NewGuid().ToString("N"));
         public ConsoleSession Session { get; private set; }
+        public meldaTo.Server.ServerHost Server { get; private set; }
 
         static Phone()
         {
             Environment.SetEnvironmentVariable("MELDATO_SERVER_URL", ServerUrl);
         }
 
-        public Phone()
+        public Phone(bool withServer = false)
         {
             Directory.CreateDirectory(DataFolder);
             Environment.SetEnvironmentVariable("MELDATO_DATA_DIR", DataFolder);
+            if (withServer)
+            {
+                Server = meldaTo.Server.ServerHost.Start(ServerUrl);
+            }
+        }
+
+        // Logs in (the seeded demo user unless named), creates PIN 1234, declines the fingerprint
+        // and accepts the AGB: the dashboard is on the screen.
+        public string LoginToDashboard(string email = "demo@meldato.example", string password = "Demo1234!")
+        {
+            Start();
+            Send($"type EmailEntry {email}", $"type PasswordEntry {password}", "tap LoginButton");
+            Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4", "tap Button_Ok", "No");
+            var screen = Send("tap AcceptButton");
+            Assert.Contains("DashboardPage", screen);
+            return screen;
         }
 
         public AppDatabase Database => new AppDatabase(Path.Combine(DataFolder, "meldaTo.db3"));
@@ -61,6 +78,7 @@ namespace meldaTo.Tests
         public void Dispose()
         {
             Session?.Dispose();
+            Server?.Dispose();
         }
     }
 }

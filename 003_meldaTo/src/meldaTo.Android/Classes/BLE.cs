@@ -39,7 +39,7 @@ namespace meldaTo.Classes
         public static event EventHandler<SaleCompleteEventArgs> TrainingProductSelected;
         
         private static EvisFrameProtocol fp = new EvisFrameProtocol();
-        private static EvisCrypt ec = new EvisCrypt(StaticValues.EvisCommunicationKey);
+        private static EvisCrypt ec = new EvisCrypt();
 
         private static System.Timers.Timer checkConnectionTimer = new System.Timers.Timer(100);
         private static System.Timers.Timer connectionIdleTimer = new System.Timers.Timer(1000);

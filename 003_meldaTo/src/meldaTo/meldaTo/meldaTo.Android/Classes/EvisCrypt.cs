@@ -154,7 +154,7 @@ namespace meldaTo.Classes
             byte[] sendPayload = new byte[payload.Length];
             Array.Copy(payload, sendPayload, payload.Length);
 
-            byte[] c = AESEncrypt(key, new byte[16], new byte[16]);
+            byte[] c = AESEncrypt(key, new byte[16], new byte[16]).Take(16).ToArray();
 
             byte[] k1 = Rol(c);
             if ((c[0] & 0x80) == 0x80)
@@ -182,7 +182,7 @@ namespace meldaTo.Classes
             byte[] _encrypted = AESEncrypt(key, new byte[16], sendPayload);
 
             byte[] cmac = new byte[16];
-            Array.Copy(_encrypted, (_encrypted.Length - cmac.Length), cmac, 0, cmac.Length);
+            Array.Copy(_encrypted, (_encrypted.Length - 2 * cmac.Length), cmac, 0, cmac.Length);
 
             if (cmac_length == CMAC_Length.Length_8)
             {

@@ -105,7 +105,8 @@ namespace meldaTo
 
         public static string GetCurrentDeviceLocale()
         {
-            return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            var culture = CultureInfo.CurrentUICulture;
+            return culture.Equals(CultureInfo.InvariantCulture) ? "en" : culture.TwoLetterISOLanguageName;
         }
 
         public static async Task LogoutUser()

@@ -186,7 +186,7 @@ namespace meldaTo.Server
             lock (s.Gate)
             {
                 var id = Guid.TryParse(userId, out var g) ? g.ToString() : userId;
-                var accepted = s.Records.Any(r => r.Kind == "AGB" && r.Data is AgbAcceptance a && a.UserId == id && a.Version == s.Data.Agb.Version);
+                var accepted = s.Data.AgbAcceptances.Any(a => a.UserId == id && a.Version == s.Data.Agb.Version);
                 return Results.Ok(new { s.Data.Agb.Version, s.Data.Agb.HTML, AcceptedByUser = accepted });
             }
         }
@@ -203,7 +203,7 @@ namespace meldaTo.Server
                 {
                     return ClientServiceEndpoints.Bad("Unknown user");
                 }
-                s.Record("AGB", new AgbAcceptance(id.ToString(), version, firstName, lastName, locale));
+                s.Data.AgbAcceptances.Add(new AgbAcceptance(id.ToString(), version, firstName, lastName, locale));
                 return Results.Ok();
             }
         }

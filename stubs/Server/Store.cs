@@ -199,6 +199,8 @@ namespace meldaTo.Server
         public List<PriceMapping> VendingMachinePriceMappings { get; set; } = new();
         public List<ProviderSettings> PaymentProviderSettings { get; set; } = new();
         public List<SecureDataEntry> SecureData { get; set; } = new();
+        // kept with the data, so that an acceptance outlives a restart of the start command
+        public List<AgbAcceptance> AgbAcceptances { get; set; } = new();
     }
 
     public record Session(Guid UserId, string Tenant, DateTimeOffset Expires);
@@ -220,7 +222,7 @@ namespace meldaTo.Server
         public Dictionary<string, Session> RefreshTokens { get; } = new();
         public Dictionary<Guid, PayToken> PayTokens { get; } = new();
         public List<ResetPasswordRequest> ResetPasswordRequests { get; } = new();
-        // AGB acceptances, journal entries, QR code redemptions, vending transactions, locale changes
+        // journal entries, QR code redemptions, vending transactions, locale changes
         public List<Recorded> Records { get; } = new();
         public int PayTokenTtlSeconds { get; set; } = 60;
         public int AccessTokenSeconds { get; set; } = 3600;

@@ -551,7 +551,8 @@ namespace Xamarin.Forms
             var remaining = new List<string>(parts);
             if (remaining.Count > 0 && Select(remaining[0], remaining.Skip(1).FirstOrDefault(), out bool usedTwo))
             {
-                nav.Reset();
+                // the route resets the section's pushed pages; the modal stack stays, as in Forms
+                nav.Pushed.Clear();
                 remaining.RemoveRange(0, usedTwo ? 2 : 1);
             }
             else if (absolute)

@@ -15,7 +15,7 @@ namespace meldaTo.Views
 
         protected override void OnAppearing()
         {
-            string baseUrl = "https://gateway.example/notification/razorpages";
+            string baseUrl = ServiceAddress.Resolve("https://gateway.example/notification/razorpages");
             Uri impressumUri = new Uri(baseUrl + "/Impressum");
             CookieContainer cookieContainer = new CookieContainer();
             Cookie authCookie = new Cookie

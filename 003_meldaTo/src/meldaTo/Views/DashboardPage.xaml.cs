@@ -363,6 +363,7 @@ namespace meldaTo.Views
                         catch (Exception all)
                         {
                             var e = all;
+                            MessagingCenter.Send(this, "hourGlass:Close");
                             await DisplayAlert(AppResources.Exception, e.Message, "OK");
                         }
                     }

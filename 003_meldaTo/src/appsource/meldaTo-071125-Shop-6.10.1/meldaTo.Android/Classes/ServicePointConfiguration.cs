@@ -32,7 +32,7 @@ namespace meldaTo.Classes
                 App.ConsoleLog("Download SSL Certificate Thumbprints...");
                 try
                 {
-                    var x = await client.GetStringAsync("https://security.vendor.example/securedata").ConfigureAwait(false);
+                    var x = await client.GetStringAsync(ServiceAddress.Resolve("https://security.vendor.example/securedata")).ConfigureAwait(false);
 
                     var xx = Crypt.DecryptText(x);
 

@@ -32,7 +32,7 @@ namespace meldaTo.Views.ChargePurse
             PurseUUID = purseUUID;
 
             hubConnection = new HubConnectionBuilder()
-                .WithUrl("https://gateway.example/ws/notification/paymenthub",
+                .WithUrl(ServiceAddress.Resolve("https://gateway.example/ws/notification/paymenthub"),
                 options =>
                 {
                     options.AccessTokenProvider = async () => { return UserServiceClient.AccessToken; };
@@ -148,7 +148,7 @@ namespace meldaTo.Views.ChargePurse
 
             if (Mode == WebViewMode.CHARGE_PURSE)
             {
-                var uri = new Uri("https://gateway.example/payment/chargepurse?purseUUID=" +  PurseUUID.ToString() + "&locale=" + App.GetCurrentDeviceLocale());
+                var uri = new Uri(ServiceAddress.Resolve("https://gateway.example/payment/chargepurse?purseUUID=" +  PurseUUID.ToString() + "&locale=" + App.GetCurrentDeviceLocale()));
 
                 CookieContainer cookieContainer = new CookieContainer();
 
@@ -168,7 +168,7 @@ namespace meldaTo.Views.ChargePurse
 
             if (Mode == WebViewMode.REGISTER)
             {
-                var uri = new Uri("https://gateway.example/payment/registration?purseUUID=" + PurseUUID.ToString() + "&locale=" + App.GetCurrentDeviceLocale());
+                var uri = new Uri(ServiceAddress.Resolve("https://gateway.example/payment/registration?purseUUID=" + PurseUUID.ToString() + "&locale=" + App.GetCurrentDeviceLocale()));
 
                 CookieContainer cookieContainer = new CookieContainer();
 

@@ -107,7 +107,7 @@ namespace meldaTo.Views
             try
             {
                 hubConnection = new HubConnectionBuilder()
-                    .WithUrl("https://gw2.notify.example/ws/notification/poshub", o =>
+                    .WithUrl(ServiceAddress.Resolve("https://gw2.notify.example/ws/notification/poshub"), o =>
                     {
                         o.AccessTokenProvider = async () => { return UserServiceClient.AccessToken; };
                     })

@@ -24,7 +24,7 @@ namespace meldaTo.Views
 
         protected override void OnAppearing()
         {
-            var url = "https://gateway.example/api/client";
+            var url = ServiceAddress.Resolve("https://gateway.example/api/client");
             url = url.Replace("/api", "");
 
             var uri = new Uri(url + "/RazorPages/ListRfidCards?purseUUID=" + PurseUUID.ToString()

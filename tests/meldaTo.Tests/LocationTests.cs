@@ -10,29 +10,13 @@ namespace meldaTo.Tests
 {
     public class LocationTests
     {
-        private static string NewUserOnDashboard(Phone phone)
-        {
-            var user = new User { Id = Guid.NewGuid(), UserName = "neu@example.com", Email = "neu@example.com", Password = "secret12" };
-            phone.Server.Store.Data.Users.Add(user);
-            Assert.Contains("AddLocationLinkButton", phone.LoginToDashboard(user.Email, user.Password));
-            return user.Id.ToString();
-        }
-
-        private static string QrImage(Phone phone, string code)
-        {
-            var path = Path.Combine(phone.DataFolder, "invitation.png");
-            using var generator = new QRCodeGenerator();
-            File.WriteAllBytes(path, new PngByteQRCode(generator.CreateQrCode(code, QRCodeGenerator.ECCLevel.M)).GetGraphic(10));
-            return path;
-        }
-
         [Fact]
         public void AddLocationByQrImageJoinsTheCreditPurseWhichAsksForAPaymentMethod()
         {
             using var phone = new Phone(withServer: true);
-            var userId = NewUserOnDashboard(phone);
+            var userId = phone.NewUserOnDashboard().Id.ToString();
             phone.Send("tap AddLocationLinkButton", "Scan QR code");
-            var screen = phone.Send("type " + QrImage(phone, "4711##WERK-SUED-K4R9"));
+            var screen = phone.Send("type " + phone.QrImage("4711##WERK-SUED-K4R9"));
             Assert.Contains("Please register a payment method for your purse first.", screen);
 
             screen = phone.Send("No");
@@ -48,9 +32,9 @@ namespace meldaTo.Tests
         public void AddLocationByTokenCodeAndItsErrorsAnsweredByAlerts()
         {
             using var phone = new Phone(withServer: true);
-            var userId = NewUserOnDashboard(phone);
+            var userId = phone.NewUserOnDashboard().Id.ToString();
             phone.Send("tap AddLocationLinkButton", "Scan QR code");
-            Assert.Contains("This QR code is not a valid invitation.", phone.Send("type " + QrImage(phone, "no invitation")));
+            Assert.Contains("This QR code is not a valid invitation.", phone.Send("type " + phone.QrImage("no invitation")));
             phone.Send("Ok", "tap AddLocationLinkButton", "Enter token code");
             Assert.Contains("The entered token is invalid.", phone.Send("type XYZ999ZZ"));
             phone.Send("Cancel", "tap AddLocationLinkButton", "Enter token code");

@@ -48,6 +48,24 @@ namespace meldaTo.Tests
 
         public AppDatabase Database => new AppDatabase(Path.Combine(DataFolder, "meldaTo.db3"));
 
+        // A user that the server has and the phone has not seen, logged in on the dashboard.
+        public meldaTo.Server.User NewUserOnDashboard()
+        {
+            var user = new meldaTo.Server.User { Id = Guid.NewGuid(), UserName = "neu@example.com", Email = "neu@example.com", Password = "secret12" };
+            Server.Store.Data.Users.Add(user);
+            LoginToDashboard(user.Email, user.Password);
+            return user;
+        }
+
+        // A PNG of the QR code, as the camera would see it.
+        public string QrImage(string code)
+        {
+            var path = Path.Combine(DataFolder, "qr.png");
+            using var generator = new QRCoder.QRCodeGenerator();
+            File.WriteAllBytes(path, new QRCoder.PngByteQRCode(generator.CreateQrCode(code, QRCoder.QRCodeGenerator.ECCLevel.M)).GetGraphic(10));
+            return path;
+        }
+
         public string Start()
         {
             Session = ConsoleSession.Start(() => Android.App.Launcher.StartMainActivity(typeof(meldaTo.Droid.MainActivity).Assembly));

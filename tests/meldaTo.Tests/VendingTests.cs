@@ -13,9 +13,7 @@ namespace meldaTo.Tests
         // A new user on the dashboard who joined a purse by its short token; the token's popups answered "No".
         private static void JoinedByToken(Phone phone, string token)
         {
-            var user = new User { Id = Guid.NewGuid(), UserName = "v@example.com", Email = "v@example.com", Password = "secret12" };
-            phone.Server.Store.Data.Users.Add(user);
-            phone.LoginToDashboard(user.Email, user.Password);
+            phone.NewUserOnDashboard();
             phone.Send("tap AddLocationLinkButton", "Enter token code", "type " + token);
             if (phone.Session.Screen.Contains("[alert] No payment method"))
             {
@@ -52,9 +50,7 @@ namespace meldaTo.Tests
             Assert.Contains("AmountValueLabel: \"24.00 €\"", screen);
             Assert.Contains("VendingStatusCircle: red", screen);
 
-            var qr = Path.Combine(phone.DataFolder, "machine.png");
-            File.WriteAllBytes(qr, new PngByteQRCode(new QRCodeGenerator().CreateQrCode("10000001", QRCodeGenerator.ECCLevel.M)).GetGraphic(10));
-            phone.Send("tap Vending", "Scan QR code", "type " + qr, "wait connected since");
+            phone.Send("tap Vending", "Scan QR code", "type " + phone.QrImage("10000001"), "wait connected since");
             screen = phone.Send("credit 500", "wait Credit received");
             Assert.Contains("BalanceNewLabel: \"29.00 EUR\"", screen);
             Assert.Equal(2900, purse.Balance);

@@ -97,6 +97,14 @@ namespace meldaTo.Tests
         {
             Session?.Dispose();
             Server?.Dispose();
+            try
+            {
+                Directory.Delete(DataFolder, true);
+            }
+            catch (IOException)
+            {
+                // a file the app still writes; the temp folder keeps it
+            }
         }
     }
 }

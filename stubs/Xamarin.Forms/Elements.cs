@@ -1166,6 +1166,11 @@ namespace Xamarin.Forms
                 source = value;
                 if (value != null)
                 {
+                    // as Android's WebView: a load replaced before it finished never enters the history
+                    if (History.Count > 0 && Status == "loading")
+                    {
+                        History.RemoveAt(History.Count - 1);
+                    }
                     History.Add(value);
                     WebLoader.Load(this, value, WebNavigationEvent.NewPage);
                 }

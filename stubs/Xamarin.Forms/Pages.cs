@@ -121,16 +121,42 @@ namespace Xamarin.Forms
             {
                 throw new ArgumentNullException(nameof(page));
             }
+            if (!MainLoop.IsMainThread && MainLoop.Current != null)
+            {
+                return OnMainThread(() => PushModalAsync(page, animated).ContinueWith(t => page, TaskContinuationOptions.ExecuteSynchronously));
+            }
             Modals.Add(page);
             page.Parent = Application.Current;
             Update();
             return Task.CompletedTask;
         }
 
+        // Views change on the UI thread only: a call from another thread (e.g. a SignalR handler) runs on the main loop.
+        static Task<Page> OnMainThread(Func<Task<Page>> action)
+        {
+            var done = new TaskCompletionSource<Page>();
+            MainLoop.Post(() =>
+            {
+                try
+                {
+                    done.SetResult(action().Result);
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e is AggregateException ? e.GetBaseException() : e);
+                }
+            });
+            return done.Task;
+        }
+
         public Task<Page> PopModalAsync() => PopModalAsync(true);
 
         public Task<Page> PopModalAsync(bool animated)
         {
+            if (!MainLoop.IsMainThread && MainLoop.Current != null)
+            {
+                return OnMainThread(() => PopModalAsync(animated));
+            }
             if (Modals.Count == 0)
             {
                 throw new InvalidOperationException("PopModalAsync failed because modal stack is currently empty.");
@@ -179,8 +205,11 @@ namespace Xamarin.Forms
 
         public bool SendBackButtonPressed() => OnBackButtonPressed();
 
+        bool appeared;
+
         internal void SendAppearing()
         {
+            appeared = true;
             OnAppearing();
             Appearing?.Invoke(this, EventArgs.Empty);
         }
@@ -191,14 +220,41 @@ namespace Xamarin.Forms
             Disappearing?.Invoke(this, EventArgs.Empty);
         }
 
+        // As Android's popup manager: a page that was shown and has left the screen (popped, or its MainPage
+        // replaced) opens no dialog; the dialog's task never completes.
+        Task<string> Open(string kind, string title, string message, string placeholder, string[] choices, string cancel, string initial = null)
+        {
+            if (appeared && !OnScreen())
+            {
+                return new TaskCompletionSource<string>().Task;
+            }
+            return Dialogs.Open(kind, title, message, placeholder, choices, cancel, initial);
+        }
+
+        bool OnScreen()
+        {
+            if (Application.Nav.Modals.Contains(this) || Application.Nav.Pushed.Contains(this))
+            {
+                return true;
+            }
+            for (Element e = this; e != null; e = e.Parent)
+            {
+                if (e == Application.Current?.MainPage)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         public Task DisplayAlert(string title, string message, string cancel)
         {
-            return Dialogs.Open("alert", title, message, null, new[] { cancel }, cancel);
+            return Open("alert", title, message, null, new[] { cancel }, cancel);
         }
 
         public async Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
         {
-            var answer = await Dialogs.Open("alert", title, message, null, new[] { accept, cancel }, cancel);
+            var answer = await Open("alert", title, message, null, new[] { accept, cancel }, cancel);
             return answer == accept;
         }
 
@@ -214,12 +270,12 @@ namespace Xamarin.Forms
             {
                 choices.Add(cancel);
             }
-            return Dialogs.Open("action sheet", title, null, null, choices.ToArray(), cancel);
+            return Open("action sheet", title, null, null, choices.ToArray(), cancel);
         }
 
         public Task<string> DisplayPromptAsync(string title, string message, string accept = "OK", string cancel = "Cancel", string placeholder = null, int maxLength = -1, Keyboard keyboard = null, string initialValue = "")
         {
-            return Dialogs.Open("prompt", title, message, placeholder ?? "", new[] { accept, cancel }, cancel, initialValue ?? "");
+            return Open("prompt", title, message, placeholder ?? "", new[] { accept, cancel }, cancel, initialValue ?? "");
         }
     }
 

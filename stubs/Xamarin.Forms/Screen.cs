@@ -17,6 +17,8 @@ namespace Xamarin.Forms
         public List<string> Keys = new List<string>();
         public Element Element;
         public Action Tap;
+        // how many keys name the target itself; a tap region's further keys are the texts inside it
+        public int OwnKeys = int.MaxValue;
     }
 
     internal static class Renderer
@@ -189,6 +191,7 @@ namespace Xamarin.Forms
                     Collect(v, texts);
                     Line(depth, "tap", v.XName == null ? taps[0] : (Element)v, texts.Count == 0 ? null : string.Join(" ", texts.Select(Quote)));
                     var t = Add("tap", v, tap, taps[0].XName);
+                    t.OwnKeys = t.Keys.Count;
                     t.Keys.AddRange(texts);
                     t.Keys.Add(string.Join(" ", texts));
                     inner = depth + 1;
@@ -278,10 +281,9 @@ namespace Xamarin.Forms
                 MainLoop.Post(() => view.SendNavigated(new WebNavigatedEventArgs(evt, source, html.BaseUrl, WebNavigationResult.Success)));
                 return;
             }
-            var task = Fetch(url, view.Cookies);
             var loop = MainLoop.Current;
-            loop?.Track(task, "web page");
-            task.ContinueWith(t => MainLoop.Post(() =>
+            // tracked until the page's Navigated is queued, so that the app is not idle in between
+            var task = Fetch(url, view.Cookies).ContinueWith(t => MainLoop.Post(() =>
             {
                 if (load != view.LoadCount)
                 {
@@ -293,6 +295,7 @@ namespace Xamarin.Forms
                 view.PageText = text;
                 view.SendNavigated(new WebNavigatedEventArgs(evt, source, finalUrl, result));
             }));
+            loop?.Track(task, "web page");
         }
 
         static async Task<(string, string, string, WebNavigationResult)> Fetch(string url, CookieContainer cookies)
@@ -347,7 +350,8 @@ namespace Xamarin.Forms
         static Target Find(List<Target> targets, string kind, string key)
         {
             var ofKind = targets.Where(t => t.Kind == kind).ToList();
-            var exact = ofKind.FirstOrDefault(t => t.Keys.Any(k => Same(k, key)));
+            // a target named by its own text or name wins over a region around it
+            var exact = ofKind.Where(t => t.Keys.Any(k => Same(k, key))).OrderBy(t => !t.Keys.Take(t.OwnKeys).Any(k => Same(k, key))).FirstOrDefault();
             if (exact != null || string.IsNullOrEmpty(key))
             {
                 return exact;

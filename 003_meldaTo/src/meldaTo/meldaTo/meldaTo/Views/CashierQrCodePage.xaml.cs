@@ -8,6 +8,7 @@ using Plugin.SimpleAudioPlayer;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -85,6 +86,11 @@ namespace meldaTo.Views
         {
             App.goToDashboardRequest += App_goToDashboardRequest;
             var ttl = await Refresh();
+            if (!Navigation.ModalStack.Contains(this))
+            {
+                // closed while refreshing: OnDisappearing has torn down already, start no timer and hub
+                return;
+            }
 
             if (refreshTimer != null)
             {

@@ -65,11 +65,7 @@ namespace Xamarin.Forms
             get => hasOwnContext ? bindingContext : InheritFrom?.BindingContext;
             set
             {
-                if (!applyingContextBinding)
-                {
-                    // as in Forms, a value set directly replaces a binding of the property
-                    bindings?.RemoveAll(b => b.Key.Name == nameof(BindingContext));
-                }
+                ReplaceBinding(nameof(BindingContext));
                 bindingContext = value;
                 hasOwnContext = true;
                 ContextChanged();
@@ -77,6 +73,15 @@ namespace Xamarin.Forms
         }
 
         internal bool applyingContextBinding;
+
+        // as in Forms, a value set directly replaces a binding of the property
+        internal void ReplaceBinding(string propertyName)
+        {
+            if (!applyingContextBinding)
+            {
+                bindings?.RemoveAll(b => b.Key.Name == propertyName);
+            }
+        }
 
         internal void ContextChanged()
         {
@@ -368,8 +373,17 @@ namespace Xamarin.Forms
     public class VisualElement : Element
     {
         Style style;
+        bool isVisible = true;
 
-        public bool IsVisible { get; set; } = true;
+        public bool IsVisible
+        {
+            get => isVisible;
+            set
+            {
+                ReplaceBinding(nameof(IsVisible));
+                isVisible = value;
+            }
+        }
         public bool IsEnabled { get; set; } = true;
         public bool IsFocused { get; private set; }
         public Color BackgroundColor { get; set; }

@@ -258,6 +258,9 @@ namespace Xamarin.Forms
                     {
                         Print("> " + line);
                     }
+                    // as on a phone, where the collector runs while the user types: pages that were popped are gone
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
                     busySince = DateTime.UtcNow;
                     commandPending = true;
                     try

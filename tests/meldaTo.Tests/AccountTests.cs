@@ -22,6 +22,11 @@ namespace meldaTo.Tests
 
             phone.Session.Dispose();
             Assert.Contains("UserPinCodePage", phone.Start());
+            foreach (var wrong in new[] { "9", "8" })
+            {
+                Assert.Contains("The PIN is wrong.", phone.Send("tap Button_" + wrong, "tap Button_" + wrong, "tap Button_" + wrong, "tap Button_" + wrong));
+                phone.Send("OK");
+            }
             screen = phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4");
             Assert.Contains("DashboardPage", screen);
         }

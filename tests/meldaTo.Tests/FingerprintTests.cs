@@ -26,6 +26,12 @@ namespace meldaTo.Tests
             Assert.Contains("Enter your PIN to unlock", screen);
             Assert.DoesNotContain("[question]", screen);
             Assert.Contains("DashboardPage", phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4"));
+
+            // a phone without a sensor: Settings offers no Biometric box
+            screen = phone.Send("fingerprint off", "menu Settings");
+            phone.Send("fingerprint on");
+            Assert.Contains("SettingsPage", screen);
+            Assert.DoesNotContain("checkbox Biometric", screen);
         }
     }
 }

@@ -44,7 +44,6 @@ namespace meldaTo.Server
                         {
                             return Results.BadRequest(new { error = "invalid_grant", error_description = "Invalid refresh token" });
                         }
-                        s.RefreshTokens.Remove(F("refresh_token"));
                     }
                     else
                     {

@@ -41,6 +41,11 @@ namespace meldaTo.Tests
             Assert.Contains("LocationNameLabel: \"Kantine Nord\"", phone.Send("type abc123de"));
             Assert.Contains(phone.Server.Store.Data.Purses, p => p.UserId == Guid.Parse(userId) && p.LocationId == 1);
 
+            // the join refreshed the token; the next start still unlocks with the PIN
+            phone.Session.Dispose();
+            phone.Start();
+            Assert.Contains("LocationNameLabel: \"Kantine Nord\"", phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4"));
+
             // a second location is added from the Locations page
             string AddFromLocations(string token)
             {

@@ -73,20 +73,9 @@ namespace meldaTo.Server
                     {
                         return Bad(refused);
                     }
-                    var old = p.Balance;
                     var loading = r.Amount < 0;
                     var t = s.Book(p, r.Amount, machine.MachineName, loading ? "Loading at vending machine" : $"{r.Article?.Name ?? "Article"} (selection {r.Selection})");
-                    s.Record("VendingTransaction", new { Id = s.NextId(), r.PurseUUID, r.MachineNumber, r.Selection, r.Amount, ArticleId = r.Article?.Id, ArticleName = r.Article?.Name, r.Source });
-                    return Results.Ok(new
-                    {
-                        PurseUUID = p.Uuid,
-                        BalanceOld = old,
-                        TotalGross = Math.Abs((long)r.Amount),
-                        BalanceNew = p.Balance,
-                        t.InvoiceNumber,
-                        StoreName = machine.Building ?? s.Location(p.LocationId)?.Name,
-                        TerminalName = machine.MachineName,
-                    });
+                    return Results.Ok(s.Receipt(p, t, machine.Building, machine.MachineName));
                 }
             });
 
@@ -124,7 +113,6 @@ namespace meldaTo.Server
                         user.CurrentPurseUuid = pu;
                     }
                     var history = new { Id = s.NextId(), QrCode = qrCode, UserId = userId, Source = source, RedeemedAt = DateTimeOffset.Now };
-                    s.Record("Redeem", history);
                     return Results.Ok(history);
                 }
             });

@@ -30,8 +30,7 @@ namespace meldaTo.Server
                     User user = null;
                     if (F("grant_type") == "password")
                     {
-                        user = s.Data.Users.FirstOrDefault(x => string.Equals(x.UserName, F("username").Trim(), StringComparison.OrdinalIgnoreCase)
-                            || string.Equals(x.Email, F("username").Trim(), StringComparison.OrdinalIgnoreCase));
+                        user = s.Data.Users.FirstOrDefault(x => string.Equals(x.UserName, F("username").Trim(), StringComparison.OrdinalIgnoreCase)) ?? s.UserByEmail(F("username"));
                         if (user == null || user.Password != F("password"))
                         {
                             return Results.BadRequest(new { error = "invalid_grant", error_description = "Invalid username or password" });
@@ -49,7 +48,7 @@ namespace meldaTo.Server
                     {
                         return Results.BadRequest(new { error = "unsupported_grant_type", error_description = "Unsupported grant type" });
                     }
-                    var (access, refresh) = s.IssueTokens(user.Id, tenant == "" ? s.Data.Tenant : tenant);
+                    var (access, refresh) = s.IssueTokens(user.Id, tenant == "" ? s.Data.Tenant : tenant, F("grant_type") == "refresh_token" ? F("refresh_token") : null);
                     return Results.Json(new { access_token = access, refresh_token = refresh, expires_in = s.AccessTokenSeconds, token_type = "Bearer" });
                 }
             });
@@ -70,7 +69,7 @@ namespace meldaTo.Server
                     {
                         errors.Add(new { code = "InvalidEmail", description = $"Email '{email}' is invalid." });
                     }
-                    else if (s.Data.Users.Any(x => string.Equals(x.Email, email, StringComparison.OrdinalIgnoreCase)))
+                    else if (s.UserByEmail(email) != null)
                     {
                         errors.Add(new { code = "DuplicateEmail", description = $"Email '{email}' is already taken." });
                     }
@@ -95,7 +94,7 @@ namespace meldaTo.Server
             {
                 lock (s.Gate)
                 {
-                    var known = s.Data.Users.Any(x => string.Equals(x.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
+                    var known = s.UserByEmail(email) != null;
                     s.ResetPasswordRequests.Add(new ResetPasswordRequest(email, source, known, DateTimeOffset.Now));
                     return Results.Ok();
                 }
@@ -158,7 +157,6 @@ namespace meldaTo.Server
             });
 
             n.MapPost("/AGB/{version:int}/Accept", (int version, string userId, string firstName, string lastName, string locale) => AcceptAgb(s, version, userId, firstName, lastName, locale));
-            n.MapGet("/AGB/Latest", (string userId, string locale) => LatestAgb(s, userId));
 
             app.MapGet("/securedata", () =>
             {

@@ -84,13 +84,8 @@ namespace meldaTo.Server
                         return ClientServiceEndpoints.Bad(refused);
                     }
                     s.PayTokens.Remove(payToken);
-                    var old = p.Balance;
                     var t = s.Book(p, amount, terminalName ?? "POS", "Payment at " + (storeName ?? "the cashier"));
-                    json = JsonSerializer.Serialize(new
-                    {
-                        PurseUUID = p.Uuid, BalanceOld = old, TotalGross = amount, BalanceNew = p.Balance, t.InvoiceNumber,
-                        StoreName = storeName ?? s.Location(p.LocationId)?.Name, TerminalName = terminalName ?? "POS",
-                    }, Store.Json);
+                    json = JsonSerializer.Serialize(s.Receipt(p, t, storeName, terminalName ?? "POS"), Store.Json);
                 }
                 await pos.Clients.All.SendAsync("TemporaryPaymentTokenUsed", payToken.ToString());
                 await pos.Clients.All.SendAsync("PaymentDone", json);

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
@@ -27,8 +25,6 @@ namespace meldaTo.Server
     {
         public WebApplication App { get; }
         public Store Store { get; }
-        // e.g. "http://127.0.0.1:41234" (no trailing slash)
-        public string BaseAddress { get; private set; }
 
         private ServerHost(WebApplication app, Store store)
         {
@@ -79,7 +75,7 @@ namespace meldaTo.Server
                     ctx.Items["user"] = user;
                 }
                 await next();
-                if (store.StatePath != null && ctx.Request.Method != "GET")
+                if (store.StatePath != null && ctx.Request.Method != "GET" && ctx.Response.StatusCode < 400)
                 {
                     store.Save();
                 }
@@ -117,8 +113,6 @@ namespace meldaTo.Server
             store ??= Store.Load(DefaultSeedPath);
             var host = new ServerHost(Build(url, store), store);
             host.App.StartAsync().GetAwaiter().GetResult();
-            var addresses = host.App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>();
-            host.BaseAddress = (addresses?.Addresses.FirstOrDefault() ?? url).Replace("localhost", "127.0.0.1").TrimEnd('/');
             return host;
         }
 

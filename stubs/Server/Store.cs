@@ -286,17 +286,23 @@ namespace meldaTo.Server
 
         public User UserById(Guid id) => Data.Users.FirstOrDefault(u => u.Id == id);
 
+        public User UserByEmail(string email) => Data.Users.FirstOrDefault(u => string.Equals(u.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
+
         public void Record(string kind, object data)
         {
             Records.Add(new Recorded(kind, DateTimeOffset.Now, data));
         }
 
-        public (string Access, string Refresh) IssueTokens(Guid userId, string tenant)
+        // A new access token; a refresh token that was presented stays valid until it expires.
+        public (string Access, string Refresh) IssueTokens(Guid userId, string tenant, string refresh = null)
         {
             var access = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-            var refresh = Guid.NewGuid().ToString("N");
             AccessTokens[access] = new Session(userId, tenant, DateTimeOffset.Now.AddSeconds(AccessTokenSeconds));
-            RefreshTokens[refresh] = new Session(userId, tenant, DateTimeOffset.Now.AddDays(30));
+            if (refresh == null)
+            {
+                refresh = Guid.NewGuid().ToString("N");
+                RefreshTokens[refresh] = new Session(userId, tenant, DateTimeOffset.Now.AddDays(30));
+            }
             return (access, refresh);
         }
 
@@ -352,6 +358,18 @@ namespace meldaTo.Server
             Data.Transactions.Add(t);
             return t;
         }
+
+        // A booking's receipt, as the app's PaymentDone popup shows it; the store defaults to the purse's location.
+        public object Receipt(Purse purse, Transaction t, string storeName, string terminalName) => new
+        {
+            PurseUUID = purse.Uuid,
+            BalanceOld = t.BalanceNew + t.TotalGross,
+            TotalGross = Math.Abs(t.TotalGross),
+            t.BalanceNew,
+            t.InvoiceNumber,
+            StoreName = storeName ?? Location(purse.LocationId)?.Name,
+            TerminalName = terminalName,
+        };
 
         // Why a debit of amount is refused, or null: blocked purse, prepaid below 0, credit below -CreditLimit.
         public string RefuseDebit(Purse purse, long amount)

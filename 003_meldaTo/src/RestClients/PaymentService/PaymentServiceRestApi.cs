@@ -45,20 +45,12 @@ namespace myc_RestClients.PaymentService
         public string ProviderName { get; set; }
     }
 
-    public class ApiException : Exception
+    // the payment service's own name for the client service's exception, as each generated client has one
+    public class ApiException : myc_RestClients.ClientService.ApiException
     {
         public ApiException(string message, int statusCode, string response, IReadOnlyDictionary<string, IEnumerable<string>> headers, Exception innerException)
-            : base(message + "\n\nStatus: " + statusCode + "\nResponse: \n" + (response ?? "(null)"), innerException)
+            : base(message, statusCode, response, headers, innerException)
         {
-            StatusCode = statusCode;
-            Response = response;
-            Headers = headers;
         }
-
-        public int StatusCode { get; private set; }
-
-        public string Response { get; private set; }
-
-        public IReadOnlyDictionary<string, IEnumerable<string>> Headers { get; private set; }
     }
 }

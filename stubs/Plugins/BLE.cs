@@ -48,14 +48,6 @@ namespace Plugin.BLE
             }
         }
 
-        public static void ClearPeripherals()
-        {
-            lock (gate)
-            {
-                peripherals.Clear();
-            }
-        }
-
         public static IReadOnlyList<IPeripheral> Peripherals
         {
             get
@@ -119,10 +111,6 @@ namespace Plugin.BLE
     {
         private readonly SimAdapter adapter = new SimAdapter();
 
-        public event EventHandler<BluetoothStateChangedArgs> StateChanged;
-
-        public BluetoothState State => Radio.IsOn ? BluetoothState.On : BluetoothState.Off;
-
         public bool IsOn => Radio.IsOn;
 
         public IAdapter Adapter => adapter;
@@ -133,7 +121,6 @@ namespace Plugin.BLE
             {
                 adapter.LoseAll();
             }
-            StateChanged?.Invoke(this, new BluetoothStateChangedArgs(on ? BluetoothState.Off : BluetoothState.On, State));
         }
     }
 
@@ -442,28 +429,11 @@ namespace Plugin.BLE
             service.Owner.Peripheral.OnNotificationsStarted();
             return Task.CompletedTask;
         }
-
-        public Task StopUpdatesAsync(CancellationToken cancellationToken = default)
-        {
-            Updating = false;
-            return Task.CompletedTask;
-        }
     }
 }
 
 namespace Plugin.BLE.Abstractions
 {
-    public enum BluetoothState
-    {
-        Unknown,
-        Unavailable,
-        Unauthorized,
-        TurningOn,
-        On,
-        TurningOff,
-        Off
-    }
-
     public enum DeviceState
     {
         Disconnected,
@@ -498,13 +468,7 @@ namespace Plugin.BLE.Abstractions
     {
         public ConnectParameters(bool autoConnect = false, bool forceBleTransport = false)
         {
-            AutoConnect = autoConnect;
-            ForceBleTransport = forceBleTransport;
         }
-
-        public bool AutoConnect { get; }
-
-        public bool ForceBleTransport { get; }
     }
 }
 
@@ -512,10 +476,6 @@ namespace Plugin.BLE.Abstractions.Contracts
 {
     public interface IBluetoothLE
     {
-        event EventHandler<BluetoothStateChangedArgs> StateChanged;
-
-        BluetoothState State { get; }
-
         bool IsOn { get; }
 
         IAdapter Adapter { get; }
@@ -593,8 +553,6 @@ namespace Plugin.BLE.Abstractions.Contracts
         Task<bool> WriteAsync(byte[] data, CancellationToken cancellationToken = default);
 
         Task StartUpdatesAsync(CancellationToken cancellationToken = default);
-
-        Task StopUpdatesAsync(CancellationToken cancellationToken = default);
     }
 }
 
@@ -619,19 +577,6 @@ namespace Plugin.BLE.Abstractions.EventArgs
 
         public ICharacteristic Characteristic { get; set; }
     }
-
-    public class BluetoothStateChangedArgs : System.EventArgs
-    {
-        public BluetoothStateChangedArgs(BluetoothState oldState, BluetoothState newState)
-        {
-            OldState = oldState;
-            NewState = newState;
-        }
-
-        public BluetoothState OldState { get; }
-
-        public BluetoothState NewState { get; }
-    }
 }
 
 namespace Plugin.BLE.Abstractions.Exceptions
@@ -640,12 +585,6 @@ namespace Plugin.BLE.Abstractions.Exceptions
     {
         public DeviceConnectionException(Guid deviceId, string deviceName, string message) : base(message)
         {
-            DeviceId = deviceId;
-            DeviceName = deviceName;
         }
-
-        public Guid DeviceId { get; }
-
-        public string DeviceName { get; }
     }
 }

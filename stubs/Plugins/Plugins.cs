@@ -1,7 +1,6 @@
 // Stand-ins for Plugin.Fingerprint (asks on the console to touch or cancel), Plugin.Permissions, Plugin.CurrentActivity
 // and Plugin.SimpleAudioPlayer (prints what it plays); PluginsStartup wires the stand-ins into the console screen.
 using System;
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Plugin.Fingerprint.Abstractions;
@@ -87,8 +86,6 @@ namespace Plugin.Fingerprint.Abstractions
         public string Title { get; }
 
         public string Reason { get; }
-
-        public string CancelTitle { get; set; }
     }
 
     public enum FingerprintAuthenticationResultStatus
@@ -143,22 +140,11 @@ namespace Plugin.Permissions
 
     public class PermissionsImplementation : IPermissions
     {
-        public static PermissionsImplementation Current => (PermissionsImplementation)CrossPermissions.Current;
-
         // As Android's shouldShowRequestPermissionRationale: true after the user denied once in this run.
+        // The app asks it of the location only.
         public Task<bool> ShouldShowRequestPermissionRationaleAsync(Abstractions.Permission permission)
         {
-            string[] android = permission switch
-            {
-                Abstractions.Permission.Camera => new[] { Android.Manifest.Permission.Camera },
-                Abstractions.Permission.Unknown => new string[0],
-                _ => new[] { Android.Manifest.Permission.AccessCoarseLocation, Android.Manifest.Permission.AccessFineLocation }
-            };
-            return Task.FromResult(Xamarin.Essentials.Permissions.WasDeniedOnce(android));
-        }
-
-        public void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults)
-        {
+            return Task.FromResult(Xamarin.Essentials.Permissions.ShouldShowRationale<Xamarin.Essentials.Permissions.LocationWhenInUse>());
         }
     }
 }
@@ -186,10 +172,6 @@ namespace Plugin.CurrentActivity
     {
         Android.App.Activity Activity { get; set; }
 
-        Android.Content.Context AppContext { get; }
-
-        void Init(Android.App.Application application);
-
         void Init(Android.App.Activity activity, Android.OS.Bundle bundle);
     }
 
@@ -199,12 +181,6 @@ namespace Plugin.CurrentActivity
         {
             get => Android.App.Activity.Current;
             set => Android.App.Activity.Current = value;
-        }
-
-        public Android.Content.Context AppContext => Android.App.Application.Context;
-
-        public void Init(Android.App.Application application)
-        {
         }
 
         public void Init(Android.App.Activity activity, Android.OS.Bundle bundle)
@@ -219,17 +195,10 @@ namespace Plugin.SimpleAudioPlayer
     public static class CrossSimpleAudioPlayer
     {
         public static ISimpleAudioPlayer Current { get; } = new ConsoleAudioPlayer();
-
-        public static ISimpleAudioPlayer CreateSimpleAudioPlayer()
-        {
-            return new ConsoleAudioPlayer();
-        }
     }
 
     public interface ISimpleAudioPlayer : IDisposable
     {
-        bool Load(Stream audioStream);
-
         bool Load(string fileName);
 
         void Play();
@@ -240,12 +209,6 @@ namespace Plugin.SimpleAudioPlayer
     internal sealed class ConsoleAudioPlayer : ISimpleAudioPlayer
     {
         private string loaded;
-
-        public bool Load(Stream audioStream)
-        {
-            loaded = "a sound from a stream";
-            return audioStream != null;
-        }
 
         public bool Load(string fileName)
         {

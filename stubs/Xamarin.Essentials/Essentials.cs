@@ -1,6 +1,5 @@
 // Stand-in for Xamarin.Essentials: MainThread, Browser, AppInfo, Platform, FileSystem, ColorExtensions.
 using System;
-using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
@@ -141,20 +140,8 @@ namespace Xamarin.Essentials
 
     public static class FileSystem
     {
-        // MELDATO_DATA_DIR, else ~/.meldaTo; created on first use.
-        public static string AppDataDirectory
-        {
-            get
-            {
-                string dir = Environment.GetEnvironmentVariable("MELDATO_DATA_DIR");
-                if (string.IsNullOrEmpty(dir))
-                {
-                    dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".meldaTo");
-                }
-                Directory.CreateDirectory(dir);
-                return dir;
-            }
-        }
+        // the console screen's data folder: MELDATO_DATA_DIR, else ~/.meldaTo
+        public static string AppDataDirectory => Xamarin.Forms.ConsoleScreen.DataFolder;
     }
 
     public static class ColorExtensions

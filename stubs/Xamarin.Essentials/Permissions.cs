@@ -43,7 +43,7 @@ namespace Xamarin.Essentials
         }
 
         // Android's shouldShowRequestPermissionRationale: denied once, and not yet "don't ask again".
-        internal static bool WasDeniedOnce(IEnumerable<string> androidPermissions)
+        private static bool WasDeniedOnce(IEnumerable<string> androidPermissions)
         {
             return androidPermissions.Any(p => denials.TryGetValue(p, out int n) && n == 1);
         }
@@ -58,8 +58,6 @@ namespace Xamarin.Essentials
             public abstract Task<PermissionStatus> CheckStatusAsync();
 
             public abstract Task<PermissionStatus> RequestAsync();
-
-            public abstract void EnsureDeclared();
 
             public abstract bool ShouldShowRationale();
         }
@@ -97,10 +95,6 @@ namespace Xamarin.Essentials
                     }
                 }
                 return allow ? PermissionStatus.Granted : PermissionStatus.Denied;
-            }
-
-            public override void EnsureDeclared()
-            {
             }
 
             public override bool ShouldShowRationale()

@@ -30,8 +30,6 @@ namespace Android.App
 
         public Android.Views.Window Window { get; } = new Android.Views.Window();
 
-        public bool IsFinishing { get; private set; }
-
         public Activity()
         {
             Current = this;
@@ -39,21 +37,10 @@ namespace Android.App
 
         protected virtual void OnCreate(Android.OS.Bundle savedInstanceState)
         {
-            Current = this;
-        }
-
-        public virtual void OnBackPressed()
-        {
-            Finish();
         }
 
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults)
         {
-        }
-
-        public virtual void Finish()
-        {
-            IsFinishing = true;
         }
     }
 

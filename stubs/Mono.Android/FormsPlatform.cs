@@ -6,28 +6,9 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        public static bool IsInitialized { get; private set; }
-
-        public static global::Android.Content.Context Context { get; private set; }
-
-        public static void SetFlags(params string[] flags)
-        {
-            foreach (string flag in flags)
-            {
-                Device.Flags.Add(flag);
-            }
-        }
-
         public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
         {
-            Context = activity;
-            IsInitialized = true;
             InitPlugins();
-        }
-
-        public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle, Assembly resourceAssembly)
-        {
-            Init(activity, bundle);
         }
 
         // The plug-in stand-ins (assembly "Plugins") register their console commands and the QR decoder of the
@@ -52,33 +33,11 @@ namespace Xamarin.Forms.Platform.Android
 {
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
-        public static int TabLayoutResource { get; set; }
-
-        public static int ToolbarResource { get; set; }
-
-        public Application Application { get; private set; }
-
-        protected override void OnCreate(global::Android.OS.Bundle savedInstanceState)
-        {
-            base.OnCreate(savedInstanceState);
-        }
-
         // Shows the app's MainPage on the console screen; the app starts (OnStart) once OnCreate has returned.
         protected void LoadApplication(Application application)
         {
-            Application = application ?? throw new ArgumentNullException(nameof(application));
-            Xamarin.Forms.Application.Current = application;
+            Xamarin.Forms.Application.Current = application ?? throw new ArgumentNullException(nameof(application));
             Device.BeginInvokeOnMainThread(application.SendStart);
-        }
-
-        public override void OnBackPressed()
-        {
-            base.OnBackPressed();
-        }
-
-        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults)
-        {
-            base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
     }
 }

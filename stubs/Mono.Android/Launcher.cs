@@ -19,7 +19,6 @@ namespace Android.App
                 throw new InvalidOperationException("No [Activity(MainLauncher = true)] in " + androidAssembly.GetName().Name);
             }
             var activity = (Activity)Activator.CreateInstance(type);
-            Activity.Current = activity;
             MethodInfo onCreate = type.GetMethod("OnCreate", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                 null, new[] { typeof(Android.OS.Bundle) }, null);
             try
@@ -31,12 +30,6 @@ namespace Android.App
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
             }
             return activity;
-        }
-
-        // Loads the assembly by name (default "meldaTo.Android") and starts its MainLauncher activity.
-        public static Activity StartMainActivity(string assemblyName = "meldaTo.Android")
-        {
-            return StartMainActivity(Assembly.Load(assemblyName));
         }
     }
 }

@@ -20,16 +20,13 @@ namespace SkiaSharp.Views.Forms
 
     public class SKCanvasView : Xamarin.Forms.View
     {
-        private bool dirty = true;
         private string description;
 
         public event EventHandler<SKPaintSurfaceEventArgs> PaintSurface;
 
-        public SKSize CanvasSize { get; private set; }
-
         public void InvalidateSurface()
         {
-            dirty = true;
+            description = null;
             Xamarin.Forms.ConsoleScreen.Changed();
         }
 
@@ -41,12 +38,7 @@ namespace SkiaSharp.Views.Forms
         // Draws (first time and after InvalidateSurface) and names the colour at the centre.
         public override string DescribeForConsole()
         {
-            if (dirty || description == null)
-            {
-                dirty = false;
-                description = Draw();
-            }
-            return description;
+            return description ??= Draw();
         }
 
         private string Draw()
@@ -54,7 +46,6 @@ namespace SkiaSharp.Views.Forms
             int width = WidthRequest > 0 ? (int)WidthRequest : 100;
             int height = HeightRequest > 0 ? (int)HeightRequest : 100;
             var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
-            CanvasSize = new SKSize(width, height);
             using (var bitmap = new SKBitmap(info))
             {
                 bitmap.Erase(SKColors.Transparent);
@@ -95,11 +86,6 @@ namespace SkiaSharp.Views.Forms
         public static SKColor ToSKColor(this Xamarin.Forms.Color color)
         {
             return new SKColor((byte)Math.Round(color.R * 255), (byte)Math.Round(color.G * 255), (byte)Math.Round(color.B * 255), (byte)Math.Round(color.A * 255));
-        }
-
-        public static Xamarin.Forms.Color ToFormsColor(this SKColor color)
-        {
-            return new Xamarin.Forms.Color(color.Red / 255.0, color.Green / 255.0, color.Blue / 255.0, color.Alpha / 255.0);
         }
     }
 }

@@ -9,15 +9,6 @@ namespace ZXing.Mobile
 {
     public class MobileBarcodeScanningOptions
     {
-        public bool? TryHarder { get; set; }
-
-        public bool? PureBarcode { get; set; }
-
-        public bool? AutoRotate { get; set; }
-
-        public System.Collections.Generic.List<BarcodeFormat> PossibleFormats { get; set; } = new System.Collections.Generic.List<BarcodeFormat>();
-
-        public static MobileBarcodeScanningOptions Default => new MobileBarcodeScanningOptions();
     }
 
     public class MobileBarcodeScanner
@@ -25,11 +16,6 @@ namespace ZXing.Mobile
         public string TopText { get; set; }
 
         public string BottomText { get; set; }
-
-        public Task<Result> Scan()
-        {
-            return Scan(MobileBarcodeScanningOptions.Default);
-        }
 
         // Keeps "scanning" (asking for files) until a code is read or the prompt is cancelled / left empty.
         public async Task<Result> Scan(MobileBarcodeScanningOptions options)
@@ -52,7 +38,7 @@ namespace ZXing.Mobile
                 {
                     using (FileStream stream = File.OpenRead(path))
                     {
-                        result = QrImage.DecodeResult(stream, options);
+                        result = QrImage.DecodeResult(stream);
                     }
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -66,10 +52,6 @@ namespace ZXing.Mobile
                 }
                 Xamarin.Forms.ConsoleScreen.Print("Camera: no code found in " + path);
             }
-        }
-
-        public void Cancel()
-        {
         }
     }
 
@@ -86,11 +68,7 @@ namespace ZXing.Mobile
         {
             try
             {
-                if (stream.CanSeek)
-                {
-                    stream.Position = 0;
-                }
-                return DecodeResult(stream, null)?.Text;
+                return DecodeResult(stream)?.Text;
             }
             catch (Exception)
             {
@@ -98,7 +76,7 @@ namespace ZXing.Mobile
             }
         }
 
-        internal static Result DecodeResult(Stream stream, MobileBarcodeScanningOptions options)
+        internal static Result DecodeResult(Stream stream)
         {
             using (SKBitmap bitmap = SKBitmap.Decode(stream))
             {
@@ -120,13 +98,8 @@ namespace ZXing.Mobile
                     rgb[i * 3 + 2] = (byte)((c.Blue * a + 255 * (255 - a)) / 255);
                 }
                 var source = new RGBLuminanceSource(rgb, width, height, RGBLuminanceSource.BitmapFormat.RGB24);
-                var reader = new BarcodeReaderGeneric { AutoRotate = options?.AutoRotate ?? true };
-                reader.Options.TryHarder = options?.TryHarder ?? true;
-                reader.Options.PureBarcode = options?.PureBarcode ?? false;
-                if (options != null && options.PossibleFormats.Count > 0)
-                {
-                    reader.Options.PossibleFormats = options.PossibleFormats;
-                }
+                var reader = new BarcodeReaderGeneric { AutoRotate = true };
+                reader.Options.TryHarder = true;
                 return reader.Decode(source);
             }
         }

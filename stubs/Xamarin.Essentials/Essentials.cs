@@ -47,30 +47,9 @@ namespace Xamarin.Essentials
             return tcs.Task;
         }
 
-        public static Task InvokeOnMainThreadAsync(Func<Task> funcTask)
-        {
-            return InvokeOnMainThreadAsync<object>(async () =>
-            {
-                await funcTask().ConfigureAwait(false);
-                return null;
-            });
-        }
-
         public static Task<T> InvokeOnMainThreadAsync<T>(Func<Task<T>> funcTask)
         {
-            var tcs = new TaskCompletionSource<T>();
-            BeginInvokeOnMainThread(async () =>
-            {
-                try
-                {
-                    tcs.TrySetResult(await funcTask());
-                }
-                catch (Exception ex)
-                {
-                    tcs.TrySetException(ex);
-                }
-            });
-            return tcs.Task;
+            return InvokeOnMainThreadAsync<Task<T>>(funcTask).Unwrap();
         }
     }
 
@@ -87,16 +66,6 @@ namespace Xamarin.Essentials
             return OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
         }
 
-        public static Task OpenAsync(Uri uri)
-        {
-            return OpenAsync(uri.ToString(), BrowserLaunchMode.SystemPreferred);
-        }
-
-        public static Task OpenAsync(Uri uri, BrowserLaunchMode launchMode)
-        {
-            return OpenAsync(uri.ToString(), launchMode);
-        }
-
         // Prints the address the phone's browser would open.
         public static Task OpenAsync(string uri, BrowserLaunchMode launchMode)
         {
@@ -108,26 +77,10 @@ namespace Xamarin.Essentials
     public static class AppInfo
     {
         public static string PackageName => Android.App.Application.Context.PackageName;
-
-        public static string Name => "meldaTo";
-
-        public static string VersionString => "1.1.5";
-
-        public static Version Version => new Version(1, 1, 5);
-
-        public static string BuildString => "115";
     }
 
     public static class Platform
     {
-        public static Android.App.Activity CurrentActivity => Android.App.Activity.Current;
-
-        public static Android.Content.Context AppContext => Android.App.Application.Context;
-
-        public static void Init(Android.App.Application application)
-        {
-        }
-
         public static void Init(Android.App.Activity activity, Android.OS.Bundle bundle)
         {
             Android.App.Activity.Current = activity;

@@ -18,7 +18,6 @@ namespace Xamarin.Forms
         public const string UWP = "UWP";
 
         public static string RuntimePlatform => Android;
-        public static IList<string> Flags { get; set; } = new List<string>();
         public static bool IsInvokeRequired => !MainLoop.IsMainThread;
 
         public static void BeginInvokeOnMainThread(Action action) => MainLoop.Post(action);

@@ -22,7 +22,7 @@ namespace meldaTo.Classes
         {
             try
             {
-                await ClientServiceClient.GetServiceInfo();
+                clientServiceInfo = await ClientServiceClient.GetServiceInfo();
                 return true;
             }
             catch (Exception ex)
@@ -32,9 +32,10 @@ namespace meldaTo.Classes
             }
         }
 
+        // the connectivity check has fetched it already
         public async Task LoadClientServiceInfo()
         {
-            clientServiceInfo = await ClientServiceClient.GetServiceInfo();
+            clientServiceInfo ??= await ClientServiceClient.GetServiceInfo();
         }
 
         public async Task LoadLatestAGB(string userId)
@@ -70,7 +71,10 @@ namespace meldaTo.Classes
             }
 
             currentLocation = await ClientServiceClient.GetLocationById(purse.LocationId);
-            currentCurrency = await ClientServiceClient.GetCurrency(currentLocation.CurrencyId);
+            if (currentCurrency?.Id != currentLocation.CurrencyId)
+            {
+                currentCurrency = await ClientServiceClient.GetCurrency(currentLocation.CurrencyId);
+            }
             currentPurse = purse;
             await ClientServiceClient.SetLastLocale(purse, App.GetCurrentDeviceLocale());
             return true;

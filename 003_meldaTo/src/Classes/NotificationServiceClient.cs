@@ -3,15 +3,14 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using myc_RestClients.ClientService;
-using Newtonsoft.Json;
 
 namespace meldaTo.Classes
 {
     // Client of the notification service: invitation short tokens and the AGB.
     public static class NotificationServiceClient
     {
-        private static readonly string _url = ServiceAddress.Resolve("https://gateway.example/api/notification");
         private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        private static readonly RestClient client = new RestClient();
 
         public class GetAGBResponse
         {
@@ -20,36 +19,34 @@ namespace meldaTo.Classes
             public bool AcceptedByUser { get; set; }
         }
 
-        public static async Task<bool> IsShortTokenValid(string shortToken)
+        public static void SetBearerToken(string token)
         {
-            return JsonConvert.DeserializeObject<bool>(await Send(HttpMethod.Get, $"/ShortTokens/{Uri.EscapeDataString(shortToken)}/Valid").ConfigureAwait(false));
+            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         }
 
-        public static async Task<string> GetQrCodeByShortToken(string shortToken, string locale)
+        public static Task<bool> IsShortTokenValid(string shortToken)
         {
-            return JsonConvert.DeserializeObject<string>(await Send(HttpMethod.Get, $"/ShortTokens/{Uri.EscapeDataString(shortToken)}/QrCode?locale={locale}").ConfigureAwait(false));
+            return client.Call<bool>(HttpMethod.Get, $"ShortTokens/{Uri.EscapeDataString(shortToken)}/Valid");
+        }
+
+        public static Task<string> GetQrCodeByShortToken(string shortToken, string locale)
+        {
+            return client.Call<string>(HttpMethod.Get, $"ShortTokens/{Uri.EscapeDataString(shortToken)}/QrCode?locale={locale}");
         }
 
         public static async Task AcceptAGB(int version, string userId, string firstName, string lastName, string locale)
         {
-            await Send(HttpMethod.Post, $"/AGB/{version}/Accept?userId={userId}&firstName={Uri.EscapeDataString(firstName ?? "")}&lastName={Uri.EscapeDataString(lastName ?? "")}&locale={locale}").ConfigureAwait(false);
+            await client.Call<object>(HttpMethod.Post, $"AGB/{version}/Accept?userId={userId}&firstName={Uri.EscapeDataString(firstName ?? "")}&lastName={Uri.EscapeDataString(lastName ?? "")}&locale={locale}").ConfigureAwait(false);
         }
 
-        private static async Task<string> Send(HttpMethod method, string path)
+        // The client service's REST client on the notification service's routes.
+        private sealed class RestClient : ClientServiceRestClientBase
         {
-            var request = new HttpRequestMessage(method, _url + path);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", UserServiceClient.AccessToken);
-            var response = await httpClient.SendAsync(request).ConfigureAwait(false);
-            var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            if ((int)response.StatusCode == 400)
+            public RestClient() : base("https://gateway.example/api/notification", httpClient)
             {
-                throw new ApiException<BadRequestResponse>("Bad request", 400, body, null, JsonConvert.DeserializeObject<BadRequestResponse>(body), null);
             }
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new ApiException(response.ReasonPhrase, (int)response.StatusCode, body, null, null);
-            }
-            return body;
+
+            public Task<T> Call<T>(HttpMethod method, string route) => Send<T>(method, route);
         }
     }
 }

@@ -62,6 +62,7 @@ namespace meldaTo.Classes
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
             ClientServiceClient.SetBearerToken(AccessToken);
             PaymentServiceClient.SetBearerToken(AccessToken);
+            NotificationServiceClient.SetBearerToken(AccessToken);
         }
 
         public static async Task<string> AuthenticateWithIdentityServerByGoogle()

@@ -156,10 +156,8 @@ namespace myc_RestClients.ClientService
         public ICollection<PurseTransactionHeader> Transactions { get; set; }
     }
 
-    public class GetPurseTransactionsCompleteResponse
+    public class GetPurseTransactionsCompleteResponse : PurseTransactionJustHeaderResponse
     {
-        public int TotalPageCount { get; set; }
-        public ICollection<PurseTransactionHeader> Transactions { get; set; }
     }
 
     public class JournalEntry
@@ -238,16 +236,5 @@ namespace myc_RestClients.ClientService
         public int Amount { get; set; }
         public Guid PurseUUID { get; set; }
         public string Source { get; set; }
-    }
-
-    public class VendingSendTransactionResponse
-    {
-        public Guid PurseUUID { get; set; }
-        public long BalanceOld { get; set; }
-        public long TotalGross { get; set; }
-        public long BalanceNew { get; set; }
-        public string InvoiceNumber { get; set; }
-        public string StoreName { get; set; }
-        public string TerminalName { get; set; }
     }
 }

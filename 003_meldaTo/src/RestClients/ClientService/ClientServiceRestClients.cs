@@ -22,11 +22,6 @@ namespace myc_RestClients.ClientService
             _httpClient = httpClient;
         }
 
-        public string BaseUrl
-        {
-            get { return _baseUrl; }
-        }
-
         protected static string Esc(string value)
         {
             return Uri.EscapeDataString(value ?? "");
@@ -43,7 +38,7 @@ namespace myc_RestClients.ClientService
 
                 using (var response = await _httpClient.SendAsync(request).ConfigureAwait(false))
                 {
-                    var text = response.Content == null ? "" : await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     var status = (int)response.StatusCode;
                     var headers = response.Headers.Concat(response.Content.Headers).ToDictionary(h => h.Key, h => h.Value);
                     if (status == 400 && !string.IsNullOrWhiteSpace(text))
@@ -85,7 +80,7 @@ namespace myc_RestClients.ClientService
 
         public Task<VendingBaseDataResponse> GetVendingBaseDataAsync() => Send<VendingBaseDataResponse>(HttpMethod.Get, "MobileApplication/VendingBaseData");
 
-        public Task<VendingSendTransactionResponse> SendVendingTransactionAsync(VendingSendTransactionRequest body) => Send<VendingSendTransactionResponse>(HttpMethod.Post, "MobileApplication/VendingTransactions", body);
+        public Task<meldaTo.Models.PaymentDoneNotificationModel> SendVendingTransactionAsync(VendingSendTransactionRequest body) => Send<meldaTo.Models.PaymentDoneNotificationModel>(HttpMethod.Post, "MobileApplication/VendingTransactions", body);
 
         public Task<meldaTo.Classes.NotificationServiceClient.GetAGBResponse> GetLatestAGBAsync(string userId, string locale) => Send<meldaTo.Classes.NotificationServiceClient.GetAGBResponse>(HttpMethod.Get, $"MobileApplication/AGB/Latest?userId={Esc(userId)}&locale={Esc(locale)}");
 

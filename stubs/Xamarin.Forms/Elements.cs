@@ -385,7 +385,6 @@ namespace Xamarin.Forms
             }
         }
         public bool IsEnabled { get; set; } = true;
-        public bool IsFocused { get; private set; }
         public Color BackgroundColor { get; set; }
         public double Opacity { get; set; } = 1;
         public double HeightRequest { get; set; } = -1;
@@ -409,13 +408,7 @@ namespace Xamarin.Forms
 
         public bool Focus()
         {
-            IsFocused = true;
             return true;
-        }
-
-        public void Unfocus()
-        {
-            IsFocused = false;
         }
     }
 
@@ -511,15 +504,9 @@ namespace Xamarin.Forms
         public double RowSpacing { get; set; }
         public double ColumnSpacing { get; set; }
 
-        static int Get(BindableObject b, string key, int d) => b.Attached.TryGetValue(key, out var v) ? (int)v : d;
-
-        public static int GetRow(BindableObject b) => Get(b, "Grid.Row", 0);
         public static void SetRow(BindableObject b, int value) => b.Attached["Grid.Row"] = value;
-        public static int GetColumn(BindableObject b) => Get(b, "Grid.Column", 0);
         public static void SetColumn(BindableObject b, int value) => b.Attached["Grid.Column"] = value;
-        public static int GetRowSpan(BindableObject b) => Get(b, "Grid.RowSpan", 1);
         public static void SetRowSpan(BindableObject b, int value) => b.Attached["Grid.RowSpan"] = value;
-        public static int GetColumnSpan(BindableObject b) => Get(b, "Grid.ColumnSpan", 1);
         public static void SetColumnSpan(BindableObject b, int value) => b.Attached["Grid.ColumnSpan"] = value;
     }
 
@@ -567,8 +554,6 @@ namespace Xamarin.Forms
         public ScrollOrientation Orientation { get; set; }
         public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-
-        public System.Threading.Tasks.Task ScrollToAsync(double x, double y, bool animated) => System.Threading.Tasks.Task.CompletedTask;
     }
 
     public enum FontAttributes
@@ -945,12 +930,6 @@ namespace Xamarin.Forms
         Single
     }
 
-    public enum SeparatorVisibility
-    {
-        Default,
-        None
-    }
-
     public class ItemTappedEventArgs : EventArgs
     {
         public ItemTappedEventArgs(object group, object item, int itemIndex)
@@ -995,17 +974,10 @@ namespace Xamarin.Forms
         internal readonly HashSet<object> Appeared = new HashSet<object>(ReferenceEqualityComparer.Instance);
 
         public bool HasUnevenRows { get; set; }
-        public int RowHeight { get; set; } = -1;
-        public bool IsPullToRefreshEnabled { get; set; }
-        public bool IsRefreshing { get; set; }
-        public ICommand RefreshCommand { get; set; }
         public ListViewSelectionMode SelectionMode { get; set; } = ListViewSelectionMode.Single;
-        public SeparatorVisibility SeparatorVisibility { get; set; }
-        public Color SeparatorColor { get; set; }
         public event EventHandler<ItemTappedEventArgs> ItemTapped;
         public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
         public event EventHandler<ItemVisibilityEventArgs> ItemAppearing;
-        public event EventHandler Refreshing;
 
         public object SelectedItem
         {
@@ -1065,8 +1037,6 @@ namespace Xamarin.Forms
         public SelectionMode SelectionMode { get; set; }
         public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public object EmptyView { get; set; }
-        public ICommand SelectionChangedCommand { get; set; }
         public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
 
         public object SelectedItem
@@ -1080,7 +1050,6 @@ namespace Xamarin.Forms
                 }
                 var old = selected;
                 selected = value;
-                SelectionChangedCommand?.Execute(null);
                 SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
             }
         }
@@ -1142,15 +1111,6 @@ namespace Xamarin.Forms
         public string Url { get; }
     }
 
-    public class WebNavigatingEventArgs : WebNavigationEventArgs
-    {
-        public WebNavigatingEventArgs(WebNavigationEvent navigationEvent, WebViewSource source, string url) : base(navigationEvent, source, url)
-        {
-        }
-
-        public bool Cancel { get; set; }
-    }
-
     public class WebNavigatedEventArgs : WebNavigationEventArgs
     {
         public WebNavigatedEventArgs(WebNavigationEvent navigationEvent, WebViewSource source, string url, WebNavigationResult result) : base(navigationEvent, source, url)
@@ -1192,15 +1152,7 @@ namespace Xamarin.Forms
         }
 
         public bool CanGoBack => History.Count > 1;
-        public bool CanGoForward => false;
-        public event EventHandler<WebNavigatingEventArgs> Navigating;
         public event EventHandler<WebNavigatedEventArgs> Navigated;
-
-        internal bool SendNavigating(WebNavigatingEventArgs e)
-        {
-            Navigating?.Invoke(this, e);
-            return !e.Cancel;
-        }
 
         internal void SendNavigated(WebNavigatedEventArgs e) => Navigated?.Invoke(this, e);
 
@@ -1212,24 +1164,6 @@ namespace Xamarin.Forms
                 source = History[History.Count - 1];
                 WebLoader.Load(this, source, WebNavigationEvent.Back);
             }
-        }
-
-        public void GoForward()
-        {
-        }
-
-        public void Reload()
-        {
-            if (source != null)
-            {
-                WebLoader.Load(this, source, WebNavigationEvent.Refresh);
-            }
-        }
-
-        public System.Threading.Tasks.Task<string> EvaluateJavaScriptAsync(string script) => System.Threading.Tasks.Task.FromResult<string>(null);
-
-        public void Eval(string script)
-        {
         }
     }
 

@@ -153,7 +153,7 @@ namespace Xamarin.Forms
             waitUntil = DateTime.UtcNow.AddSeconds(seconds);
         }
 
-        static TimeSpan BusyLimit => TimeSpan.FromSeconds(int.TryParse(Environment.GetEnvironmentVariable("MELDATO_BUSY_SECONDS"), out int s) ? s : 60);
+        static readonly TimeSpan BusyLimit = TimeSpan.FromSeconds(int.TryParse(Environment.GetEnvironmentVariable("MELDATO_BUSY_SECONDS"), out int s) ? s : 60);
 
         public void Run(Action launch)
         {
@@ -184,9 +184,7 @@ namespace Xamarin.Forms
                         }
                         catch (Exception e)
                         {
-                            Crash = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-                            Print("FATAL EXCEPTION: main");
-                            Print(Crash.ToString());
+                            Fail(e);
                         }
                         continue;
                     }
@@ -199,9 +197,10 @@ namespace Xamarin.Forms
                     if (waitText != null)
                     {
                         string screen = Render();
-                        if (screen.IndexOf(waitText, StringComparison.OrdinalIgnoreCase) >= 0 || DateTime.UtcNow > waitUntil)
+                        bool found = screen.IndexOf(waitText, StringComparison.OrdinalIgnoreCase) >= 0;
+                        if (found || DateTime.UtcNow > waitUntil)
                         {
-                            if (screen.IndexOf(waitText, StringComparison.OrdinalIgnoreCase) < 0)
+                            if (!found)
                             {
                                 Print("(wait: \"" + waitText + "\" did not appear)");
                             }
@@ -269,9 +268,7 @@ namespace Xamarin.Forms
                     }
                     catch (Exception e)
                     {
-                        Crash = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-                        Print("FATAL EXCEPTION: main");
-                        Print(Crash.ToString());
+                        Fail(e);
                     }
                 }
             }
@@ -302,11 +299,17 @@ namespace Xamarin.Forms
             }
             catch (Exception e)
             {
-                Crash = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-                Print("FATAL EXCEPTION: main");
-                Print(Crash.ToString());
+                Fail(e);
             }
             return LastScreen;
+        }
+
+        // An exception that ends the app, as Android prints it.
+        void Fail(Exception e)
+        {
+            Crash = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+            Print("FATAL EXCEPTION: main");
+            Print(Crash.ToString());
         }
 
         void PrintScreen(string screen)

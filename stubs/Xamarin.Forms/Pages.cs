@@ -11,19 +11,14 @@ namespace Xamarin.Forms
     public interface INavigation
     {
         IReadOnlyList<Page> ModalStack { get; }
-        IReadOnlyList<Page> NavigationStack { get; }
         Task PushAsync(Page page);
         Task PushAsync(Page page, bool animated);
         Task<Page> PopAsync();
         Task<Page> PopAsync(bool animated);
-        Task PopToRootAsync();
-        Task PopToRootAsync(bool animated);
         Task PushModalAsync(Page page);
         Task PushModalAsync(Page page, bool animated);
         Task<Page> PopModalAsync();
         Task<Page> PopModalAsync(bool animated);
-        void InsertPageBefore(Page page, Page before);
-        void RemovePage(Page page);
     }
 
     // The app's navigation: one modal stack and one stack of pushed pages over the root page.
@@ -66,20 +61,6 @@ namespace Xamarin.Forms
 
         public IReadOnlyList<Page> ModalStack => Modals.ToList();
 
-        public IReadOnlyList<Page> NavigationStack
-        {
-            get
-            {
-                var list = new List<Page>();
-                if (Root != null)
-                {
-                    list.Add(Root);
-                }
-                list.AddRange(Pushed);
-                return list;
-            }
-        }
-
         public Task PushAsync(Page page) => PushAsync(page, true);
 
         public Task PushAsync(Page page, bool animated)
@@ -104,15 +85,6 @@ namespace Xamarin.Forms
             return Task.FromResult(page);
         }
 
-        public Task PopToRootAsync() => PopToRootAsync(true);
-
-        public Task PopToRootAsync(bool animated)
-        {
-            Pushed.Clear();
-            Update();
-            return Task.CompletedTask;
-        }
-
         public Task PushModalAsync(Page page) => PushModalAsync(page, true);
 
         public Task PushModalAsync(Page page, bool animated)
@@ -123,30 +95,12 @@ namespace Xamarin.Forms
             }
             if (!MainLoop.IsMainThread && MainLoop.Current != null)
             {
-                return OnMainThread(() => PushModalAsync(page, animated).ContinueWith(t => page, TaskContinuationOptions.ExecuteSynchronously));
+                return Device.InvokeOnMainThreadAsync(() => PushModalAsync(page, animated));
             }
             Modals.Add(page);
             page.Parent = Application.Current;
             Update();
             return Task.CompletedTask;
-        }
-
-        // Views change on the UI thread only: a call from another thread (e.g. a SignalR handler) runs on the main loop.
-        static Task<Page> OnMainThread(Func<Task<Page>> action)
-        {
-            var done = new TaskCompletionSource<Page>();
-            MainLoop.Post(() =>
-            {
-                try
-                {
-                    done.SetResult(action().Result);
-                }
-                catch (Exception e)
-                {
-                    done.SetException(e is AggregateException ? e.GetBaseException() : e);
-                }
-            });
-            return done.Task;
         }
 
         public Task<Page> PopModalAsync() => PopModalAsync(true);
@@ -155,7 +109,7 @@ namespace Xamarin.Forms
         {
             if (!MainLoop.IsMainThread && MainLoop.Current != null)
             {
-                return OnMainThread(() => PopModalAsync(animated));
+                return Device.InvokeOnMainThreadAsync(() => PopModalAsync(animated)).Unwrap();
             }
             if (Modals.Count == 0)
             {
@@ -167,17 +121,6 @@ namespace Xamarin.Forms
             return Task.FromResult(page);
         }
 
-        public void InsertPageBefore(Page page, Page before)
-        {
-            int i = Pushed.IndexOf(before);
-            Pushed.Insert(Math.Max(i, 0), page);
-        }
-
-        public void RemovePage(Page page)
-        {
-            Pushed.Remove(page);
-            Update();
-        }
     }
 
     public class Page : VisualElement
@@ -187,8 +130,6 @@ namespace Xamarin.Forms
         public bool IsBusy { get; set; }
         public Thickness Padding { get; set; }
         public INavigation Navigation => Application.Nav;
-        public event EventHandler Appearing;
-        public event EventHandler Disappearing;
 
         protected virtual void OnAppearing()
         {
@@ -211,13 +152,11 @@ namespace Xamarin.Forms
         {
             appeared = true;
             OnAppearing();
-            Appearing?.Invoke(this, EventArgs.Empty);
         }
 
         internal void SendDisappearing()
         {
             OnDisappearing();
-            Disappearing?.Invoke(this, EventArgs.Empty);
         }
 
         // As Android's popup manager: a page that was shown and has left the screen (popped, or its MainPage
@@ -415,15 +354,6 @@ namespace Xamarin.Forms
         internal override IEnumerable<BindableObject> ChildElements() => mainPage == null ? new BindableObject[0] : new[] { mainPage };
     }
 
-    public static class Routing
-    {
-        internal static readonly Dictionary<string, Type> Routes = new Dictionary<string, Type>();
-
-        public static void RegisterRoute(string route, Type type) => Routes[route] = type;
-
-        public static string GetRoute(BindableObject obj) => (obj as BaseShellItem)?.Route;
-    }
-
     public class BaseShellItem : Element
     {
         public string Route { get; set; }
@@ -461,7 +391,12 @@ namespace Xamarin.Forms
 
     public class ShellSection : BaseShellItem
     {
-        public IList<ShellContent> Items { get; } = new List<ShellContent>();
+        public ShellSection()
+        {
+            Items = new ElementList<ShellContent>(this);
+        }
+
+        public IList<ShellContent> Items { get; }
         public ShellContent CurrentItem { get; set; }
 
         internal ShellContent Current => CurrentItem ?? Items.FirstOrDefault();
@@ -473,24 +408,15 @@ namespace Xamarin.Forms
 
     public class ShellItem : BaseShellItem
     {
-        public IList<ShellSection> Items { get; } = new List<ShellSection>();
+        public ShellItem()
+        {
+            Items = new ElementList<ShellSection>(this);
+        }
+
+        public IList<ShellSection> Items { get; }
         public ShellSection CurrentItem { get; set; }
 
         internal ShellSection Current => CurrentItem ?? Items.FirstOrDefault();
-
-        public static implicit operator ShellItem(ShellContent content)
-        {
-            var section = new ShellSection { Route = content.Route };
-            section.Items.Add(content);
-            return (ShellItem)section;
-        }
-
-        public static implicit operator ShellItem(ShellSection section)
-        {
-            var item = new ShellItem { Route = section.Route, Title = section.Title };
-            item.Items.Add(section);
-            return item;
-        }
     }
 
     public class FlyoutItem : ShellItem
@@ -512,12 +438,10 @@ namespace Xamarin.Forms
     {
         public ShellNavigationState(string location)
         {
-            Location = new Uri(location ?? "", UriKind.RelativeOrAbsolute);
             Text = location;
         }
 
         internal string Text;
-        public Uri Location { get; }
 
         public static implicit operator ShellNavigationState(string location) => new ShellNavigationState(location);
     }
@@ -526,7 +450,12 @@ namespace Xamarin.Forms
     {
         public static Shell Current => Application.Current?.MainPage as Shell;
 
-        public IList<ShellItem> Items { get; } = new List<ShellItem>();
+        public Shell()
+        {
+            Items = new ElementList<ShellItem>(this);
+        }
+
+        public IList<ShellItem> Items { get; }
         internal readonly List<Element> Flyout = new List<Element>();
         bool flyoutPresented;
 
@@ -551,8 +480,6 @@ namespace Xamarin.Forms
 
         public Page CurrentPage => (CurrentItem ?? Items.FirstOrDefault())?.Current?.Current?.GetOrCreatePage();
 
-        public ShellNavigationState CurrentState => new ShellNavigationState("//" + (CurrentItem ?? Items.FirstOrDefault())?.Route);
-
         internal void AddFromXaml(object child)
         {
             if (child is MenuItem menu)
@@ -561,20 +488,7 @@ namespace Xamarin.Forms
                 Flyout.Add(menu);
                 return;
             }
-            ShellItem item = child is ShellItem si ? si : child is ShellSection ss ? (ShellItem)ss : child is ShellContent sc ? (ShellItem)sc : null;
-            if (item == null)
-            {
-                throw new Xaml.XamlParseException("Shell cannot contain " + child.GetType().Name);
-            }
-            item.Parent = this;
-            foreach (var s in item.Items)
-            {
-                s.Parent = item;
-                foreach (var c in s.Items)
-                {
-                    c.Parent = s;
-                }
-            }
+            var item = child as ShellItem ?? throw new Xaml.XamlParseException("Shell cannot contain " + child.GetType().Name);
             Items.Add(item);
             Flyout.Add(item);
         }
@@ -587,70 +501,36 @@ namespace Xamarin.Forms
             string route = state.Text ?? "";
             if (route.StartsWith(".."))
             {
-                if (nav.Modals.Count > 0)
-                {
-                    nav.Modals.RemoveAt(nav.Modals.Count - 1);
-                }
-                else if (nav.Pushed.Count > 0)
-                {
-                    nav.Pushed.RemoveAt(nav.Pushed.Count - 1);
-                }
-                nav.Update();
+                var popped = nav.Modals.Count > 0 ? nav.PopModalAsync(animate) : nav.PopAsync(animate);
                 route = route.Substring(2).TrimStart('/');
                 if (route.Length == 0)
                 {
-                    return Task.CompletedTask;
+                    return popped;
                 }
             }
-            bool absolute = route.StartsWith("//");
+            // the app's routes name one shell item or content; no page routes are registered
             var parts = route.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            var remaining = new List<string>(parts);
-            if (remaining.Count > 0 && Select(remaining[0], remaining.Skip(1).FirstOrDefault(), out bool usedTwo))
+            if (parts.Length > 0)
             {
-                // the route resets the section's pushed pages; the modal stack stays, as in Forms
-                nav.Pushed.Clear();
-                remaining.RemoveRange(0, usedTwo ? 2 : 1);
-            }
-            else if (absolute)
-            {
-                throw new ArgumentException("unable to figure out route for: " + route);
-            }
-            foreach (var r in remaining)
-            {
-                if (!Routing.Routes.TryGetValue(r, out var type))
+                if (parts.Length > 1 || !Select(parts[0]))
                 {
                     throw new ArgumentException("unable to figure out route for: " + route);
                 }
-                var page = (Page)Activator.CreateInstance(type);
-                nav.Pushed.Add(page);
-                page.Parent = this;
+                // the route resets the section's pushed pages; the modal stack stays, as in Forms
+                nav.Pushed.Clear();
             }
             FlyoutIsPresented = false;
             nav.Update();
             return Task.CompletedTask;
         }
 
-        bool Select(string first, string second, out bool usedTwo)
+        bool Select(string first)
         {
-            usedTwo = false;
             foreach (var item in Items)
             {
                 if (item.Route == first)
                 {
                     CurrentItem = item;
-                    if (second != null)
-                    {
-                        foreach (var s in item.Items)
-                        {
-                            var c = s.Items.FirstOrDefault(x => x.Route == second);
-                            if (c != null || s.Route == second)
-                            {
-                                item.CurrentItem = s;
-                                s.CurrentItem = c ?? s.CurrentItem;
-                                usedTwo = true;
-                            }
-                        }
-                    }
                     return true;
                 }
             }
@@ -687,10 +567,6 @@ namespace Xamarin.Forms
             (obj as Element)?.Adopt(value);
         }
 
-        public static void SetNavBarIsVisible(BindableObject obj, bool value) => obj.Attached["Shell.NavBarIsVisible"] = value;
-        public static void SetTabBarIsVisible(BindableObject obj, bool value) => obj.Attached["Shell.TabBarIsVisible"] = value;
-        public static void SetFlyoutBehavior(BindableObject obj, FlyoutBehavior value) => obj.Attached["Shell.FlyoutBehavior"] = value;
-        public static void SetPresentationMode(BindableObject obj, PresentationMode value) => obj.Attached["Shell.PresentationMode"] = value;
         public static void SetBackgroundColor(BindableObject obj, Color value) => obj.Attached["Shell.BackgroundColor"] = value;
         public static void SetForegroundColor(BindableObject obj, Color value) => obj.Attached["Shell.ForegroundColor"] = value;
         public static void SetTitleColor(BindableObject obj, Color value) => obj.Attached["Shell.TitleColor"] = value;
@@ -702,15 +578,5 @@ namespace Xamarin.Forms
         public static void SetTabBarTitleColor(BindableObject obj, Color value) => obj.Attached["Shell.TabBarTitleColor"] = value;
 
         internal override IEnumerable<BindableObject> ChildElements() => Items.Cast<BindableObject>().Concat(Flyout.OfType<MenuItem>());
-    }
-
-    [Flags]
-    public enum PresentationMode
-    {
-        NotAnimated = 1,
-        Animated = 2,
-        Modal = 4,
-        ModalAnimated = 6,
-        ModalNotAnimated = 5
     }
 }

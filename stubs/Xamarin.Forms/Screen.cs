@@ -267,10 +267,6 @@ namespace Xamarin.Forms
         {
             int load = ++view.LoadCount;
             string url = (source as UrlWebViewSource)?.Url;
-            if (!view.SendNavigating(new WebNavigatingEventArgs(evt, source, url)))
-            {
-                return;
-            }
             view.ShownUrl = url ?? "(html)";
             view.Status = "loading";
             view.PageText = null;

@@ -15,30 +15,17 @@ namespace Xamarin.Forms
     {
         public const string Android = "Android";
         public const string iOS = "iOS";
-        public const string UWP = "UWP";
 
         public static string RuntimePlatform => Android;
         public static bool IsInvokeRequired => !MainLoop.IsMainThread;
 
         public static void BeginInvokeOnMainThread(Action action) => MainLoop.Post(action);
 
-        public static Task InvokeOnMainThreadAsync(Action action)
+        public static Task InvokeOnMainThreadAsync(Action action) => InvokeOnMainThreadAsync(() =>
         {
-            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            MainLoop.Post(() =>
-            {
-                try
-                {
-                    action();
-                    tcs.SetResult(true);
-                }
-                catch (Exception e)
-                {
-                    tcs.SetException(e);
-                }
-            });
-            return tcs.Task;
-        }
+            action();
+            return true;
+        });
 
         public static Task<T> InvokeOnMainThreadAsync<T>(Func<T> func)
         {
@@ -74,8 +61,6 @@ namespace Xamarin.Forms
                 }
             }), null, interval, Timeout.InfiniteTimeSpan);
         }
-
-        public static void OpenUri(Uri uri) => ConsoleScreen.Print("[browser] " + uri);
 
         public static double GetNamedSize(NamedSize size, Type targetElementType) => 14;
     }
@@ -265,16 +250,6 @@ namespace Xamarin.Forms
             }
         }
 
-        public static T Resolve<T>(DependencyFetchTarget target = DependencyFetchTarget.GlobalInstance) where T : class => Get<T>(target);
-
-        public static void Register<T>() where T : class
-        {
-            lock (types)
-            {
-                types.Add(typeof(T));
-            }
-        }
-
         public static void Register<T, TImpl>() where T : class where TImpl : class, T
         {
             lock (types)
@@ -283,20 +258,11 @@ namespace Xamarin.Forms
                 instances.Remove(typeof(T));
             }
         }
-
-        public static void RegisterSingleton<T>(T instance) where T : class
-        {
-            lock (types)
-            {
-                instances[typeof(T)] = instance;
-            }
-        }
     }
 
     public class Command : ICommand
     {
         readonly Action<object> execute;
-        readonly Func<object, bool> canExecute;
 
         public Command(Action execute) : this(o => execute())
         {
@@ -307,32 +273,20 @@ namespace Xamarin.Forms
             this.execute = execute;
         }
 
-        public Command(Action execute, Func<bool> canExecute) : this(o => execute(), o => canExecute())
+        public event EventHandler CanExecuteChanged
         {
+            add { }
+            remove { }
         }
 
-        public Command(Action<object> execute, Func<object, bool> canExecute)
-        {
-            this.execute = execute;
-            this.canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged;
-
-        public bool CanExecute(object parameter) => canExecute == null || canExecute(parameter);
+        public bool CanExecute(object parameter) => true;
 
         public void Execute(object parameter) => execute(parameter);
-
-        public void ChangeCanExecute() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public sealed class Command<T> : Command
     {
         public Command(Action<T> execute) : base(o => execute((T)o))
-        {
-        }
-
-        public Command(Action<T> execute, Func<T, bool> canExecute) : base(o => execute((T)o), o => canExecute((T)o))
         {
         }
     }
@@ -348,14 +302,6 @@ namespace Xamarin.Forms
             IsDefault = false;
         }
 
-        public Color(double r, double g, double b) : this(r, g, b, 1)
-        {
-        }
-
-        public Color(double value) : this(value, value, value, 1)
-        {
-        }
-
         static double Clamp(double v) => v < 0 ? 0 : v > 1 ? 1 : v;
 
         public double R { get; }
@@ -367,26 +313,11 @@ namespace Xamarin.Forms
         public static Color Default => new Color { IsDefault = true };
         public static Color Transparent => new Color(1, 1, 1, 0);
         public static Color Black => FromHex("#000000");
-        public static Color White => FromHex("#FFFFFF");
         public static Color Red => FromHex("#FF0000");
         public static Color Green => FromHex("#008000");
-        public static Color Blue => FromHex("#0000FF");
         public static Color Yellow => FromHex("#FFFF00");
-        public static Color Orange => FromHex("#FFA500");
-        public static Color Gray => FromHex("#808080");
-        public static Color LightGray => FromHex("#D3D3D3");
-        public static Color DarkGray => FromHex("#A9A9A9");
-        public static Color LightGreen => FromHex("#90EE90");
-        public static Color Purple => FromHex("#800080");
-        public static Color Accent => FromHex("#FF3498DB");
 
-        public static Color FromRgb(int r, int g, int b) => FromRgba(r, g, b, 255);
         public static Color FromRgba(int r, int g, int b, int a) => new Color(r / 255.0, g / 255.0, b / 255.0, a / 255.0);
-        public static Color FromRgb(double r, double g, double b) => new Color(r, g, b);
-        public static Color FromRgba(double r, double g, double b, double a) => new Color(r, g, b, a);
-
-        public Color MultiplyAlpha(double alpha) => new Color(R, G, B, A * alpha);
-        public Color WithAlpha(double alpha) => new Color(R, G, B, alpha);
 
         public static Color FromHex(string hex)
         {
@@ -603,18 +534,12 @@ namespace Xamarin.Forms
 
         public static ImageSource FromUri(Uri uri) => new UriImageSource { Uri = uri };
 
-        public static ImageSource FromResource(string resource, Assembly sourceAssembly = null) => new FileImageSource { File = resource };
-
         public static implicit operator ImageSource(string source) => source == null ? null : Uri.TryCreate(source, UriKind.Absolute, out var u) && u.Scheme.StartsWith("http") ? FromUri(u) : FromFile(source);
-
-        public static implicit operator ImageSource(Uri uri) => uri == null ? null : FromUri(uri);
     }
 
     public sealed class FileImageSource : ImageSource
     {
         public string File { get; set; }
-
-        public static implicit operator FileImageSource(string file) => new FileImageSource { File = file };
 
         public override string ToString() => File;
     }
@@ -651,14 +576,6 @@ namespace Xamarin.Forms.Xaml
         }
 
         public XamlCompilationOptions XamlCompilationOptions { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public sealed class XamlFilePathAttribute : Attribute
-    {
-        public XamlFilePathAttribute(string filePath = "")
-        {
-        }
     }
 
     public class XamlParseException : Exception

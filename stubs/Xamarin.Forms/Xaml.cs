@@ -12,16 +12,16 @@ namespace Xamarin.Forms.Xaml
 {
     public static class Extensions
     {
-        static readonly Dictionary<string, string> sources = new Dictionary<string, string>();
+        // the parsed XAML by x:Class; the loader only reads it
+        static readonly Dictionary<string, XElement> sources = new Dictionary<string, XElement>();
 
         public static TXaml LoadFromXaml<TXaml>(this TXaml view, Type callingType)
         {
-            string xaml = FindXaml(callingType);
-            new XamlLoader(view, callingType.Assembly).LoadRoot(XDocument.Parse(xaml).Root);
+            new XamlLoader(view, callingType.Assembly).LoadRoot(FindXaml(callingType));
             return view;
         }
 
-        static string FindXaml(Type type)
+        static XElement FindXaml(Type type)
         {
             lock (sources)
             {
@@ -32,11 +32,11 @@ namespace Xamarin.Forms.Xaml
                     {
                         using (var reader = new StreamReader(asm.GetManifestResourceStream(name)))
                         {
-                            string text = reader.ReadToEnd();
-                            var cls = XDocument.Parse(text).Root.Attribute(XamlLoader.X + "Class")?.Value;
+                            var root = XDocument.Parse(reader.ReadToEnd(), LoadOptions.SetLineInfo).Root;
+                            var cls = root.Attribute(XamlLoader.X + "Class")?.Value;
                             if (cls != null)
                             {
-                                sources[cls] = text;
+                                sources[cls] = root;
                             }
                         }
                     }
@@ -120,7 +120,7 @@ namespace Xamarin.Forms.Xaml
         static string Where(XElement el)
         {
             var li = (System.Xml.IXmlLineInfo)el;
-            return li != null && li.HasLineInfo() ? " (line " + li.LineNumber + ")" : "";
+            return li.HasLineInfo() ? " (line " + li.LineNumber + ")" : "";
         }
 
         Type ResolvePrefixed(string qualified, XElement context)
@@ -352,15 +352,11 @@ namespace Xamarin.Forms.Xaml
             {
                 values.Add(pe.Value.Trim());
             }
-            if (!owner.IsAssignableFrom(obj.GetType()) || obj.GetType().GetProperty(name) == null)
+            var p = obj.GetType().GetProperty(name);
+            if (!owner.IsAssignableFrom(obj.GetType()) || p == null)
             {
                 SetAttached(obj, owner, name, values.FirstOrDefault(), pe, scopes);
                 return;
-            }
-            var p = obj.GetType().GetProperty(name);
-            if (p == null)
-            {
-                throw new XamlParseException("Property " + name + " not found on " + obj.GetType().Name + Where(pe));
             }
             var current = p.GetValue(obj);
             if (values.Count == 1 && (values[0] == null || p.PropertyType.IsInstanceOfType(values[0]) || !(current is IList || current is ResourceDictionary)))

@@ -119,13 +119,12 @@ namespace meldaTo.Server
                     {
                         p.UserId = null;
                     }
-                    foreach (var key in s.AccessTokens.Where(t => t.Value.UserId == user.Id).Select(t => t.Key).ToList())
+                    foreach (var tokens in new[] { s.AccessTokens, s.RefreshTokens })
                     {
-                        s.AccessTokens.Remove(key);
-                    }
-                    foreach (var key in s.RefreshTokens.Where(t => t.Value.UserId == user.Id).Select(t => t.Key).ToList())
-                    {
-                        s.RefreshTokens.Remove(key);
+                        foreach (var key in tokens.Where(t => t.Value.UserId == user.Id).Select(t => t.Key).ToList())
+                        {
+                            tokens.Remove(key);
+                        }
                     }
                     return Results.Ok();
                 }

@@ -22,12 +22,12 @@ namespace meldaTo.Tests
 
             phone.Session.Dispose();
             Assert.Contains("UserPinCodePage", phone.Start());
-            foreach (var wrong in new[] { "9", "8" })
+            foreach (var wrong in new[] { "9999", "8888" })
             {
-                Assert.Contains("The PIN is wrong.", phone.Send("tap Button_" + wrong, "tap Button_" + wrong, "tap Button_" + wrong, "tap Button_" + wrong));
+                Assert.Contains("The PIN is wrong.", phone.EnterPin(wrong));
                 phone.Send("OK");
             }
-            screen = phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4");
+            screen = phone.EnterPin();
             Assert.Contains("DashboardPage", screen);
         }
     }

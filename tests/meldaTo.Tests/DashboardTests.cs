@@ -8,14 +8,12 @@ namespace meldaTo.Tests
         public void DashboardShowsTheAgbUntilAcceptedThenThePurseAndWithoutServerTheOfflineAlert()
         {
             using var phone = new Phone(withServer: true);
-            phone.Start();
-            phone.Send("type EmailEntry demo@meldato.example", "type PasswordEntry Demo1234!", "tap LoginButton");
-            phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4", "tap Button_Ok");
+            phone.LoginAndCreatePin();
             Assert.Contains("AGBPage", phone.Send("No"));
 
             phone.Session.Dispose();
             phone.Start();
-            Assert.Contains("AGBPage", phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4"));
+            Assert.Contains("AGBPage", phone.EnterPin());
             var screen = phone.Send("tap AcceptButton");
             Assert.Contains("LocationNameLabel: \"Kantine Nord\"", screen);
             Assert.Contains("AmountValueLabel: \"25.00 €\"", screen);
@@ -23,7 +21,7 @@ namespace meldaTo.Tests
 
             phone.Session.Dispose();
             phone.Start();
-            screen = phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4");
+            screen = phone.EnterPin();
             Assert.Contains("DashboardPage", screen);
             Assert.DoesNotContain("AGBPage", screen);
 

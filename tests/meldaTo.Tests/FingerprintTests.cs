@@ -8,9 +8,7 @@ namespace meldaTo.Tests
         public void FingerprintUnlocksUntilBiometricMaxBeforePinThenThePinIsAsked()
         {
             using var phone = new Phone(withServer: true);
-            phone.Start();
-            phone.Send("type EmailEntry demo@meldato.example", "type PasswordEntry Demo1234!", "tap LoginButton");
-            var screen = phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4", "tap Button_Ok");
+            var screen = phone.LoginAndCreatePin();
             Assert.Contains("Do you want to unlock meldaTo with your fingerprint?", screen);
             phone.Send("Yes", "tap AcceptButton");
 
@@ -25,7 +23,7 @@ namespace meldaTo.Tests
             screen = phone.Start();
             Assert.Contains("Enter your PIN to unlock", screen);
             Assert.DoesNotContain("[question]", screen);
-            Assert.Contains("DashboardPage", phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4"));
+            Assert.Contains("DashboardPage", phone.EnterPin());
 
             // a phone without a sensor: Settings offers no Biometric box
             screen = phone.Send("fingerprint off", "menu Settings");

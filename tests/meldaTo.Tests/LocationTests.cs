@@ -44,7 +44,7 @@ namespace meldaTo.Tests
             // the join refreshed the token; the next start still unlocks with the PIN
             phone.Session.Dispose();
             phone.Start();
-            Assert.Contains("LocationNameLabel: \"Kantine Nord\"", phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4"));
+            Assert.Contains("LocationNameLabel: \"Kantine Nord\"", phone.EnterPin());
 
             // a second location is added from the Locations page
             string AddFromLocations(string token)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using meldaTo.Classes.LocalDatabase;
 using Xamarin.Forms;
 using Xunit;
@@ -34,13 +35,23 @@ namespace meldaTo.Tests
             }
         }
 
-        // Logs in (the seeded demo user unless named), creates PIN 1234, declines the fingerprint
-        // and accepts the AGB: the dashboard is on the screen.
-        public string LoginToDashboard(string email = "demo@meldato.example", string password = "Demo1234!")
+        // Starts the app, logs in (the seeded demo user unless named) and creates PIN 1234: returns the screen after its OK.
+        public string LoginAndCreatePin(string email = "demo@meldato.example", string password = "Demo1234!")
         {
             Start();
             Send($"type EmailEntry {email}", $"type PasswordEntry {password}", "tap LoginButton");
-            Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_4", "tap Button_Ok", "No");
+            EnterPin();
+            return Send("tap Button_Ok");
+        }
+
+        // Taps the PIN's digits on the PIN screen: returns the screen after the last.
+        public string EnterPin(string pin = "1234") => Send(pin.Select(digit => "tap Button_" + digit).ToArray());
+
+        // Logs in, creates PIN 1234, declines the fingerprint and accepts the AGB: the dashboard is on the screen.
+        public string LoginToDashboard(string email = "demo@meldato.example", string password = "Demo1234!")
+        {
+            LoginAndCreatePin(email, password);
+            Send("No");
             var screen = Send("tap AcceptButton");
             Assert.Contains("DashboardPage", screen);
             return screen;

@@ -35,7 +35,7 @@ namespace meldaTo.Tests
             Assert.Contains("UserPinCodePage", screen);
             Assert.Contains("Enter your PIN to unlock", screen);
 
-            screen = phone.Send("tap Button_1", "tap Button_2", "tap Button_3", "tap Button_5");
+            screen = phone.EnterPin("1235");
             Assert.Contains("The PIN is wrong.", screen);
         }
 

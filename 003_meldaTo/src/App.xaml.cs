@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using bradalin.RESX;
 using meldaTo.Classes;
@@ -47,7 +48,7 @@ namespace meldaTo
 
             ServicePointConfiguration.SetUp();
 
-            currentUser = Database.GetFirstItemAsync().Result;
+            currentUser = Database.GetItemsAsync().Result.FirstOrDefault(user => user.LoggedIn);
             if (currentUser != null && currentUser.LoggedIn)
             {
                 MessagingCenter.Subscribe<UserPinCodePage, string>(this, "EnterPincode", EnterPincode);

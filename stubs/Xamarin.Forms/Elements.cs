@@ -66,6 +66,11 @@ namespace Xamarin.Forms
             set
             {
                 ReplaceBinding(nameof(BindingContext));
+                if (hasOwnContext && ReferenceEquals(bindingContext, value))
+                {
+                    // as in Forms, the same context again changes nothing
+                    return;
+                }
                 bindingContext = value;
                 hasOwnContext = true;
                 ContextChanged();

@@ -95,17 +95,24 @@ namespace meldaTo.Views
 
             if (action == "Ja")
             {
-                if (isNew)
+                try
                 {
-                    await ClientServiceClient.InsertVendingArticleMapping(machine, selectedArticle, this.selection);
-                    await Journal.AssignVendingArticle(machine, selectedArticle, this.selection);
+                    if (isNew)
+                    {
+                        await ClientServiceClient.InsertVendingArticleMapping(machine, selectedArticle, this.selection);
+                        await Journal.AssignVendingArticle(machine, selectedArticle, this.selection);
+                    }
+                    else
+                    {
+                        var currentAssignedArticle = vending.VendingArticles.Where(x => x.Id == mapping.VendingArticleId).FirstOrDefault();
+                        await Journal.OverwriteVendingArticleAssignment(machine, currentAssignedArticle, selectedArticle, this.selection);
+                            mapping.VendingArticleId = selectedArticle.Id;
+                            await ClientServiceClient.UpdateVendingArticleMapping(mapping);
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    var currentAssignedArticle = vending.VendingArticles.Where(x => x.Id == mapping.VendingArticleId).FirstOrDefault();
-                    await Journal.OverwriteVendingArticleAssignment(machine, currentAssignedArticle, selectedArticle, this.selection);
-                        mapping.VendingArticleId = selectedArticle.Id;
-                        await ClientServiceClient.UpdateVendingArticleMapping(mapping);
+                    await DisplayAlert(bradalin.RESX.AppResources.Exception, ex.Message, "Ok");
                 }
             }
 

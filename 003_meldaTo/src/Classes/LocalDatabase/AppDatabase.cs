@@ -27,11 +27,6 @@ namespace meldaTo.Classes.LocalDatabase
             return database.Table<UserSettings>().Where(i => i.UserService_UserId == userId).FirstOrDefaultAsync();
         }
 
-        public Task<UserSettings> GetFirstItemAsync()
-        {
-            return database.Table<UserSettings>().FirstOrDefaultAsync();
-        }
-
         public Task<List<BiometricSettings>> GetBioItemsAsync()
         {
             return database.Table<BiometricSettings>().ToListAsync();

@@ -58,6 +58,9 @@ namespace meldaTo.Classes
         private static IDevice maxiPlate;
         private static ICharacteristic characteristic;
         private static ICharacteristic writeCharacteristic;
+        private static EventHandler<DeviceEventArgs> deviceConnected;
+        private static EventHandler<DeviceEventArgs> deviceDisconnected;
+        private static EventHandler<DeviceErrorEventArgs> deviceConnectionLost;
 
 
         //Bluetooth Communications
@@ -147,7 +150,7 @@ namespace meldaTo.Classes
             {
                 try
                 {
-                    adapter.DeviceConnected += async (object s, DeviceEventArgs e) =>
+                    adapter.DeviceConnected += deviceConnected = async (object s, DeviceEventArgs e) =>
                     {
                         LogBLEConsole("DEVICE CONNECTED EVENT: Device = " + e.Device.Name);
 
@@ -165,12 +168,12 @@ namespace meldaTo.Classes
                         appDataSent = true;
                     };
 
-                    adapter.DeviceDisconnected += (object s, DeviceEventArgs e) =>
+                    adapter.DeviceDisconnected += deviceDisconnected = (object s, DeviceEventArgs e) =>
                     {
                         LogBLEConsole("DEVICE DISCONNECTED EVENT: Device = " + e.Device.Name);
                     };
 
-                    adapter.DeviceConnectionLost += (object s, DeviceErrorEventArgs e) =>
+                    adapter.DeviceConnectionLost += deviceConnectionLost = (object s, DeviceErrorEventArgs e) =>
                     {
                         LogBLEConsole("DEVICE CONNECTION_LOST EVENT: Device = " + e.Device.Name);
                     };
@@ -271,6 +274,10 @@ namespace meldaTo.Classes
             connectionIdleTimer.Elapsed -= ConnectionIdleTimer_Elapsed;
             connectionIdleTimer.Stop();
 
+            adapter.DeviceConnected -= deviceConnected;
+            adapter.DeviceDisconnected -= deviceDisconnected;
+            adapter.DeviceConnectionLost -= deviceConnectionLost;
+
             try
             {
                 fp.FrameDetected -= Fp_FrameDetected;
@@ -320,6 +327,7 @@ namespace meldaTo.Classes
 
         private static void ConnectedSuccessfully()
         {
+            connectionIdleTimer.Elapsed -= ConnectionIdleTimer_Elapsed;
             connectionIdleTimer.Elapsed += ConnectionIdleTimer_Elapsed;
             connectionIdleTimer.Start();
 
@@ -330,11 +338,13 @@ namespace meldaTo.Classes
         {
             deviceList = new List<IDevice>();
             adapter.ScanTimeout = scanTimeout * 1000;
-            adapter.DeviceDiscovered += (s, a) =>
+            EventHandler<DeviceEventArgs> discovered = (s, a) =>
             {
                 deviceList.Add(a.Device);
             };
+            adapter.DeviceDiscovered += discovered;
             await adapter.StartScanningForDevicesAsync();
+            adapter.DeviceDiscovered -= discovered;
             ScanComplete(null, new ScanCompleteEventArgs { FoundDeviceCount = deviceList.Count, Devices = deviceList });
         }
 
@@ -422,7 +432,7 @@ namespace meldaTo.Classes
             adapter.ScanMode = ScanMode.LowLatency;
             deviceList = new List<IDevice>();
 
-            adapter.DeviceDiscovered += async (s, a) =>
+            EventHandler<DeviceEventArgs> discovered = async (s, a) =>
             {
                 deviceList.Add(a.Device);
                 if (a.Device.Name == deviceName)
@@ -430,10 +440,12 @@ namespace meldaTo.Classes
                     await adapter.StopScanningForDevicesAsync();
                 }
             };
+            adapter.DeviceDiscovered += discovered;
 
             adapter.ScanTimeoutElapsed += Adapter_ScanTimeoutElapsed;
 
             await adapter.StartScanningForDevicesAsync(allowDuplicatesKey: true);
+            adapter.DeviceDiscovered -= discovered;
 
             IDevice maxi = deviceList.Where(x => x.Name == deviceName).FirstOrDefault();
 

@@ -721,6 +721,7 @@ namespace meldaTo.Views
                 }
                 else
                 {
+                    machineNumber = 0;
                     var action = await DisplayActionSheet(AppResources.SelectVendingConnect, AppResources.Cancel, null,
                         AppResources.ScanQRCode, AppResources.EnterMachineNumberTitle);
 
@@ -828,26 +829,32 @@ namespace meldaTo.Views
             var vm = App.MemoryObjects.vendingBaseData.VendingMachines.Where(x => x.MachineNumber == machineNumber).FirstOrDefault();
             if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECTING && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
-                VendingNotConnectedLabel.IsVisible = false;
-                SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTING);
-                VendingCancelButton.IsVisible = true;
-                VendingStatusLabel.IsVisible = true;
-                isVendingConnecting = true;
-                VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECT, vm.MachineName);
-                
-                if (useTrainingMode)
+                MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECT + " (TRAINING)", vm.MachineName);
-                }
+                    VendingNotConnectedLabel.IsVisible = false;
+                    SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTING);
+                    VendingCancelButton.IsVisible = true;
+                    VendingStatusLabel.IsVisible = true;
+                    isVendingConnecting = true;
+                    VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECT, vm.MachineName);
+                
+                    if (useTrainingMode)
+                    {
+                        VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECT + " (TRAINING)", vm.MachineName);
+                    }
+                });
             }
 
             if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECTED && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
-                VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECTED);
-                if (useTrainingMode)
+                MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECTED + " (TRAINING)");
-                }
+                    VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECTED);
+                    if (useTrainingMode)
+                    {
+                        VendingStatusLabel.Text = String.Format(AppResources.VendingState_CONNECTED + " (TRAINING)");
+                    }
+                });
                 
             }
             if (e.VendingConnectionState == VendingConnectionStateEnum.CONNECT_FAILED && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
@@ -861,7 +868,7 @@ namespace meldaTo.Views
 
             if (e.VendingConnectionState == VendingConnectionStateEnum.SALDO_SENT && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
-                SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTED);
+                MainThread.BeginInvokeOnMainThread(() => SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTED));
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
                     VendingStatusLabel.IsVisible = false;

@@ -35,6 +35,7 @@ namespace meldaTo.Views
         private void Ble_ScanComplete(object sender, ScanCompleteEventArgs e)
         {
             Console.WriteLine("!!!!!!!! BLE SCAN finished !!!!!!!!!!!!!");
+            BLE.ScanComplete -= Ble_ScanComplete;
             BLEScanButton.IsEnabled = true;
             ScanActivityIndicator.IsVisible = false;
             ScanActivityIndicator.IsRunning = false;

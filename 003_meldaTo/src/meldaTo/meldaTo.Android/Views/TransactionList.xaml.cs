@@ -14,6 +14,7 @@ namespace meldaTo.Views
         public ObservableCollection<TransactionsListViewModel> ViewTransactions { get; private set; }
         private int lastPage = 0;
         private int maxPage = 0;
+        private bool isLoadingItems = false;
 
         private readonly Dictionary<string, string> GermanDayOfWeek = new Dictionary<string, string>
         {
@@ -106,9 +107,11 @@ namespace meldaTo.Views
             TransactionsListViewModel lastItem = ViewTransactions.LastOrDefault();
             if (e.Item == lastItem)
             {
-                if (lastPage + 1 <= maxPage)
+                if (lastPage + 1 <= maxPage && !isLoadingItems)
                 {
+                    isLoadingItems = true;
                     await LoadItems(lastPage + 1);
+                    isLoadingItems = false;
                 }
             }
         }

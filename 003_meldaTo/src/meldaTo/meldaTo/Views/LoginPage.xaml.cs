@@ -147,7 +147,7 @@ namespace meldaTo.Views
                             RefreshToken = UserServiceClient.RefreshToken
                         });
 
-                    var currentUser = await App.Database.GetFirstItemAsync();
+                    var currentUser = await App.Database.GetItemAsync(user.Id.ToString());
                     App.currentUser = currentUser;
 
                     MessagingCenter.Unsubscribe<UserPinCodePage, string>(this, "CreatePincode");
@@ -161,7 +161,7 @@ namespace meldaTo.Views
             }
             else
             {
-                var currentUser = await App.Database.GetFirstItemAsync();
+                var currentUser = tmpUser;
                 App.currentUser = currentUser;
                 App.currentUser.LoggedIn = true;
                 App.currentUser.RefreshToken = UserServiceClient.RefreshToken;
@@ -256,7 +256,7 @@ namespace meldaTo.Views
                             LoggedIn = true
                         });
 
-                    var currentUser = await App.Database.GetFirstItemAsync();
+                    var currentUser = await App.Database.GetItemAsync(user.Id.ToString());
                     App.currentUser = currentUser;
 
                     MessagingCenter.Unsubscribe<UserPinCodePage, string>(this, "CreatePincode");
@@ -270,7 +270,7 @@ namespace meldaTo.Views
             }
             else
             {
-                var currentUser = await App.Database.GetFirstItemAsync();
+                var currentUser = tmpUser;
                 App.currentUser = currentUser;
                 App.currentUser.LoggedIn = true;
                 App.currentUser.RefreshToken = UserServiceClient.RefreshToken;

@@ -110,39 +110,47 @@ namespace meldaTo.Views
 
             catch (Exception)
             {
-                var response = await UserServiceClient.RegisterUser
-                (
-                    new RegisterModel
-                    {
-                        Email = email,
-                        FirstName = firstName,
-                        LastName = lastName,
-                        Password = password,
-                        NeedEmailConfirmation = true,
-                        NameIdentifier = nameIdentifier
-                    }
-                );
-
-
-                if (!response.succeeded)
+                try
                 {
-                    var message = "";
+                    var response = await UserServiceClient.RegisterUser
+                    (
+                        new RegisterModel
+                        {
+                            Email = email,
+                            FirstName = firstName,
+                            LastName = lastName,
+                            Password = password,
+                            NeedEmailConfirmation = true,
+                            NameIdentifier = nameIdentifier
+                        }
+                    );
 
-                    foreach (var item in response.errors)
+
+                    if (!response.succeeded)
                     {
-                        message = message + item.description + Environment.NewLine + Environment.NewLine;
+                        var message = "";
+
+                        foreach (var item in response.errors)
+                        {
+                            message = message + item.description + Environment.NewLine + Environment.NewLine;
+                        }
+
+                        await DisplayAlert("Errors", message, "Ok");
+                        PasswordEntry.Text = "";
+                        ConfirmPasswordEntry.Text = "";
+                        PasswordEntry.Focus();
+                        return;
                     }
 
-                    await DisplayAlert("Errors", message, "Ok");
-                    PasswordEntry.Text = "";
-                    ConfirmPasswordEntry.Text = "";
-                    PasswordEntry.Focus();
-                    return;
+                    else
+                    {
+                        await DisplayAlert(AppResources.Success, AppResources.UserSuccessfullyCreated, "Ok");
+                    }
                 }
-
-                else
+                catch (Exception ex)
                 {
-                    await DisplayAlert(AppResources.Success, AppResources.UserSuccessfullyCreated, "Ok");
+                    await DisplayAlert(AppResources.Exception, ex.Message, "Ok");
+                    return;
                 }
             }
 

@@ -30,7 +30,7 @@ public partial class SettingsPage : ContentPage
         await App.Database.SaveItemAsync(new Classes.LocalDatabase.BiometricSettings
         {
             Id = settings[0].Id,
-            UserSettings_Id = settings[0].Id,
+            UserSettings_Id = settings[0].UserSettings_Id,
             NoOfBiometricsLogin = settings[0].NoOfBiometricsLogin,
             Biometric_Activated = Biometric.IsChecked,
             BiometricActivation_Answer = true

@@ -122,6 +122,7 @@ static public class ClientServiceClient
             }
             catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         }
 
@@ -133,6 +134,7 @@ static public class ClientServiceClient
             }
             catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
         }
 
@@ -445,7 +447,10 @@ static public class ClientServiceClient
                 {
                     purse = null;
                 }
-                    
+                else
+                {
+                    throw new Exception(ex.Message);
+                }
             }
             catch (Exception ex)
             {

@@ -41,7 +41,10 @@ namespace meldaTo.Classes
                 {
                     paymentProviderSettings = null;
                 }
-
+                else
+                {
+                    throw;
+                }
             }
 
             return paymentProviderSettings;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -57,7 +58,8 @@ namespace meldaTo.Classes
                 X509Chain chain,
                 SslPolicyErrors sslPolicyErrors)
         {
-            return sslPolicyErrors == SslPolicyErrors.None;
+            return sslPolicyErrors == SslPolicyErrors.None
+                && SupportedFingerprints?.Payload?.Any(p => string.Equals(p.Thumbprint, certificate.GetCertHashString(), StringComparison.OrdinalIgnoreCase)) == true;
         }
     }
 }

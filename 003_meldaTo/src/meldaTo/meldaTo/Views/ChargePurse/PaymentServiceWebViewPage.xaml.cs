@@ -65,7 +65,7 @@ namespace meldaTo.Views.ChargePurse
                             int numModals = Application.Current.MainPage.Navigation.ModalStack.Count;
                             for (var currModal = 0; currModal < numModals; currModal++)
                             {
-                                await Application.Current.MainPage.Navigation.PopModalAsync(false);
+                                await Device.InvokeOnMainThreadAsync(() => Application.Current.MainPage.Navigation.PopModalAsync(false));
                             }
                         }
                         catch (Exception)
@@ -75,7 +75,7 @@ namespace meldaTo.Views.ChargePurse
                 }
                 catch (Exception ex)
                 {
-                    await DisplayAlert(bradalin.RESX.AppResources.Exception, ex.Message, "Ok");
+                    await Device.InvokeOnMainThreadAsync(() => DisplayAlert(bradalin.RESX.AppResources.Exception, ex.Message, "Ok"));
                 }
             });
 
@@ -110,7 +110,7 @@ namespace meldaTo.Views.ChargePurse
                         try
                         {
                             App.ConsoleLog("Close modal " + currModal.ToString(), "");
-                            await Application.Current.MainPage.Navigation.PopModalAsync(false);
+                            await Device.InvokeOnMainThreadAsync(() => Application.Current.MainPage.Navigation.PopModalAsync(false));
                             App.ConsoleLog("Modal closed! " + currModal.ToString(), "");
 
                         }
@@ -187,9 +187,17 @@ namespace meldaTo.Views.ChargePurse
             }
         }
 
-        protected override void OnDisappearing()
+        protected override async void OnDisappearing()
         {
             App.ConsoleLog("OnDisappearing", "");
+            try
+            {
+                await hubConnection.StopAsync();
+            }
+            catch (Exception ex)
+            {
+                App.ConsoleLog("[PaymentServiceWebView - OnDisappearing] EXECEPTION: " + ex.ToString(), "");
+            }
         }
 
         async void CancelButton_Clicked(Object sender, EventArgs e)

@@ -291,6 +291,12 @@ namespace meldaTo.Classes
                     byte[] cmacGen = new EvisCrypt().AESCMAC(StaticValues.EvisCommunicationKey, decryptedFrameModel.decryptedPayload, EvisCrypt.CMAC_Length.Length_8);
                     string reaCmac = BitConverter.ToString(cmacGen);
                     string recCmac = BitConverter.ToString(decryptedFrameModel.cmac);
+                    if (reaCmac != recCmac)
+                    {
+                        LogEvisFrameProtocolConsole("CMAC Error! received " + recCmac + " calculated " + reaCmac);
+                        tempBuffer = new List<byte>();
+                        return;
+                    }
                 }
 
                 FrameProtocolDetectdEventArgs frameArgs = new FrameProtocolDetectdEventArgs()

@@ -27,7 +27,6 @@ namespace meldaTo.Views
 
             InitializeComponent();
             BindingContext = this;
-            App.fireAlert += App_fireAlert;
 
             if(alertMessage != null)
             {
@@ -37,6 +36,7 @@ namespace meldaTo.Views
 
         protected override void OnAppearing()
         {
+            App.fireAlert += App_fireAlert;
             var biodatas = App.Database.GetBioItemsAsync().Result;
 
             if(biodatas.ToArray().Length > 0)
@@ -55,6 +55,11 @@ namespace meldaTo.Views
             }
         }
 
+        protected override void OnDisappearing()
+        {
+            App.fireAlert -= App_fireAlert;
+        }
+
         async void BiometricAuth()
         {
             if (!await Plugin.Fingerprint.CrossFingerprint.Current.IsAvailableAsync(false)) return;
@@ -68,14 +73,14 @@ namespace meldaTo.Views
 
                 Navigation.PushModalAsync(new meldaTo.Views.Popups.GenericHourglass("Login ..."), false);
 
-                MessagingCenter.Send<UserPinCodePage, string>(this, "EnterPincode", userdatas[0].UnlockPin);
+                MessagingCenter.Send<UserPinCodePage, string>(this, "EnterPincode", userdatas.Find(user => user.LoggedIn).UnlockPin);
 
                 var biodatas = App.Database.GetBioItemsAsync().Result;
 
                 await App.Database.SaveItemAsync(new Classes.LocalDatabase.BiometricSettings
                 {
                     Id                  = biodatas[0].Id,
-                    UserSettings_Id     = biodatas[0].Id,
+                    UserSettings_Id     = biodatas[0].UserSettings_Id,
                     NoOfBiometricsLogin = biodatas[0].NoOfBiometricsLogin + 1,
                     Biometric_Activated = biodatas[0].Biometric_Activated,
                     BiometricActivation_Answer = true,
@@ -95,7 +100,7 @@ namespace meldaTo.Views
             await App.Database.SaveItemAsync(new Classes.LocalDatabase.BiometricSettings
             {
                 Id = biodatas[0].Id,
-                UserSettings_Id = biodatas[0].Id,
+                UserSettings_Id = biodatas[0].UserSettings_Id,
                 NoOfBiometricsLogin = 0,
                 Biometric_Activated = biodatas[0].Biometric_Activated,
                 BiometricActivation_Answer = true,

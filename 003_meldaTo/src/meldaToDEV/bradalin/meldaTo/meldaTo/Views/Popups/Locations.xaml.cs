@@ -27,7 +27,7 @@ namespace meldaTo.Views.Popups
         protected override void OnDisappearing()
         {
             LocationList = new System.Collections.ObjectModel.ObservableCollection<LocationListViewModel>();
-            BindingContext = this;
+            BindingContext = null;
         }
         
         private async Task LoadItems()

@@ -7,7 +7,7 @@ namespace meldaTo.Tests
     public class AccountFormTests
     {
         [Fact]
-        public void CreateAccountAnswersEmptyAndMismatchedPasswordsAndATakenEmail()
+        public void CreateAccountAnswersEmptyAndMismatchedPasswordsATakenEmailAndAnUnreachableService()
         {
             using var phone = new Phone(withServer: true);
             phone.Start();
@@ -19,6 +19,13 @@ namespace meldaTo.Tests
             phone.Send("Ok", "type PasswordEntry secret12", "type ConfirmPasswordEntry secret12");
             Assert.Contains("Email 'demo@meldato.example' is already taken.", phone.Send("tap RegisterButton"));
             Assert.Single(phone.Server.Store.Data.Users);
+
+            // the request and its retry both fail: an alert, and the form stays
+            phone.Server.App.StopAsync().Wait();
+            phone.Send("Ok", "type PasswordEntry secret12", "type ConfirmPasswordEntry secret12");
+            var screen = phone.Send("tap RegisterButton");
+            Assert.Contains("[alert]", screen);
+            Assert.Contains("RegisterPage", phone.Send("Ok"));
         }
 
         [Fact]

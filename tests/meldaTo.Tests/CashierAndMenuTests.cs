@@ -86,9 +86,16 @@ namespace meldaTo.Tests
         {
             using var phone = new Phone(withServer: true);
             phone.LoginToDashboard();
+            // a charge page that was cancelled no longer listens: the page opened next stays
+            phone.Send("menu Charge purse", "tap CancelButton", "menu Settings");
+            Post($"/payment/provider/complete-charge?purseUUID={DemoPurse}&amount=1000");
+            System.Threading.Thread.Sleep(1000);
+            Assert.Contains("SettingsPage", phone.Send("show"));
+            phone.Send("tap GridGestureRecognizer");
+
             Assert.Contains("Payment pending: not paid.", phone.Send("menu Charge purse"));
             Post($"/payment/provider/complete-charge?purseUUID={DemoPurse}&amount=1000");
-            Assert.Contains("AmountValueLabel: \"35.00 €\"", phone.Send("wait 35.00 €"));
+            Assert.Contains("AmountValueLabel: \"45.00 €\"", phone.Send("wait 45.00 €"));
 
             Assert.Contains("registration pending: not registered", phone.Send("menu Register payment method"));
             phone.Server.Store.Location(1).AllowLoading = false;

@@ -57,7 +57,7 @@ namespace meldaTo.Tests
         }
 
         [Fact]
-        public void AnEncryptedFrameDecryptsWithTheLastIvTakingTheSecondBlockOfALongerOne()
+        public void AnEncryptedFrameDecryptsWithTheLastIvTakingTheSecondBlockOfALongerOneAndIsDroppedWithAWrongCmac()
         {
             var key = Hex("00112233445566778899AABBCCDDEEFF");
             var crypt = new EvisCrypt(key);
@@ -74,6 +74,15 @@ namespace meldaTo.Tests
             Assert.Equal(payload, model.decryptedPayload);
             Assert.Equal(cipher, model.encryptedPayload);
             Assert.Equal(crypt.AESCMAC(key, payload, EvisCrypt.CMAC_Length.Length_8), model.cmac);
+
+            var fp = new EvisFrameProtocol();
+            var detected = new List<FrameProtocolDetectdEventArgs>();
+            fp.FrameDetected += (s, e) => detected.Add(e);
+            fp.DetectFrame(fp.AddCharacterStuffingToFrame(fp.AddCRCtoFrame(body)));
+            Assert.Equal(payload, Assert.Single(detected).decryptedPayload);
+            body[body.Length - 4] ^= 0x01;
+            fp.DetectFrame(fp.AddCharacterStuffingToFrame(fp.AddCRCtoFrame(body)));
+            Assert.Single(detected);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Linq;
 using meldaTo.Views;
 using meldaTo.Views.Popups;
 using Xamarin.Forms;
@@ -14,12 +15,18 @@ namespace meldaTo.Tests
             using var phone = new Phone(withServer: true);
             phone.LoginToDashboard();
 
-            Device.BeginInvokeOnMainThread(() => Shell.Current.Navigation.PushModalAsync(new Locations()));
+            var locations = new Locations();
+            Device.BeginInvokeOnMainThread(() => Shell.Current.Navigation.PushModalAsync(locations));
             var screen = phone.Send("show");
             Assert.Contains("Choose location", screen);
             Assert.Contains("\"Kantine Nord\"", screen);
             Assert.Contains("\"25.00 €\"", screen);
             Assert.Contains("DashboardPage", phone.Send("tap CancelButton"));
+            // shown again, it lists the purse as it is now
+            phone.Server.Store.Data.Purses.Single(p => p.Id == 1).Balance = 2000;
+            Device.BeginInvokeOnMainThread(() => Shell.Current.Navigation.PushModalAsync(locations));
+            Assert.Contains("\"20.00 €\"", phone.Send("show"));
+            phone.Send("tap CancelButton");
 
             Device.BeginInvokeOnMainThread(() => Shell.Current.Navigation.PushModalAsync(new RfidCards()));
             screen = phone.Send("show");

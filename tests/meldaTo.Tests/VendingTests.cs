@@ -59,6 +59,8 @@ namespace meldaTo.Tests
             screen = phone.Send("tap VendingCancel");
             Assert.Contains("VendingNotConnectedLabel", screen);
             Assert.Contains("no vending machine reader is connected", phone.Send("vend 1 150"));
+            // a cancelled number prompt connects to no machine, not to the last one
+            Assert.Contains("VendingStatusCircle: red", phone.Send("tap Vending", "Machine number", "Cancel"));
 
             phone.Server.Store.Data.VendingMachines[0].ConnectionIdleTimeout = 2;
             phone.Send("tap Vending", "Machine number", "type 10000001", "wait connected since");
@@ -108,7 +110,17 @@ namespace meldaTo.Tests
             phone.Send("Ja");
             Assert.Contains(mappings, m => m.VendingMachineId == 1 && m.Selection == 7 && m.VendingArticleId == 4);
 
+            // the mapping is gone on the server: the overwrite fails with an alert
             phone.Send("vend 7 150", "wait VendingArticleTraining");
+            lock (phone.Server.Store.Gate)
+            {
+                mappings.RemoveAll(m => m.VendingMachineId == 1 && m.Selection == 7);
+            }
+            phone.Send("select ArticleListView 3");
+            Assert.Contains("404", phone.Send("Ja"));
+            Assert.DoesNotContain(mappings, m => m.VendingMachineId == 1 && m.Selection == 7);
+
+            phone.Send("Ok", "vend 7 150", "wait VendingArticleTraining");
             Assert.Contains("ArticleListView: 1 items", phone.Send("type FilterTextbox Cappu"));
             phone.Send("tap AddArticleButton");
             Assert.Contains("Da ist was Schief gelaufen!", phone.Send("type Tee"));
@@ -119,10 +131,16 @@ namespace meldaTo.Tests
             Assert.Contains(phone.Server.Store.Data.VendingArticles, a => a.Plu == "3001" && a.Name == "Tee");
 
             phone.Send("tap CancelButton", "tap VendingCancel");
-            System.Threading.SpinWait.SpinUntil(() => phone.Server.Store.Records.Count(r => r.Kind == "Journal") == 8, 3000);
+            System.Threading.SpinWait.SpinUntil(() => phone.Server.Store.Records.Count(r => r.Kind == "Journal") == 10, 3000);
             var journal = phone.Server.Store.Records.Where(r => r.Kind == "Journal").Select(r => ((JournalEntry)r.Data).Title).ToList();
             Assert.Equal(new[] { "Training Start", "Training Product Sale", "Assign Article", "Training Product Sale", "Overwrite Assign Article",
-                "Training Product Sale", "Create Article", "Training Finish" }, journal);
+                "Training Product Sale", "Overwrite Assign Article", "Training Product Sale", "Create Article", "Training Finish" }, journal);
+
+            // after the training sales sent the card data again, a plain connection keeps its own idle time
+            phone.Server.Store.Data.VendingMachines[0].ConnectionIdleTimeout = 6;
+            phone.Send("tap Vending", "Machine number", "type 10000001", "No", "wait connected since");
+            System.Threading.Thread.Sleep(3000);
+            Assert.Contains("VendingStatusCircle: green", phone.Send("show"));
         }
 
         [Fact]
@@ -137,6 +155,9 @@ namespace meldaTo.Tests
             Assert.Contains("FoundDeviceCount: 2", screen);
             Assert.Contains("EVIS-10000001", screen);
             Assert.Contains("EVIS-20000002", screen);
+            // a second scan lists each reader once, in one alert
+            Assert.Contains("FoundDeviceCount: 2", phone.Send("OK", "tap BLEScanButton"));
+            Assert.DoesNotContain("[alert]", phone.Send("OK"));
         }
 
         [Fact]

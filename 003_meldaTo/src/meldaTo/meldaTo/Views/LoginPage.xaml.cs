@@ -101,9 +101,11 @@ namespace meldaTo.Views
             Application.Current.Properties["LastUsername"] = username;
             await Application.Current.SavePropertiesAsync();
 
+            UserModel user;
             try
             {
                 await UserServiceClient.AuthenticateWithIdentityServer(username, password);
+                user = await UserServiceClient.GetUserDetails();
             }
             catch (Exception ex)
             {
@@ -112,8 +114,6 @@ namespace meldaTo.Views
                 LoginActivity(isBusy: false);
                 return;
             }
-
-            UserModel user= await UserServiceClient.GetUserDetails();
 
             // Store user credentials in local database to enable biometric authentication
             var userCredentials = new UserCredentials()
@@ -211,6 +211,7 @@ namespace meldaTo.Views
             LoginActivity(isBusy: true);
 
             // trigger sign-in from web page
+            UserModel user;
             try
             {
                 var token = await UserServiceClient.AuthenticateWithIdentityServerByGoogle();
@@ -220,6 +221,9 @@ namespace meldaTo.Views
                     LoginActivity(isBusy: false);
                     return;
                 }
+
+                // get user details
+                user = await UserServiceClient.GetUserDetails();
             }
             catch (Exception ex)
             {
@@ -228,9 +232,6 @@ namespace meldaTo.Views
                 LoginActivity(isBusy: false);
                 return;
             }
-
-            // get user details
-            UserModel user= await UserServiceClient.GetUserDetails();
 
             // Check if user already exist in sqllite
             var tmpUser = await App.Database.GetItemAsync(user.Id.ToString());

@@ -39,9 +39,8 @@ namespace meldaTo.Tests
             phone.LoginToDashboard();
             phone.Send("menu Logout");
             phone.Server.Store.Data.Users.Add(new meldaTo.Server.User { Id = Guid.NewGuid(), UserName = "neu@example.com", Email = "neu@example.com", Password = "secret12" });
-            phone.Send("type EmailEntry neu@example.com", "type PasswordEntry secret12", "tap LoginButton");
-            phone.EnterPin();
-            var screen = phone.Send("tap Button_Ok", "tap AcceptButton");
+            phone.LoginOnScreenAndCreatePin("neu@example.com", "secret12");
+            var screen = phone.Send("tap AcceptButton");
             Assert.Contains("AddLocationLinkButton", screen);
             Assert.DoesNotContain("Kantine Nord", screen);
 
@@ -51,9 +50,8 @@ namespace meldaTo.Tests
 
             // the second user deletes the account; the first comes back and switches the fingerprint on in Settings
             phone.Send("menu Settings", "tap DeleteUserAccountButton", "Yes", "Ok");
-            phone.Send("type EmailEntry demo@meldato.example", "type PasswordEntry Demo1234!", "tap LoginButton");
-            phone.EnterPin();
-            phone.Send("tap Button_Ok", "No", "menu Settings", "check Biometric");
+            phone.LoginOnScreenAndCreatePin();
+            phone.Send("No", "menu Settings", "check Biometric");
             var user = Assert.Single(phone.Database.GetItemsAsync().Result);
             var biometric = Assert.Single(phone.Database.GetBioItemsAsync().Result);
             Assert.True(biometric.Biometric_Activated);

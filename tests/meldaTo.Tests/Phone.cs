@@ -39,6 +39,12 @@ namespace meldaTo.Tests
         public string LoginAndCreatePin(string email = "demo@meldato.example", string password = "Demo1234!")
         {
             Start();
+            return LoginOnScreenAndCreatePin(email, password);
+        }
+
+        // On the login screen: logs in and creates PIN 1234: returns the screen after its OK.
+        public string LoginOnScreenAndCreatePin(string email = "demo@meldato.example", string password = "Demo1234!")
+        {
             Send($"type EmailEntry {email}", $"type PasswordEntry {password}", "tap LoginButton");
             EnterPin();
             return Send("tap Button_Ok");

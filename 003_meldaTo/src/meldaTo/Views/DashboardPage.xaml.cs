@@ -868,9 +868,9 @@ namespace meldaTo.Views
 
             if (e.VendingConnectionState == VendingConnectionStateEnum.SALDO_SENT && e.VendingConnectionError == VendingConnectionErrorEnum.NO_ERROR)
             {
-                MainThread.BeginInvokeOnMainThread(() => SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTED));
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
+                    SetVendingStatusCircle(Color.Green, CircleAnimationType.CONNECTED);
                     VendingStatusLabel.IsVisible = false;
                     connectionStarted = System.DateTime.Now;
                     isVendingConnected = true;

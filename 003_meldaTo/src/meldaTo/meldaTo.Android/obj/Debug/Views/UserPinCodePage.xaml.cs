@@ -69,11 +69,9 @@ namespace meldaTo.Views
 
             if (result.Authenticated)
             {
-                var userdatas = App.Database.GetItemsAsync().Result;
-
                 Navigation.PushModalAsync(new meldaTo.Views.Popups.GenericHourglass("Login ..."), false);
 
-                MessagingCenter.Send<UserPinCodePage, string>(this, "EnterPincode", userdatas.Find(user => user.LoggedIn).UnlockPin);
+                MessagingCenter.Send<UserPinCodePage, string>(this, "EnterPincode", App.currentUser.UnlockPin);
 
                 var biodatas = App.Database.GetBioItemsAsync().Result;
 

@@ -88,6 +88,7 @@ namespace Xamarin.Forms
     public sealed class ConsoleSession : IDisposable
     {
         readonly StringBuilder text = new StringBuilder();
+        readonly StringWriter writer;
         readonly MainLoop loop;
         readonly Thread thread;
 
@@ -96,7 +97,8 @@ namespace Xamarin.Forms
             Dialogs.Reset();
             Application.Nav.Reset();
             MessagingCenter.Reset();
-            loop = new MainLoop(new StringWriter(text), false);
+            writer = new StringWriter(text);
+            loop = new MainLoop(writer, false);
             thread = new Thread(() => loop.Run(launch));
             thread.IsBackground = true;
         }
@@ -117,7 +119,7 @@ namespace Xamarin.Forms
         {
             get
             {
-                lock (text)
+                lock (writer)
                 {
                     return text.ToString();
                 }
@@ -128,7 +130,7 @@ namespace Xamarin.Forms
         public string Send(string command)
         {
             int start;
-            lock (text)
+            lock (writer)
             {
                 start = text.Length;
             }
@@ -138,7 +140,7 @@ namespace Xamarin.Forms
             }
             loop.AddLine(command);
             loop.WaitDone(Timeout);
-            lock (text)
+            lock (writer)
             {
                 return text.ToString(start, text.Length - start);
             }

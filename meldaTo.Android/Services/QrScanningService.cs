@@ -16,7 +16,6 @@ namespace meldaTo.Droid.Services
 
         public async Task<string> ScanAsync(string topText, string bottomText)
         {
-            var optionsDefault = new MobileBarcodeScanningOptions();
             var optionsCustom = new MobileBarcodeScanningOptions();
 
             var scanner = new MobileBarcodeScanner()

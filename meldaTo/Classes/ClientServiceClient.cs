@@ -105,8 +105,7 @@ static public class ClientServiceClient
         {
             try
             {		
-                var response = await clientCrud.VendingArticlesPostAsync(article).ConfigureAwait(false);
-                return response;
+                return await clientCrud.VendingArticlesPostAsync(article).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -118,7 +117,7 @@ static public class ClientServiceClient
         {
             try
             {
-                var response = await clientCrud.VendingMachineArticleMappingsPostAsync(new VendingMachineArticleMapping{Selection=selection, VendingArticleId=article.Id, VendingMachineId=machine.Id}).ConfigureAwait(false);
+                await clientCrud.VendingMachineArticleMappingsPostAsync(new VendingMachineArticleMapping{Selection=selection, VendingArticleId=article.Id, VendingMachineId=machine.Id}).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -142,7 +141,7 @@ static public class ClientServiceClient
         {
             try
             {
-                var journalRes = await clientCrud.JournalEntriesPostAsync(new JournalEntry{ 
+                await clientCrud.JournalEntriesPostAsync(new JournalEntry{ 
                     EventDate = DateTime.Now,
                     EventType = journalRequest.EventType,
                     PurseUUID = journalRequest.PurseUUID,
@@ -161,8 +160,7 @@ static public class ClientServiceClient
 
         public static async Task<VendingBaseDataResponse> GetVendingBaseData()
         {
-            var response = await client.GetVendingBaseDataAsync().ConfigureAwait(false);
-            return response;
+            return await client.GetVendingBaseDataAsync().ConfigureAwait(false);
         }
 
         public static async Task<PaymentDoneNotificationModel> SendVendingTransaction(VendingMachine machine, VendingArticle article, int machineNumber, int selection, int amount, Guid purseUUID)
@@ -234,13 +232,7 @@ static public class ClientServiceClient
 
         public static async Task<Currency> GetCurrency(long currencyId)
         {
-            var currency = new Currency();
-
-
-            currency = await clientCrud.CurrenciesGetAsync(currencyId).ConfigureAwait(false);
-
-            return currency;
-
+            return await clientCrud.CurrenciesGetAsync(currencyId).ConfigureAwait(false);
         }
         public static async Task<PurseInvitationResponse> ResolvePurseInvitationQrCode(String qrValue)
         {
@@ -388,22 +380,18 @@ static public class ClientServiceClient
         public static async Task<Purse> CreatePurseFromTemplate(PurseTemplate template, string description, string name, System.Collections.Generic.ICollection<ExternalCardNumber> externalCardNumbers)
         {
 
-            var response = await client.CreatePurseByTemplateAsync(template.Uuid, new CreatePurseByTemplateRequest
+            return await client.CreatePurseByTemplateAsync(template.Uuid, new CreatePurseByTemplateRequest
             {
                 UserId = Guid.Parse(App.currentUser.UserService_UserId),
                 Description = description,
                 Name = name,
                 ExternalCardNumbers = externalCardNumbers
             }).ConfigureAwait(false);
-
-            return response;
-
         }
 
         public static async Task<ConnectQRCodesRedeemHistory> RedeemInvitation(string qrToken, Guid userId)
         {
-            var response = await client.RedeemQrCodeAsync(qrToken, userId, Device.RuntimePlatform);
-            return response;
+            return await client.RedeemQrCodeAsync(qrToken, userId, Device.RuntimePlatform);
         }
 
         public static async Task<Purse> GetPurseByUUID(string purseUUID)
@@ -419,14 +407,7 @@ static public class ClientServiceClient
 
         public static async Task<ICollection<GetLocationsWithPurseReponse>> GetLocationsByUserId(string userId)
         {
-            ICollection<GetLocationsWithPurseReponse> locations = null;
-
-            locations = await client.GetLocationsWithPurseGetAsync(Guid.Parse(userId)).ConfigureAwait(false);
-
-
-            return locations;
-
-
+            return await client.GetLocationsWithPurseGetAsync(Guid.Parse(userId)).ConfigureAwait(false);
         }
 
         public static async Task<Purse> GetPurseByUserId(string userId)
@@ -463,89 +444,47 @@ static public class ClientServiceClient
 
         public static async Task<QrCodeResponseModel> GenerateQrCode(string value, int qrWidth, int qrHeight)
         {
-            QrCodeResponseModel qrCodeResponse = null;
-
-
-            qrCodeResponse = await clientClientService.GenerateQrCodeAsync(value, qrWidth, qrHeight).ConfigureAwait(false);
-
-
-            return qrCodeResponse;
-
+            return await clientClientService.GenerateQrCodeAsync(value, qrWidth, qrHeight).ConfigureAwait(false);
         }
 
         public static async Task<GetPurseTransactionsCompleteResponse> GetTransactionsCompleteAsync(int page, int itemsPerPage)
         {
-            GetPurseTransactionsCompleteResponse response = null;
-            response = await client.GetPurseTransactionsPaginatedAsync(App.MemoryObjects.currentPurse.Uuid, "desc", page, itemsPerPage).ConfigureAwait(false);
-            return response;
+            return await client.GetPurseTransactionsPaginatedAsync(App.MemoryObjects.currentPurse.Uuid, "desc", page, itemsPerPage).ConfigureAwait(false);
         }
 
         public static async Task<PurseTransactionJustHeaderResponse> GetTransactionsHeaderOnly(int page, int itemsPerPage)
         {
-            PurseTransactionJustHeaderResponse response = null;
-            response = await client.GetPurseTransactionsHeaderPaginatedAsync(App.MemoryObjects.currentPurse.Uuid, "desc", page, itemsPerPage).ConfigureAwait(false);
-            return response;
+            return await client.GetPurseTransactionsHeaderPaginatedAsync(App.MemoryObjects.currentPurse.Uuid, "desc", page, itemsPerPage).ConfigureAwait(false);
         }
 
         public static async Task<Location> GetLocationById(long id)
         {
-            Location location = null;
-
-            location = await clientCrud.LocationsGetAsync(id).ConfigureAwait(false);
-
-            return location;
+            return await clientCrud.LocationsGetAsync(id).ConfigureAwait(false);
         }
 
         public static async Task<ICollection<Currency>> GetCurrencies()
         {
-            ICollection<Currency> currency = null;
-
-
-            currency = await clientCrud.CurrenciesGetAsync().ConfigureAwait(false);
-
-
-            return currency;
-
+            return await clientCrud.CurrenciesGetAsync().ConfigureAwait(false);
         }
 
 
         public static async Task<ICollection<PurseExtCardNumber>> GetExternalCardNumbersByPurse(Guid purseUUID)
         {
-            ICollection<PurseExtCardNumber> cardNumbers = null;
-
-
-            cardNumbers = await client.GetExternalCardNumbersByPurseAsync(purseUUID).ConfigureAwait(false);
-
-
-            return cardNumbers;
-
+            return await client.GetExternalCardNumbersByPurseAsync(purseUUID).ConfigureAwait(false);
         }
 
         public static async Task<List<UserGroup>> GetUserGroups()
         {
-            List<UserGroup> userGroups = null;
-
-            userGroups = (List<UserGroup>)await clientCrud.UserGroupsGetAsync().ConfigureAwait(false);
-
-            return userGroups;
+            return (List<UserGroup>)await clientCrud.UserGroupsGetAsync().ConfigureAwait(false);
         }
         public static async Task<ICollection<SubUserGroup>> GetSubUserGroups()
         {
-            ICollection<SubUserGroup> userGroups = new List<SubUserGroup>();
-
-            userGroups = await clientCrud.SubUserGroupsGetAsync().ConfigureAwait(false);
-
-            return userGroups;
-
+            return await clientCrud.SubUserGroupsGetAsync().ConfigureAwait(false);
         }
 
         public static async Task<ICollection<PriceList>> GetPriceLists()
         {
-            ICollection<PriceList> priceLists = new List<PriceList>();
-
-            priceLists = await clientCrud.PriceListsGetAsync().ConfigureAwait(false);
-
-            return priceLists;
+            return await clientCrud.PriceListsGetAsync().ConfigureAwait(false);
         }
     }
 }

@@ -21,9 +21,7 @@ namespace meldaTo.Classes
 
         public static string MoneyString(long value)
         {
-            string tempString = (value / 100.0).ToString("N2");
-
-            return tempString;
+            return (value / 100.0).ToString("N2");
         }
 
 
@@ -33,9 +31,7 @@ namespace meldaTo.Classes
             byte[] cardUid = new byte[4];
             Array.Copy(guidBytes, 2, cardUid, 0, 2);
             Array.Copy(guidBytes, 14, cardUid, 2, 2);
-            uint cardUidUInt32 = BitConverter.ToUInt32(cardUid, 0);
-
-            return cardUidUInt32;
+            return BitConverter.ToUInt32(cardUid, 0);
         }
 
     }

@@ -39,7 +39,7 @@ namespace meldaTo.Views
             App.fireAlert += App_fireAlert;
             var biodatas = App.Database.GetBioItemsAsync().Result;
 
-            if(biodatas.ToArray().Length > 0)
+            if(biodatas.Count > 0)
             {
                 if(biodatas[0].Biometric_Activated == true)
                 {

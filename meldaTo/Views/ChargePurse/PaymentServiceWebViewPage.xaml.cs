@@ -83,9 +83,7 @@ namespace meldaTo.Views.ChargePurse
 
                 App.ConsoleLog("Get SignalR Event", "");
                 
-                Guid purseUuidFromSVC = Guid.NewGuid() ;
-
-                Guid.TryParse(message, out purseUuidFromSVC);
+                Guid.TryParse(message, out Guid purseUuidFromSVC);
 
                 if (purseUuidFromSVC == App.MemoryObjects.currentPurse.Uuid)
                 {

@@ -46,10 +46,10 @@ namespace meldaTo.Classes
 
         public static VirtualRFIDCardMockUp vc = new VirtualRFIDCardMockUp
         {
-            uid = uint.Parse("1234567890"),
+            uid = 1234567890,
             balance = 999,
-            maxBalance = 4294967295,
-            transactionCounter = ushort.Parse("0"),
+            maxBalance = uint.MaxValue,
+            transactionCounter = 0,
             priceList = 0,
             userGroup = 0,
         };
@@ -194,8 +194,8 @@ namespace meldaTo.Classes
 
                             thread.Start();
 
-                            var Id = Guid.Parse("00000000-0000-0000-0000-" + BleMacAddress);
-                            maxiPlate = await adapter.ConnectToKnownDeviceAsync(Id, connectOptions, cts.Token);
+                            var deviceId = Guid.Parse("00000000-0000-0000-0000-" + BleMacAddress);
+                            maxiPlate = await adapter.ConnectToKnownDeviceAsync(deviceId, connectOptions, cts.Token);
                             maxiPlate.UpdateConnectionInterval(ConnectionInterval.High);
                         }
                         catch (Exception ex)
@@ -479,7 +479,7 @@ namespace meldaTo.Classes
 
                 LogBLEConsole("DECRYPTED Payload => " + System.BitConverter.ToString(e.decryptedPayload));
 
-                if (command == 0x55)
+                if (command == (byte)FP_Command.Status)
                 {
                     StaticValues.LastIV = e.encryptedPayload;
 
@@ -612,12 +612,12 @@ namespace meldaTo.Classes
                 //generate new random A with each auth
                 fp.randomA = fp.GetRandomA(e.detectedFrame);
 
-                byte[] one32 = new byte[32];
-                Array.Copy(fp.randomB, 0, one32, 0, 16);
-                Array.Copy(fp.randomA, 0, one32, 16, 16);
+                byte[] randomBA = new byte[32];
+                Array.Copy(fp.randomB, 0, randomBA, 0, 16);
+                Array.Copy(fp.randomA, 0, randomBA, 16, 16);
 
                 //evisCrypt
-                byte[] C = ec.AESCMAC(StaticValues.EvisCommunicationKey, one32, EvisCrypt.CMAC_Length.Length_16);
+                byte[] C = ec.AESCMAC(StaticValues.EvisCommunicationKey, randomBA, EvisCrypt.CMAC_Length.Length_16);
                 byte[] E = ec.AESEncrypt(StaticValues.EvisCommunicationKey, C, fp.randomA);
                 StaticValues.LastIV = E;
 

@@ -56,10 +56,10 @@ namespace meldaTo.Classes
         {
 
             byte[] frame = new byte[8 + payloadLength];
-            frame[0] = (Byte)17;
-            frame[frame.Length - 1] = (Byte)18;
+            frame[0] = 17;
+            frame[frame.Length - 1] = 18;
             frame[3] = (Byte)command;
-            frame[4] = (Byte)byte1;
+            frame[4] = byte1;
 
             return frame;
         }
@@ -74,10 +74,10 @@ namespace meldaTo.Classes
         public byte[] BuildFrame(FP_Command command, byte byte1, byte[] payload)
         {
             byte[] frame = new byte[8 + payload.Length];
-            frame[0] = (Byte)17;
-            frame[frame.Length - 1] = (Byte)18;
+            frame[0] = 17;
+            frame[frame.Length - 1] = 18;
             frame[3] = (Byte)command;
-            frame[4] = (Byte)byte1;
+            frame[4] = byte1;
 
             Array.Copy(payload, 0, frame, 5, payload.Length);
             return frame;
@@ -111,7 +111,7 @@ namespace meldaTo.Classes
         {
             switch (commandByte)
             {
-                case 0x48:
+                case (byte)FP_Command.SyncCrypt:
                     return FP_Command.SyncCrypt;
                 default:
                     return FP_Command.Unknown;
@@ -171,9 +171,9 @@ namespace meldaTo.Classes
             byteList.Add(frame[0]);
             for (int i = 1; i < frame.Length; i++)
             {
-                if (frame[i] == (byte)0x10)
+                if (frame[i] == 0x10)
                 {
-                    byte orVal = (byte)(frame[i + 1] ^ ((byte)0x80));
+                    byte orVal = (byte)(frame[i + 1] ^ 0x80);
                     byteList.Add(orVal);
                     i++;
                 }
@@ -183,8 +183,7 @@ namespace meldaTo.Classes
                 }
             }
 
-            byte[] stuffRemovedFrame = byteList.ToArray();
-            return stuffRemovedFrame;
+            return byteList.ToArray();
         }
 
         public byte[] AddCharacterStuffingToFrame(byte[] frame)
@@ -193,10 +192,10 @@ namespace meldaTo.Classes
             byteList.Add(frame[0]);
             for (int i = 1; i < (frame.Length - 1); i++)
             {
-                if (frame[i] == (byte)0x10 || frame[i] == (byte)0x11 || frame[i] == (byte)0x12)
+                if (frame[i] == 0x10 || frame[i] == 0x11 || frame[i] == 0x12)
                 {
-                    byte orVal = (byte)(frame[i] ^ ((byte)0x80));
-                    byteList.Add((byte)0x10);
+                    byte orVal = (byte)(frame[i] ^ 0x80);
+                    byteList.Add(0x10);
                     byteList.Add(orVal);
                 }
                 else
@@ -206,8 +205,7 @@ namespace meldaTo.Classes
             }
             byteList.Add(frame[frame.Length - 1]);
 
-            byte[] characterStuffedFrame = byteList.ToArray();
-            return characterStuffedFrame;
+            return byteList.ToArray();
         }
 
         public byte[] ExtractCMAC(byte[] encryptedFrame)
@@ -226,8 +224,7 @@ namespace meldaTo.Classes
                 payloadList.Add(encryptedFrame[i]);
             }
 
-            byte[] encryptedPayload = payloadList.ToArray();
-            return encryptedPayload;
+            return payloadList.ToArray();
         }
 
         public DecryptModel DecryptFrame(byte[] encryptedFrame)
@@ -258,8 +255,8 @@ namespace meldaTo.Classes
 
             tempBuffer.AddRange(data.ToList());
 
-            startIndex = tempBuffer.FindIndex(x => x == (Byte)17);
-            endIndex = tempBuffer.FindIndex(x => x == (Byte)18);
+            startIndex = tempBuffer.FindIndex(x => x == 17);
+            endIndex = tempBuffer.FindIndex(x => x == 18);
 
             if (startIndex < endIndex && startIndex != -1 && endIndex != -1 && tempBuffer.Count() > 0)
             {
@@ -289,11 +286,11 @@ namespace meldaTo.Classes
                     }
 
                     byte[] cmacGen = new EvisCrypt().AESCMAC(StaticValues.EvisCommunicationKey, decryptedFrameModel.decryptedPayload, EvisCrypt.CMAC_Length.Length_8);
-                    string reaCmac = BitConverter.ToString(cmacGen);
+                    string calcCmac = BitConverter.ToString(cmacGen);
                     string recCmac = BitConverter.ToString(decryptedFrameModel.cmac);
-                    if (reaCmac != recCmac)
+                    if (calcCmac != recCmac)
                     {
-                        LogEvisFrameProtocolConsole("CMAC Error! received " + recCmac + " calculated " + reaCmac);
+                        LogEvisFrameProtocolConsole("CMAC Error! received " + recCmac + " calculated " + calcCmac);
                         tempBuffer = new List<byte>();
                         return;
                     }

@@ -33,11 +33,11 @@ namespace meldaTo.Classes
                 App.ConsoleLog("Download SSL Certificate Thumbprints...");
                 try
                 {
-                    var x = await client.GetStringAsync(ServiceAddress.Resolve("https://security.vendor.example/securedata")).ConfigureAwait(false);
+                    var encryptedData = await client.GetStringAsync(ServiceAddress.Resolve("https://security.vendor.example/securedata")).ConfigureAwait(false);
 
-                    var xx = Crypt.DecryptText(x);
+                    var secureData = Crypt.DecryptText(encryptedData);
 
-                    SupportedFingerprints = JsonConvert.DeserializeObject<SecureDataResponse>(xx);
+                    SupportedFingerprints = JsonConvert.DeserializeObject<SecureDataResponse>(secureData);
                 }
                 catch (Exception ex)
                 {

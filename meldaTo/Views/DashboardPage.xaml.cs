@@ -93,13 +93,13 @@ namespace meldaTo.Views
                         bradalin.RESX.AppResources.No);
                 }
 
-                var useractivitity = App.Database.GetItemsAsync().Result;
+                var userSettings = App.Database.GetItemsAsync().Result;
 
                 if (answer)
                 {
                     await App.Database.SaveItemAsync(new Classes.LocalDatabase.BiometricSettings()
                     {
-                        UserSettings_Id = useractivitity[0].Id,
+                        UserSettings_Id = userSettings[0].Id,
                         NoOfBiometricsLogin =0, 
                         Biometric_Activated = true, 
                         BiometricActivation_Answer = true
@@ -109,7 +109,7 @@ namespace meldaTo.Views
                 {
                     await App.Database.SaveItemAsync(new Classes.LocalDatabase.BiometricSettings()
                     {
-                        UserSettings_Id = useractivitity[0].Id,
+                        UserSettings_Id = userSettings[0].Id,
                         NoOfBiometricsLogin = 0,
                         Biometric_Activated = false,
                         BiometricActivation_Answer = true
@@ -278,9 +278,9 @@ namespace meldaTo.Views
 
                 if (App.MemoryObjects.currentLocation.FixDayClearing != 0)
                 {
-                    int nexMonthDay = App.MemoryObjects.currentLocation.FixDayClearing;
+                    int nextMonthDay = App.MemoryObjects.currentLocation.FixDayClearing;
                     var nextclearingMonth = App.MemoryObjects.currentPurse.LastClearing.AddMonths(1);
-                    DateString = new DateTime(nextclearingMonth.Year, nextclearingMonth.Month, nexMonthDay).ToShortDateString();
+                    DateString = new DateTime(nextclearingMonth.Year, nextclearingMonth.Month, nextMonthDay).ToShortDateString();
                 }
 
                 NextClearingLabel.Text = $"{AppResources.NextClearing} {DateString} {AppResources.Or} {NumberConverting.MoneyString(App.MemoryObjects.currentPurse.ClearingBalanceLimit)} {App.MemoryObjects.currentCurrency.Symbol}";
@@ -300,8 +300,8 @@ namespace meldaTo.Views
         private Boolean isValidTokenQrCode(string scanResult)
         {
             Boolean IsValid = false;
-            var countOfSplitdelimiter = scanResult.Contains("##");
-            if (countOfSplitdelimiter) {
+            var hasSplitDelimiter = scanResult.Contains("##");
+            if (hasSplitDelimiter) {
                 var splittedResult = scanResult.Split("##");
                 if (splittedResult.Count() == 2)
                 {
@@ -360,9 +360,8 @@ namespace meldaTo.Views
                             invitationResponse = await ClientServiceClient.ResolvePurseInvitationQrCode(result);
 
                         }
-                        catch (Exception all)
+                        catch (Exception e)
                         {
-                            var e = all;
                             MessagingCenter.Send(this, "hourGlass:Close");
                             await DisplayAlert(AppResources.Exception, e.Message, "OK");
                         }
@@ -398,9 +397,8 @@ namespace meldaTo.Views
                         invitationResponse = await ClientServiceClient.ResolvePurseInvitationShortToken(result.ToUpper());
 
                     }
-                    catch (Exception all)
+                    catch (Exception e)
                     {
-                        var e = all;
                         MessagingCenter.Send(this, "hourGlass:Close");
                         await DisplayAlert(AppResources.Exception, e.Message, "OK");
                     }
@@ -457,7 +455,7 @@ namespace meldaTo.Views
                     }
                     RemoveAddLocationButton();
 
-                    var repload = App.MemoryObjects.ReloadPurse();  // reload in Background
+                    _ = App.MemoryObjects.ReloadPurse();  // reload in Background
                     UpdateValueLabels();
                 }
             }
@@ -798,14 +796,14 @@ namespace meldaTo.Views
 
                     if (App.MemoryObjects.currentPurse.Name == "TRAININGMODE")
                     {
-                        var trdresult = await DisplayActionSheet(AppResources.StartInTrainingMode, AppResources.Cancel, null,
+                        var trainingAnswer = await DisplayActionSheet(AppResources.StartInTrainingMode, AppResources.Cancel, null,
                             AppResources.Yes, AppResources.No);
-                        if (trdresult == AppResources.Yes)
+                        if (trainingAnswer == AppResources.Yes)
                         {
                             useTrainingMode = true;
                             Classes.Journal.StartTrainingMode(vendingMachine);
                         }
-                        if (trdresult == AppResources.No)
+                        if (trainingAnswer == AppResources.No)
                         {
                             useTrainingMode = false;
                         }
@@ -1017,11 +1015,11 @@ namespace meldaTo.Views
 
                 if (mapping == null)
                 {
-                    var unKnownarticle = new VendingArticle();
-                    unKnownarticle.Plu = "-9999";
-                    unKnownarticle.Id = -99;
-                    unKnownarticle.Name = AppResources.UnknownArticle;
-                    var result = await ClientServiceClient.SendVendingTransaction(vendingMachine, unKnownarticle, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
+                    var unknownArticle = new VendingArticle();
+                    unknownArticle.Plu = "-9999";
+                    unknownArticle.Id = -99;
+                    unknownArticle.Name = AppResources.UnknownArticle;
+                    var result = await ClientServiceClient.SendVendingTransaction(vendingMachine, unknownArticle, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
                     response = result;
                 }
                 else
@@ -1136,9 +1134,6 @@ namespace meldaTo.Views
             }
             MessagingCenter.Send(this, "hourGlass:Close");
 
-
-            var tappedElement = (Image)sender;
-            
             await Navigation.PushModalAsync(new AdditionalCardInfo(), false);
         }
       #endregion

@@ -25,8 +25,8 @@ namespace meldaTo.Views
                 EmailEntry.Focus();
             }
 
-            var xx = App.Database.GetItemsAsync().Result;
-            App.ConsoleLog("[APP]", $"SQLite DB UserSettings count: {xx.Count.ToString()}");
+            var userSettings = App.Database.GetItemsAsync().Result;
+            App.ConsoleLog("[APP]", $"SQLite DB UserSettings count: {userSettings.Count.ToString()}");
 
             App.fireAlert += App_fireAlert;
             App.fireSuccess += App_fireSuccess;
@@ -147,8 +147,7 @@ namespace meldaTo.Views
                             RefreshToken = UserServiceClient.RefreshToken
                         });
 
-                    var currentUser = await App.Database.GetItemAsync(user.Id.ToString());
-                    App.currentUser = currentUser;
+                    App.currentUser = await App.Database.GetItemAsync(user.Id.ToString());
 
                     MessagingCenter.Unsubscribe<UserPinCodePage, string>(this, "CreatePincode");
 
@@ -161,8 +160,7 @@ namespace meldaTo.Views
             }
             else
             {
-                var currentUser = tmpUser;
-                App.currentUser = currentUser;
+                App.currentUser = tmpUser;
                 App.currentUser.LoggedIn = true;
                 App.currentUser.RefreshToken = UserServiceClient.RefreshToken;
                 await App.Database.SaveItemAsync(App.currentUser);
@@ -257,8 +255,7 @@ namespace meldaTo.Views
                             LoggedIn = true
                         });
 
-                    var currentUser = await App.Database.GetItemAsync(user.Id.ToString());
-                    App.currentUser = currentUser;
+                    App.currentUser = await App.Database.GetItemAsync(user.Id.ToString());
 
                     MessagingCenter.Unsubscribe<UserPinCodePage, string>(this, "CreatePincode");
 
@@ -271,8 +268,7 @@ namespace meldaTo.Views
             }
             else
             {
-                var currentUser = tmpUser;
-                App.currentUser = currentUser;
+                App.currentUser = tmpUser;
                 App.currentUser.LoggedIn = true;
                 App.currentUser.RefreshToken = UserServiceClient.RefreshToken;
                 await App.Database.SaveItemAsync(App.currentUser);

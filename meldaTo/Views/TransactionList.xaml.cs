@@ -48,14 +48,14 @@ namespace meldaTo.Views
         private async Task LoadItems(int page = 0, int pageCount = 20)
         {
             var sw = Stopwatch.StartNew();
-            var tta = await Classes.ClientServiceClient.GetTransactionsHeaderOnly(page, pageCount);
-            maxPage = tta.TotalPageCount;
-            if (tta.Transactions != null)
+            var transactionsPage = await Classes.ClientServiceClient.GetTransactionsHeaderOnly(page, pageCount);
+            maxPage = transactionsPage.TotalPageCount;
+            if (transactionsPage.Transactions != null)
             {
-                foreach (var tt in tta.Transactions)
+                foreach (var transaction in transactionsPage.Transactions)
                 {
                     Color totalTextColor = Color.Black;
-                    if (tt.Cancelled == true)
+                    if (transaction.Cancelled == true)
                     {
                         totalTextColor = Color.Green;
                     }
@@ -64,7 +64,7 @@ namespace meldaTo.Views
                         totalTextColor = Color.Red;
                     }
 
-                    string dayOfWeek = tt.TransactionDate.DayOfWeek.ToString();
+                    string dayOfWeek = transaction.TransactionDate.DayOfWeek.ToString();
                     string currentLocale = App.GetCurrentDeviceLocale();
                     if (currentLocale == "de")
                     {
@@ -73,14 +73,14 @@ namespace meldaTo.Views
 
                     ViewTransactions.Add(new TransactionsListViewModel
                     {
-                        TransactionUUID = tt.PurseTransactionUUID,
-                        TotalNice = Classes.NumberConverting.MoneyString(tt.TotalGross),
-                        Currency = tt.CurrencyIsoCode,
+                        TransactionUUID = transaction.PurseTransactionUUID,
+                        TotalNice = Classes.NumberConverting.MoneyString(transaction.TotalGross),
+                        Currency = transaction.CurrencyIsoCode,
                         TotalNiceColor = totalTextColor,
-                        TransDate = tt.TransactionDate.DateTime.ToShortDateString(),
+                        TransDate = transaction.TransactionDate.DateTime.ToShortDateString(),
                         DayOfWeek = dayOfWeek,
-                        TransTime = tt.TransactionDate.DateTime.ToLongTimeString() + bradalin.RESX.AppResources.OClock,
-                        PointOfSale = tt.PointOfSale
+                        TransTime = transaction.TransactionDate.DateTime.ToLongTimeString() + bradalin.RESX.AppResources.OClock,
+                        PointOfSale = transaction.PointOfSale
                     });
                 }
             }

@@ -22,7 +22,7 @@ namespace meldaTo.Views
 		{
             string url = UserServiceClient.currentBaseUrl;
             url = url.Replace("/api", "");
-            var reduceUri = new Uri(url + "/razorpages/listtransactions?purseUUID=" + PurseUUID.ToString() + "&locale=" + App.GetCurrentDeviceLocale());
+            var transactionsUri = new Uri(url + "/razorpages/listtransactions?purseUUID=" + PurseUUID.ToString() + "&locale=" + App.GetCurrentDeviceLocale());
 
             CookieContainer currentCookies = new CookieContainer();
             var currentCookie = new Cookie()
@@ -30,13 +30,13 @@ namespace meldaTo.Views
                 Name = "Authorization",
                 Expires = DateTime.Now.AddHours(1),
                 Value = "Bearer " + UserServiceClient.AccessToken,
-                Domain = reduceUri.Host,
+                Domain = transactionsUri.Host,
                 Path = "/"
             };
             currentCookies.Add(currentCookie);
 
             transactionWebView.Cookies = currentCookies;
-            transactionWebView.Source = reduceUri.ToString();
+            transactionWebView.Source = transactionsUri.ToString();
         }
 
 

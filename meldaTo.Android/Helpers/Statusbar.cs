@@ -9,7 +9,7 @@ namespace meldaTo.Droid
         }
         public void SetStatusBarColor(System.Drawing.Color color)
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
             {
                 var window = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window;
                 window.SetStatusBarColor(color.ToPlatformColor());

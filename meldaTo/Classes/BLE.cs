@@ -392,8 +392,7 @@ namespace meldaTo.Classes
 
                             Result = await MainThread.InvokeOnMainThreadAsync( async () =>
                             {
-                                bool r = await writeCharacteristic.WriteAsync(chunk);
-                                return r;
+                                return await writeCharacteristic.WriteAsync(chunk);
                             });
                         }
 
@@ -447,9 +446,7 @@ namespace meldaTo.Classes
             await adapter.StartScanningForDevicesAsync(allowDuplicatesKey: true);
             adapter.DeviceDiscovered -= discovered;
 
-            IDevice maxi = deviceList.Where(x => x.Name == deviceName).FirstOrDefault();
-
-            return maxi;
+            return deviceList.Where(x => x.Name == deviceName).FirstOrDefault();
         }
 
         private static void Adapter_ScanTimeoutElapsed(object sender, EventArgs e)

@@ -919,8 +919,7 @@ namespace meldaTo.Views
             var vendingMachine = lvdb.VendingMachines.Where(x => x.MachineNumber == machineNumber).FirstOrDefault();
             bool isLoading = false;
 
-            int amount = 0;
-            amount = (int)e.SaleAmount;
+            int amount = (int)e.SaleAmount;
             if (e.isLoading)
             {
                 amount = amount * -1;
@@ -935,8 +934,7 @@ namespace meldaTo.Views
                 loadingQuery.Id = -98;
                 loadingQuery.Name = AppResources.OT_Loading;
                 
-                var resultloading = await ClientServiceClient.SendVendingTransaction(vendingMachine, loadingQuery, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
-                response = resultloading;
+                response = await ClientServiceClient.SendVendingTransaction(vendingMachine, loadingQuery, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
             }
             else
             {
@@ -1019,8 +1017,7 @@ namespace meldaTo.Views
                     unknownArticle.Plu = "-9999";
                     unknownArticle.Id = -99;
                     unknownArticle.Name = AppResources.UnknownArticle;
-                    var result = await ClientServiceClient.SendVendingTransaction(vendingMachine, unknownArticle, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
-                    response = result;
+                    response = await ClientServiceClient.SendVendingTransaction(vendingMachine, unknownArticle, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
                 }
                 else
                 {
@@ -1031,8 +1028,7 @@ namespace meldaTo.Views
                         article = new VendingArticle();
                     }
 
-                    var result = await ClientServiceClient.SendVendingTransaction(vendingMachine, article, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
-                    response = result;
+                    response = await ClientServiceClient.SendVendingTransaction(vendingMachine, article, machineNumber, e.Selection, amount, App.MemoryObjects.currentPurse.Uuid);
                 }
             }
 

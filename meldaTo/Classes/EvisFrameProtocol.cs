@@ -256,7 +256,7 @@ namespace meldaTo.Classes
             tempBuffer.AddRange(data.ToList());
 
             startIndex = tempBuffer.FindIndex(x => x == 17);
-            endIndex = tempBuffer.FindIndex(x => x == 18);
+            endIndex = tempBuffer.FindIndex(startIndex + 1, x => x == 18);
 
             if (startIndex < endIndex && startIndex != -1 && endIndex != -1 && tempBuffer.Count() > 0)
             {
@@ -281,7 +281,7 @@ namespace meldaTo.Classes
                     {
                         LogEvisFrameProtocolConsole("Decrypt Error! " + err.Message);
                         LogEvisFrameProtocolConsole("Frame => " + BitConverter.ToString(tempBuffer.ToArray()));
-                        tempBuffer = new List<byte>();
+                        tempBuffer.RemoveRange(0, endIndex + 1);
                         return;
                     }
 
@@ -291,7 +291,7 @@ namespace meldaTo.Classes
                     if (calcCmac != recCmac)
                     {
                         LogEvisFrameProtocolConsole("CMAC Error! received " + recCmac + " calculated " + calcCmac);
-                        tempBuffer = new List<byte>();
+                        tempBuffer.RemoveRange(0, endIndex + 1);
                         return;
                     }
                 }
@@ -301,12 +301,12 @@ namespace meldaTo.Classes
                     detectedFrame = stuffRemovedFrame,
                     decryptedPayload = decryptedFrameModel.decryptedPayload,
                     encryptedPayload = decryptedFrameModel.encryptedPayload,
-                    commandByte = GetCommandByte(detectedFrameByte.ToArray()),
-                    command = ParseCommandByte(GetCommandByte(detectedFrameByte.ToArray())),
-                    byte1 = GetByte1(detectedFrameByte.ToArray())
+                    commandByte = GetCommandByte(stuffRemovedFrame),
+                    command = ParseCommandByte(GetCommandByte(stuffRemovedFrame)),
+                    byte1 = GetByte1(stuffRemovedFrame)
                 };
 
-                tempBuffer = new List<byte>();
+                tempBuffer.RemoveRange(0, endIndex + 1);
                 FrameDetected(this, frameArgs);
             }
         }

@@ -565,6 +565,7 @@ namespace meldaTo.Views
             SetVendingStatusCircle(Color.Red, CircleAnimationType.NOTCONNECTED);
             VendingCancelButton.IsVisible = false;
             isVendingConnected = false;
+            isVendingConnecting = false;
             if (useTrainingMode) {
                 Classes.Journal.EndTrainingMode(vendingMachine);
             }
@@ -604,7 +605,7 @@ namespace meldaTo.Views
                     
                     VendingStatusCircle.InvalidateSurface();
                     circleAnimationCounter++;
-                    return isAnimated;
+                    return isAnimated && currentCircleAnimation == CircleAnimationType.CONNECTING;
                 });
 
 
@@ -626,7 +627,7 @@ namespace meldaTo.Views
                     
                     VendingStatusCircle.InvalidateSurface();
                     circleAnimationCounter++;
-                    return isAnimated;
+                    return isAnimated && currentCircleAnimation == CircleAnimationType.CONNECTED;
                 });
             }
         }
@@ -653,7 +654,7 @@ namespace meldaTo.Views
             
             var versionNumber = App.MemoryObjects.clientServiceInfo.Version.Split('.');
             
-            if (int.Parse(versionNumber[0]) >= 1 && int.Parse(versionNumber[1]) >= 3)
+            if (int.Parse(versionNumber[0]) > 1 || (int.Parse(versionNumber[0]) == 1 && int.Parse(versionNumber[1]) >= 3))
             {
                 if (App.MemoryObjects.currentPurse.Blocked)
                 {
@@ -686,8 +687,11 @@ namespace meldaTo.Views
                                 await DisplayAlert(AppResources.LocationPermission, AppResources.LocationPermissionDetail, "Ok");
                                 locStatus = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
                             }
-                            await DisplayAlert(AppResources.LocationPermission, AppResources.LocationPermissionDetail, "Ok");
-                            locStatus = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+                            else
+                            {
+                                await DisplayAlert(AppResources.LocationPermission, AppResources.LocationPermissionDetail, "Ok");
+                                locStatus = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+                            }
                         }
                         
                         if ((locStatus == PermissionStatus.Unknown) || (locStatus == PermissionStatus.Denied))

@@ -37,6 +37,10 @@ namespace meldaTo.Views
             base.OnAppearing();
             PasswordEntry.TextChanged -= PasswordEntry_TextChanged;
             PasswordEntry.TextChanged += PasswordEntry_TextChanged;
+            App.fireAlert -= App_fireAlert;
+            App.fireAlert += App_fireAlert;
+            App.fireSuccess -= App_fireSuccess;
+            App.fireSuccess += App_fireSuccess;
 
             // Username is most recently created
             if(!String.IsNullOrEmpty(StaticValues.RegisterUserEmailAdress))
@@ -56,6 +60,13 @@ namespace meldaTo.Views
                     PasswordEntry.Text = credential.Password;
                 }
             }
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            App.fireAlert -= App_fireAlert;
+            App.fireSuccess -= App_fireSuccess;
         }
 
         private void App_fireAlert(object sender, App.fireAlertEventArgs e)

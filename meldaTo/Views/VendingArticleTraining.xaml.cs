@@ -157,9 +157,9 @@ namespace meldaTo.Views
                     else
                     {
                         VendingArticle addedArticle = await ClientServiceClient.AddNewVendingArticle(new VendingArticle { Plu = plu, Name = name });
-                       await Journal.CreateVendingArticle(addedArticle);
                         if (addedArticle != null)
                         {
+                            await Journal.CreateVendingArticle(addedArticle);
                             await App.MemoryObjects.LoadVendingBaseData();
                             FilterTextbox.Text = plu;
                         }

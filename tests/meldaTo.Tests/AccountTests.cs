@@ -56,6 +56,10 @@ namespace meldaTo.Tests
             var biometric = Assert.Single(phone.Database.GetBioItemsAsync().Result);
             Assert.True(biometric.Biometric_Activated);
             Assert.Equal(user.Id, biometric.UserSettings_Id);
+            phone.Send("tap BackButton", "menu About", "check Biometric");
+            biometric = Assert.Single(phone.Database.GetBioItemsAsync().Result);
+            Assert.False(biometric.Biometric_Activated);
+            Assert.Equal(user.Id, biometric.UserSettings_Id);
         }
     }
 }

@@ -57,6 +57,23 @@ namespace meldaTo.Tests
         }
 
         [Fact]
+        public void AStrayEndByteBeforeTheFrameAndTheNextFramesStartInTheSameChunkAreHandledAndTheCommandIsReadUnstuffed()
+        {
+            var fp = new EvisFrameProtocol();
+            var detected = new List<FrameProtocolDetectdEventArgs>();
+            fp.FrameDetected += (s, e) => detected.Add(e);
+            var body = fp.BuildFrame(FP_Command.SyncCrypt, 0x02, new byte[] { 0x42 });
+            body[1] = 0x12;
+            var frame = fp.AddCharacterStuffingToFrame(fp.AddCRCtoFrame(body));
+
+            fp.DetectFrame(new byte[] { 0x12 }.Concat(frame).Concat(frame.Take(4)).ToArray());
+            fp.DetectFrame(frame.Skip(4).ToArray());
+
+            Assert.Equal(2, detected.Count);
+            Assert.All(detected, e => Assert.Equal((FP_Command.SyncCrypt, (byte)0x02), (e.command, e.byte1)));
+        }
+
+        [Fact]
         public void AnEncryptedFrameDecryptsWithTheLastIvTakingTheSecondBlockOfALongerOneAndIsDroppedWithAWrongCmac()
         {
             var key = Hex("00112233445566778899AABBCCDDEEFF");

@@ -76,8 +76,8 @@ namespace meldaTo.Tests
             phone.LoginToDashboard();
             phone.Send("tap Vending", "Allow", "Ok");
             Assert.Contains("Without the location permission the app cannot connect", phone.Send("Deny"));
-            // denied once: the rationale, the question, the alert again
-            Assert.Contains("Connect to vending machine by", phone.Send("Ok", "tap Vending", "Ok", "Allow", "Ok"));
+            // denied once: the rationale, then the question
+            Assert.Contains("Connect to vending machine by", phone.Send("Ok", "tap Vending", "Ok", "Allow"));
             phone.Send("Machine number");
             Assert.Contains("[alert] Machine number too short", phone.Send("type 1234"));
             phone.Send("Ok", "tap Vending", "Machine number");
@@ -129,6 +129,18 @@ namespace meldaTo.Tests
             phone.Send("Ok", "tap AddArticleButton");
             Assert.Contains("label: \"Tee\"", phone.Send("type 3001:Tee"));
             Assert.Contains(phone.Server.Store.Data.VendingArticles, a => a.Plu == "3001" && a.Name == "Tee");
+            // the session has expired: the server refuses the new article and nothing is journaled for it
+            var store = phone.Server.Store;
+            var sessions = store.AccessTokens.ToList();
+            lock (store.Gate)
+            {
+                store.AccessTokens.Clear();
+            }
+            phone.Send("tap AddArticleButton", "type 3002:Milch");
+            lock (store.Gate)
+            {
+                sessions.ForEach(session => store.AccessTokens.Add(session.Key, session.Value));
+            }
 
             phone.Send("tap CancelButton", "tap VendingCancel");
             System.Threading.SpinWait.SpinUntil(() => phone.Server.Store.Records.Count(r => r.Kind == "Journal") == 10, 3000);
@@ -172,7 +184,7 @@ namespace meldaTo.Tests
                 Assert.DoesNotContain("VendingStatusCircle: green", phone.Session.Output);
                 return screen;
             }
-            Assert.Contains("[alert] Purse blocked", VendingAlert("BLK246KL", "1.3.0", "tap Vending"));
+            Assert.Contains("[alert] Purse blocked", VendingAlert("BLK246KL", "2.0.0", "tap Vending"));
             Assert.Contains("[alert] No payment method", VendingAlert("KRD456FG", "1.3.0", "tap Vending", "Allow", "Ok", "Allow"));
             Assert.Contains("[alert] Coming soon", VendingAlert("ABC123DE", "1.2.9", "tap Vending"));
         }

@@ -49,7 +49,7 @@ namespace meldaTo.Views.Popups
             await App.Database.SaveItemAsync(new BiometricSettings
             {
                 Id = entry[0].Id,
-                UserSettings_Id = entry[0].Id,
+                UserSettings_Id = entry[0].UserSettings_Id,
                 NoOfBiometricsLogin = entry[0].NoOfBiometricsLogin,
                 Biometric_Activated = Biometric.IsChecked,
                 BiometricActivation_Answer=true

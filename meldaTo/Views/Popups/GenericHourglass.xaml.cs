@@ -69,6 +69,19 @@ namespace meldaTo.Views.Popups
             });
         }
 
+        protected override void OnDisappearing()
+        {
+            MessagingCenter.Unsubscribe<DashboardPage, string>(this, "hourGlass:ChangeMessage");
+            MessagingCenter.Unsubscribe<DashboardPage>(this, "hourGlass:Close");
+            MessagingCenter.Unsubscribe<DashboardPage>(this, "hourGlass:JustClose");
+            MessagingCenter.Unsubscribe<UserPinCodePage, string>(this, "hourGlass:ChangeMessage");
+            MessagingCenter.Unsubscribe<UserPinCodePage>(this, "hourGlass:Close");
+            MessagingCenter.Unsubscribe<AppShell, string>(this, "hourGlass:ChangeMessage");
+            MessagingCenter.Unsubscribe<AppShell>(this, "hourGlass:Close");
+            MessagingCenter.Unsubscribe<SettingsPage, string>(this, "hourGlass:ChangeMessage");
+            MessagingCenter.Unsubscribe<SettingsPage>(this, "hourGlass:Close");
+        }
+
         public void ChangeMessageLabel(string text)
         {
             hourGlass_Label.Text = text;
